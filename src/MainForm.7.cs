@@ -1,0 +1,405 @@
+using System.Diagnostics; using System.Drawing.Drawing2D; using System.IO; using System.Security.Principal; using System.Text.Json; using System.Threading;
+using System.Net.Sockets;
+
+namespace Toolkit720;
+
+internal sealed partial class MainForm : System.Windows.Forms.Form
+{
+    private sealed partial record FleetDevice(string Ip, string Model, string Firmware, FleetTelemetry Live, DeviceProfile Profile, DateTime LastResponse,
+        bool Offline = false, FirmwareTarget? StockTarget = null, StockControllerReadStatus? BoardRead = null)
+    {
+        /// <summary>
+        /// Offline outranks everything. A warning needs a reading of at least 80 degrees, a
+        /// hashrate of exactly zero, or a stopped fan. A null hashrate with no other warning falls
+        /// through to Unknown, not Running.
+        /// </summary>
+        public MonitorStatus Status =>
+            Offline ? MonitorStatus.Offline :
+            Live.TempMax is >= 80 || Live.CurrentThs is 0 || Live.HasStoppedFan(Model) ? MonitorStatus.Warning :
+            Live.CurrentThs is > 0 ? MonitorStatus.Running : MonitorStatus.Unknown;
+        /// <summary>
+        /// The warning reason follows the same priority as Status: overheat first, then zero
+        /// hashrate, and only then the fan.
+        /// </summary>
+        public string StateText => Status switch {
+            MonitorStatus.Offline => L("Нет связи"), MonitorStatus.Warning => Live.TempMax is >= 80 ? L("Перегрев") : Live.CurrentThs is 0 ? L("Нет хешрейта") : L("Стоит вент."),
+            MonitorStatus.Running => L("В работе"), _ => L("Нет данных") };
+    }
+
+            private static readonly MonitorStatus?[] FilterStatuses = [null, MonitorStatus.Running, MonitorStatus.Warning, MonitorStatus.Offline, MonitorStatus.Unknown, null];
+            private static readonly Color Canvas = Color.FromArgb(242, 246, 250), Ink = Color.FromArgb(22, 36, 56), Muted = Color.FromArgb(69, 85, 106);
+            internal static int ButtonWidth(Button button) => button.GetPreferredSize(Size.Empty).Width + button.Margin.Horizontal;
+            internal static void Check(bool condition, string step) { if (!condition) throw new InvalidOperationException("Smoke: " + step); }
+            /// <summary>
+            /// Walks the whole control tree depth first and descends into every child, but yields
+            /// only MonitorButton instances.
+            /// </summary>
+            internal static IEnumerable<Button> InspectButtons(Control parent)
+            {
+                foreach (Control child in parent.Controls)
+                {
+                    if (child is MonitorButton button) yield return button;
+                    foreach (var descendant in InspectButtons(child)) yield return descendant;
+                }
+            }
+
+            /// <summary>
+            /// The list must open showing every language in the declared order with the current one
+            /// selected, and choosing an item must switch the current language immediately.
+            /// </summary>
+            private void SmokeDropDownLanguage(string code)
+            {
+                language.DroppedDown = true;
+                Check(language.DroppedDown && ToolkitLanguage.Languages.SequenceEqual(language.Items.Cast<ToolkitLanguage.Language>()) &&
+                    ((ToolkitLanguage.Language)language.SelectedItem!).Code == ToolkitLanguage.CurrentCode,
+                    "language list opens with current selection");
+
+                language.SelectedItem = ToolkitLanguage.Languages.Single(option => option.Code == code);
+                language.DroppedDown = false;
+                Check(!language.DroppedDown && ToolkitLanguage.CurrentCode == code, "language list selection applies: " + code);
+            }
+    /// <summary>
+    /// The refresh timer restarts only when persist is set.
+    /// </summary>
+    private void RestoreVisibleLayoutEarly(object? sender, EventArgs e) { RestoreSelection(-1); if (persist) refreshTimer.Start(); }
+
+    private (string Username, string Password)? ConfirmAction(IReadOnlyList<FleetDevice> targets, string title, string prompt, bool askPassword = true,
+        bool stockInstall = false)
+    {
+        // Hydro applies only to a single-target stock install whose stock target is the Xilinx
+        // NAND variant.
+        var hydro = stockInstall && targets.Count == 1 &&
+            targets[0].StockTarget == FirmwareTarget.S19ProPlusHydroXilinxNand;
+        // A username is asked for only when a stock install also needs a password.
+        var askUsername = askPassword && stockInstall;
+        using var passwordInput = new TextBox { UseSystemPasswordChar = true, Width = 300, AccessibleName = L("Пароль устройства"), MaxLength = 1024, BackColor = palette.Background, ForeColor = palette.Text };
+        using var usernameInput = new TextBox { Text = "root", Width = 300, MaxLength = 128, AccessibleName = L("Логин устройства"), BackColor = palette.Background, ForeColor = palette.Text };
+        using var stockBoard = new CheckBox { Text = L(hydro ? "Подтверждаю: плата Xilinx (Zynq), загрузка NAND" : "Подтверждаю: плата AML, загрузка NAND"), AutoSize = true };
+        var confirm = MakeButton(inDemo ? L("Имитировать") : L("Выполнить"), true);
+        var cancel = MakeButton(L("Отмена"), false);
+        StyleButton(confirm, true);
+        StyleButton(cancel, false);
+        confirm.DialogResult = DialogResult.OK;
+        cancel.DialogResult = DialogResult.Cancel;
+        using var dialog = CreateMonitorDialog("confirmActionDialog", "720 — " + title);
+        dialog.CancelButton = cancel;
+        var layout = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14), Dock = DockStyle.Fill };
+        void stockChanged(object? sender, EventArgs e)
+        {
+            bool needPassword = askPassword && !inDemo;
+            // Board confirmation is required for a stock install without a password, or for a
+            // hydro target. Demo mode skips both the password and the board confirmation.
+            bool needBoard = !inDemo && stockInstall && (!askPassword || hydro);
+            // The username is trimmed before the emptiness test, but the password is not, so a
+            // password of spaces counts as entered.
+            bool ready = (!needPassword || ((!askUsername || usernameInput.Text.Trim().Length > 0) && passwordInput.Text.Length > 0)) &&
+                (!needBoard || stockBoard.Checked);
+            confirm.Enabled = ready;
+        }
+        passwordInput.TextChanged += stockChanged;
+        usernameInput.TextChanged += stockChanged;
+        stockBoard.CheckedChanged += stockChanged;
+        // Runs once before the dialog is shown, so Confirm starts disabled until the inputs
+        // satisfy the rules.
+        stockChanged(this, EventArgs.Empty);
+        layout.Controls.Add(DialogLine(targets.Count == 1 ? $"{targets[0].Ip}  ·  {targets[0].Model}" : F("Будет затронуто ASIC: {0}", targets.Count), true));
+        if (targets.Count > 1) layout.Controls.Add(new TextBox
+        {
+            ReadOnly = true, Multiline = true, ScrollBars = ScrollBars.Vertical,
+            Width = 440, Height = 110, Text = string.Join(Environment.NewLine, targets.Select(target => target.Ip)),
+            AccessibleName = L("Адреса выбранных ASIC"),
+            BackColor = palette.Background, ForeColor = palette.Text
+        });
+        layout.Controls.Add(DialogLine(prompt));
+        if (inDemo) layout.Controls.Add(DialogLine(L("Демо: команда не отправляется.")));
+        else if (askPassword)
+        {
+            if (askUsername) layout.Controls.AddRange([DialogLine(L("Логин веб-интерфейса ASIC")), usernameInput]);
+            layout.Controls.AddRange([DialogLine(targets.Count == 1 ? L("Пароль веб-интерфейса ASIC") : L("Общий пароль веб-интерфейса выбранных ASIC")), passwordInput]);
+        }
+        // Mirrors the needBoard test in stockChanged, since hydro implies stockInstall; the
+        // checkbox is shown exactly when it is required.
+        if (!inDemo && ((stockInstall && !askPassword) || hydro)) layout.Controls.Add(stockBoard);
+        layout.Controls.Add(Bar([confirm, cancel]));
+        dialog.Controls.Add(layout);
+        if (ShowMonitorDialog(dialog) != DialogResult.OK) return null;
+        // The password is copied out and the box cleared before the dialog is disposed. Username
+        // is returned empty when it was not asked.
+        var passwordText = passwordInput.Text;
+        passwordInput.Clear();
+        return (askUsername ? usernameInput.Text.Trim() : "", passwordText);
+    }
+    private async Task ExecuteConfirmedAsync(FleetDevice[] targets, DeviceAction action,
+        string password, bool showReport = true)
+    {
+        // All or nothing: if any target cannot take the action, no command is sent to any of them.
+        if (targets.Length == 0 || targets.Any(target => !CanExecute(target, action))) return;
+        runningAction = true;
+        UpdateControls();
+        var responses = new List<string>(targets.Length);
+        int accepted = 0;
+        // The password is registered with the log before the first write of this command.
+        log?.Protect(password);
+        log?.Write("command", $"{action}: confirmed targets={targets.Length}");
+        try
+        {
+            await PauseRefreshAsync();
+            foreach (var target in targets)
+            {
+                // The counter is 1-based and taken from responses, which grows by one per target.
+                SetResult($"{ActionTitle(action)} · {responses.Count + 1}/{targets.Length} · {target.Ip}", true);
+                var result = inDemo
+                    ? new DeviceCommandResult(true, F("Демо: «{0}». Сетевых запросов не было.", ActionTitle(action)))
+                    : await control.ExecuteAsync(target.Ip, action, password);
+                // A rejected target does not stop the loop. Each device is tried in turn, and only
+                // thrown exceptions end the batch early.
+                if (result.Accepted) accepted++;
+                responses.Add($"{target.Ip}: {result.Message}");
+            }
+            SetResult(responses.Count == 1
+                ? responses[0]
+                : F("{0}: принято {1} из {2}.", ActionTitle(action), accepted, targets.Length) + (inDemo ? " " + L("Сетевых запросов не было.") : ""), true);
+        }
+        finally { runningAction = false; UpdateControls(); }
+
+        // The per-device report opens only after controls are re-enabled, and only for more than
+        // one response.
+        if (showReport && responses.Count > 1)
+            ShowTextDetails(ActionTitle(action), string.Join(Environment.NewLine, responses));
+    }
+
+    private void ShowFirmwareProgress(int? percent)
+    {
+        // A null percent shows an indeterminate bar. The value is clamped, so 120 shows as 100 and
+        // null as 0.
+        firmwareProgress.Style = percent is null ? ProgressBarStyle.Marquee : ProgressBarStyle.Continuous;
+        firmwareProgress.Value = Math.Clamp(percent ?? 0, 0, 100);
+        firmwareProgress.Visible = true;
+    }
+    private async Task<bool> PrepareFirmwareComponentAsync()
+    {
+        // Order is cached package, then download, then a user-chosen ZIP. Only the listed
+        // exception types lead to the import prompt; import failures propagate to the caller.
+        if (await HashCoreControl.VerifyCachedPackageAsync(CancellationToken.None))
+        {
+            log?.Write("component", "HashCore 1.7.5 cache checksum verified");
+            return true;
+        }
+        log?.Write("component", "HashCore 1.7.5 cache missing or invalid; downloading official ZIP");
+        try
+        {
+            await HashCoreControl.DownloadPackageAsync();
+            log?.Write("component", "Official download verified and cached");
+            return true;
+        }
+        catch (Exception error) when (error is HttpRequestException or IOException or OperationCanceledException or InvalidDataException)
+        {
+            log?.Write("component", $"Download failed: {error.GetType().Name}: {error.Message}");
+            using var dialog = new OpenFileDialog
+            {
+                Title = L("720 — выберите оригинальный ZIP HashCore Toolkit 1.7.5 для Windows"),
+                Filter = L("Переносимый ZIP (*.zip)|*.zip"), CheckFileExists = true, RestoreDirectory = true
+            };
+            if (MessageBox.Show(this, L("Не удалось загрузить официальный модуль прошивки. Указать уже скачанный ZIP Windows Portable 1.7.5?"),
+                L("720 — модуль прошивки"), MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes ||
+                dialog.ShowDialog(this) != DialogResult.OK)
+                return false;
+            await HashCoreControl.ImportPackageAsync(dialog.FileName);
+            log?.Write("component", "Imported ZIP verified and cached");
+            return true;
+        }
+    }
+    private async Task ExecuteFirmwareAsync(FleetDevice target, DeviceAction action, PreparedInstall prepared,
+        (string Username, string Password)? credentials = null)
+    {
+        // The component is prepared before runningAction is set, so declining the import returns
+        // with controls untouched.
+        if (!CanExecute(target, action) || !await PrepareFirmwareComponentAsync()) return;
+        runningAction = true;
+        UpdateControls();
+        log?.Protect(credentials?.Username, credentials?.Password, prepared.ToolchainPin);
+        log?.Write("command", $"{action}: confirmed target={target.Ip} imageSha256={prepared.Source.Sha256}");
+        try
+        {
+            await PauseRefreshAsync();
+            var result = await HashCoreControl.InstallAsync(target.Ip, prepared, new Progress<int>(percent => ShowFirmwareProgress(percent)), CancellationToken.None,
+                action == DeviceAction.FirmwareRestoreStock, credentials?.Username, credentials?.Password);
+            // The install label is saved whether or not the device accepted the image.
+            SaveInstallLabel(action, prepared.Source, target.Live.Name);
+            log?.Write(result.Accepted ? "complete" : "diagnostic", $"{action}: {result.Message}");
+            SetResult(result.Message, result.Accepted);
+            // Post-install setup runs only after an accepted stock install that was given
+            // credentials.
+            if (result.Accepted && action == DeviceAction.FirmwareInstallStock && credentials != null)
+            {
+                var strict = Settings.OfficialHardware;
+                PreparedInstall? restoration = null;
+                try
+                {
+                    // The restart step exists only when a restore artifact is registered for this
+                    // target, username and strict mode.
+                    if (StockFirmware.RestoreActions.TryGetValue((prepared.Source.Target, credentials.Value.Username, strict), out var restoreAction))
+                        restoration = await PrepareArtifactAsync(restoreAction);
+                    // Fixed order: unlock, pools, then in non-strict mode frequency, fan mode and
+                    // finally the restart with the restoration artifact. Five is the largest
+                    // possible count.
+                    var steps = new List<(DeviceAction Action, PreparedInstall? Prepared)>(5)
+                    {
+                        (DeviceAction.UnlockHardwareLimits, null), (DeviceAction.SetPools, null) };
+                    if (!strict)
+                    {
+                        steps.Add((DeviceAction.SetFrequency, null));
+                        steps.Add((DeviceAction.SetFanMode, null));
+                        if (restoration != null) steps.Add((DeviceAction.RestartStock, restoration));
+                    }
+                    bool deviceMayHaveChanged = false;
+                    foreach (var (postAction, postPrepared) in steps)
+                    {
+                        if (inDemo)
+                        {
+                            ApplyPreview(target, postAction);
+                            log?.Write("post-install", $"{postAction}: demo preview applied");
+                            continue;
+                        }
+
+                        DeviceCommandResult post;
+                        try { post = await control.ExecuteAsync(target.Ip, postAction, null, credentials: credentials, preparedPost: postPrepared); }
+                        catch (Exception error)
+                        {
+                            // Network errors get their own message; any other exception is
+                            // reported as a cancellation.
+                            post = new DeviceCommandResult(false, error is IOException || error is SocketException ? L("Сеть временно недоступна.") : L("Операция была отменена."));
+                        }
+                        if (post.Accepted) deviceMayHaveChanged = true;
+                        log?.Write("post-install", $"{postAction}: {post.Message}");
+                        // Step outcomes are appended to the message, while result.Accepted stays
+                        // that of the install itself.
+                        result = result with { Message = result.Message + $" {ActionTitle(postAction)} (" + post.Message + ")." };
+                        SetResult(result.Message, result.Accepted);
+                        // Later steps are not sent once one is rejected.
+                        if (!post.Accepted) break;
+                    }
+                    // A non-null sleepWakeRefresh is used instead of probing the device.
+                    if (deviceMayHaveChanged && (sleepWakeRefresh ?? await TryRefreshSingleDeviceAsync(target))) await RefreshAsync();
+                }
+                finally { restoration?.Dispose(); }
+            }
+            // Records which image and device the restore used, timestamped in UTC, and persists
+            // it.
+            if (result.Accepted && action == DeviceAction.FirmwareRestoreStock)
+            {
+                restoreBackup = prepared.Source;
+                restoreBackupDevice = target.Live.Name;
+                restoreBackupSince = DateTime.UtcNow;
+                SaveRestoreBackup();
+                RefreshMonitoringSummary();
+            }
+            if (!result.Accepted) return;
+
+            // The readback runs on the thread pool, and its result is applied on the UI thread
+            // through Invoke.
+            var readback = await Task.Run(() => control.ReadFirmwareAsync(target.Ip));
+            FleetDevice? refreshed = null;
+            if (sleepWakeRefresh ?? await TryRefreshSingleDeviceAsync(target))
+                refreshed = fleet.TryGetValue(target.Ip, out var current) ? current : null;
+            Invoke((Action)(() => ApplyFirmwareRefresh(target.Ip, refreshed, readback)));
+        }
+        catch (OperationCanceledException) { AbortRefresh(); throw; }
+        catch (Exception error)
+        {
+            AbortRefresh();
+            log?.Write("error", $"{action}: {error.GetType().Name}: {error.Message}");
+            SetResult(F("{0}: не выполнено на устройстве {1}: {2} {3}", ActionTitle(action), target.Ip, error.GetType().Name, error.Message) + " " + L("Натяжные команды повторными попытками не повторялись."), false);
+        }
+        finally { runningAction = false; UpdateControls(); }
+    }
+
+    private void ApplyFirmwareRefresh(string ip, FleetDevice? refreshed, FirmwareReadbackResult readback)
+    {
+        // A device removed from the fleet meanwhile is left removed.
+        if (!fleet.TryGetValue(ip, out var existing)) return;
+        // Without a fresh reading the device becomes an offline placeholder that keeps only its
+        // name and control board.
+        var device = refreshed ?? existing with
+        {
+            Live = FleetTelemetry.Empty with { Name = existing.Live.Name, ControlBoard = existing.Live.ControlBoard },
+            Profile = null,
+            Offline = true,
+            StockTarget = null
+        };
+        // A readback profile is used only when the fresh reading carries none, and it marks the
+        // device online.
+        var readProfile = readback.Profile;
+        if (readProfile != null && refreshed?.Profile == null)
+            device = device with
+            {
+                Model = readProfile.Model,
+                Firmware = readProfile.DisplayFirmware,
+                Profile = readProfile,
+                StockTarget = null,
+                LastResponse = DateTime.Now,
+                Offline = false,
+                Live = device.Live with { ControlBoard = FleetTelemetry.ControlBoardName(readProfile.Platform) ?? device.Live.ControlBoard }
+            };
+        else if (readback.Kind == FirmwareReadbackKind.FactoryFirmwareObserved && refreshed?.Profile == null)
+            device = device with
+            {
+                Firmware = "Bitmain",
+                StockTarget = existing.Profile?.Release?.Target ?? FirmwareTarget.S19ProPlusAmlogicNand,
+                LastResponse = DateTime.Now,
+                Offline = false
+            };
+        fleet[ip] = device;
+        ApplyFilters(); RefreshMonitoringSummary();
+    }
+    private Form CreateMonitorDialog(string name, string title)
+    {
+        var dialog = new Form
+        {
+            Name = name,
+            Text = title, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+            StartPosition = FormStartPosition.CenterParent, Font = Font, FormBorderStyle = FormBorderStyle.FixedDialog,
+            MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false,
+            BackColor = palette.Surface, ForeColor = palette.Text
+        };
+        // Layout stays suspended until ShowMonitorDialog resumes it, so every dialog made here
+        // must be shown through that method.
+        dialog.SuspendLayout();
+        dialog.AutoScaleMode = AutoScaleMode.Dpi;
+        dialog.AutoScaleDimensions = new SizeF(96F, 96F);
+        return dialog;
+    }
+    private DialogResult ShowMonitorDialog(Form dialog)
+    {
+        dialog.ResumeLayout(true);
+        // The inspection hook runs once the dialog is actually visible.
+        if (inspectSmokeDialog is { } inspect)
+            dialog.Shown += (_, _) => inspect(dialog);
+        return dialog.ShowDialog(this);
+    }
+    /// <summary>
+    /// The width range makes long text wrap between 440 and 530 pixels.
+    /// </summary>
+    private Label DialogLine(string text, bool bold = false) => new()
+    {
+        Text = text, AutoSize = true, MinimumSize = new Size(440, 0), MaximumSize = new Size(530, 0),
+        ForeColor = palette.Text,
+        Font = bold ? new Font(Font, FontStyle.Bold) : Font,
+        Margin = new Padding(3, 4, 3, 5)
+    };
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            refreshTimer.Dispose();
+            control?.Dispose();
+            telemetryReader?.Dispose();
+            hints.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+    private sealed record Issue(FleetDevice Device)
+    {
+        public override string ToString() => Device.Ip + "   ·   " + Device.StateText;
+    }
+}
