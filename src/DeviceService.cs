@@ -15,3 +15,30 @@ namespace Toolkit720
     /// </summary>
     public sealed record FirmwareProgress(string Message, int? Percent = null);
 }
+
+namespace Toolkit720
+{
+    public enum DeviceAction { Reboot, StopMining, UpdateFirmware, RestoreStock, InstallFirmware }
+
+    public enum HashCoreFirmwareAction { Install, Update, Remove }
+
+    public enum DeviceAuthenticationStatus { Accepted, Rejected, Unavailable }
+
+    public sealed record DeviceCommandResult(bool Accepted, string Message)
+    {
+        public DeviceAuthenticationStatus? Authentication { get; init; }
+        public bool NeedsReadback { get; init; }
+    }
+
+    /// <summary>The two firmware builds that the program tells apart; the other names are older spellings of them.</summary>
+    public enum FirmwareTarget
+    {
+        S19kProAmlNand = 0,
+        S19ProPlusHydroXilinxNand,
+        S19KproAmlNand = S19kProAmlNand,
+        Aml = S19kProAmlNand,
+        HydroXilNand = S19ProPlusHydroXilinxNand
+    }
+
+    public enum FirmwareReadbackKind { ExpectedVersionObserved, ManagedFirmwareObserved, UnchangedVersionObserved, FactoryFirmwareObserved }
+}

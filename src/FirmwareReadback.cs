@@ -5,6 +5,8 @@ using System.Text.Json;
 
 namespace Toolkit720;
 
+public sealed record FirmwareReadbackResult(FirmwareReadbackKind Kind, string Message, DeviceProfile? Profile = null);
+
 // Checks the miner's current state after a write.
 public static class FirmwareReadback
 {

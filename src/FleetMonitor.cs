@@ -7,4 +7,8 @@ public sealed record FleetBoard(int Index, string? Model, int? DetectedChips, in
 public sealed record FleetFan(int Index, double? Rpm, string? Status = null);
 
 /// <summary>Normalized pool counterpart.</summary>
-public sealed record FleetPool(int? Index, string? Url, string? Worker, string? Status, bool? Active);
+public sealed record FleetPool(int? Index, string? Url, string? Worker, string? Status, bool? Active)
+{
+    /// <summary>False for the firmware's own pools, which must not take an operator's numbered slot.</summary>
+    public bool IsUserPool { get; init; } = true;
+}

@@ -55,7 +55,7 @@ public sealed class FleetTelemetryReader : IDisposable
         {
             JsonElement info = await ReadAsync(endpoint, StockSystemRoute, ct);
             FleetTelemetry previous = tcp!.Live;
-            string? controller = TelemetryParser.ReadControlBoard(new(info), out bool conflicting);
+            string? controller = TelemetryParser.ReadControlBoard([info], out bool conflicting);
             // A conflict is sticky. It stays set once recorded, and it is also set when this read
             // names a different board than the one already known.
             conflicting = previous.ConflictingControlBoard || conflicting
@@ -135,7 +135,7 @@ public sealed class FleetTelemetryReader : IDisposable
                 {
                     JsonElement root = ParseJson(body);
                     if (root.ValueKind != JsonValueKind.Object) continue;
-                    controller = TelemetryParser.ReadControlBoard(new(root), out conflicting);
+                    controller = TelemetryParser.ReadControlBoard([root], out conflicting);
                 }
                 // Available means at least one route answered under Digest with a parseable body,
                 // even if it named no board.
@@ -182,7 +182,7 @@ public sealed class FleetTelemetryReader : IDisposable
             if (status != HttpStatusCode.OK || requireDigest && !sentDigest || response.Content.Headers.ContentLength is > MaxResponseBytes
                 || !allowHtml && string.Equals(response.Content.Headers.ContentType?.MediaType, "text/html", StringComparison.OrdinalIgnoreCase))
                 return (default, status, sentDigest);
-            await using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+            using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
             using MemoryStream content = new();
             byte[] buffer = new byte[8192];
             int n;

@@ -122,7 +122,7 @@ public static class HashCoreControl
     {
         try
         {
-            await using var archive = OpenCachedPackage(cachePath);
+            using var archive = OpenCachedPackage(cachePath);
             return await IsOfficialPackageAsync(archive, ct).ConfigureAwait(false);
         }
         catch (IOException)
@@ -142,7 +142,7 @@ public static class HashCoreControl
         string source, string cachePath, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        await using var input = OpenCachedPackage(source);
+        using var input = OpenCachedPackage(source);
         // A file of the wrong size is refused before anything is copied.
         if (input.Length != PackageSize)
             throw new InvalidDataException(InvalidPackage);
@@ -174,7 +174,7 @@ public static class HashCoreControl
             if (response.Content.Headers.ContentLength is { } size &&
                 size != PackageSize)
                 throw new InvalidDataException(InvalidPackage);
-            await using var input = await response.Content
+            using var input = await response.Content
                 .ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
             await StorePackageAsync(input, cachePath, deadline.Token)
                 .ConfigureAwait(false);
@@ -201,7 +201,7 @@ public static class HashCoreControl
         string candidate = $"{cachePath}.{Guid.NewGuid():N}.tmp";
         try
         {
-            await using (var output = new FileStream(
+            using (var output = new FileStream(
                              candidate, FileMode.CreateNew, FileAccess.ReadWrite,
                              FileShare.None, 128 * 1024, FileOptions.Asynchronous))
             {
@@ -250,7 +250,7 @@ public static class HashCoreControl
     internal static async Task<string> StageExecutableAsync(
         string cachePath, string moduleFolder, CancellationToken ct)
     {
-        await using var archive = OpenCachedPackage(cachePath);
+        using var archive = OpenCachedPackage(cachePath);
         if (!await IsOfficialPackageAsync(archive, ct).ConfigureAwait(false))
             throw new InvalidDataException(InvalidPackage);
         ct.ThrowIfCancellationRequested();
@@ -385,8 +385,8 @@ public static class HashCoreControl
     internal static HashCoreFirmwareResult InterpretResult(
         int exitCode, string output, string? targetIp = null)
     {
-        string[] lines = output.Split(['\r', '\n'],
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] lines = output.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+            .Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
         int taskResult = Array.FindLastIndex(lines, line =>
             line.Equals("Task: Remove firmware completed", StringComparison.OrdinalIgnoreCase) ||
             line.Equals("Task: Install firmware completed", StringComparison.OrdinalIgnoreCase) ||
@@ -456,8 +456,8 @@ public static class HashCoreControl
     internal static FirmwareProgress? ReadProgress(
         string output, HashCoreFirmwareAction action)
     {
-        string[] lines = output.Split(['\r', '\n'],
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] lines = output.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+            .Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
         // Scans from the newest line upward and returns at the first recognised one, so the latest
         // status wins. Null means nothing was recognised, and the caller keeps its last report.
         for (int i = lines.Length - 1; i >= 0; i--)
@@ -698,7 +698,7 @@ public static class HashCoreControl
             settingsPath = Path.Combine(job, "toolkit_settings.json");
             // CreateNew inside a fresh job directory; the stream is closed before the CLI starts
             // so the CLI can open the file.
-            await using (var settings = new FileStream(
+            using (var settings = new FileStream(
                              settingsPath, FileMode.CreateNew, FileAccess.Write,
                              FileShare.None, 4096, FileOptions.Asynchronous))
                 await WriteSettingsAsync(settings, action, login, password, ct)

@@ -121,7 +121,7 @@ public static partial class InstallPackage
         string? canonicalName = null)
     {
         ct.ThrowIfCancellationRequested();
-        await using var input = new FileStream(
+        using var input = new FileStream(
             path,
             FileMode.Open,
             FileAccess.Read,
@@ -144,7 +144,7 @@ public static partial class InstallPackage
             bool firstInstall;
             (FirmwareTarget Target, RamdiskMetadata Metadata) detectedTarget;
             string sha256;
-            await using (var output = new FileStream(
+            using (var output = new FileStream(
                 copy,
                 FileMode.CreateNew,
                 FileAccess.ReadWrite,
@@ -373,7 +373,7 @@ public static partial class InstallPackage
         Stream archive, bool firstInstall, CancellationToken ct)
     {
         // The snapshot stays open after the layout check because the hash pass still needs it.
-        await using var gzip = new GZipStream(archive, CompressionMode.Decompress, leaveOpen: true);
+        using var gzip = new GZipStream(archive, CompressionMode.Decompress, leaveOpen: true);
         await using var reader = new TarReader(gzip, leaveOpen: true);
         var expected = new HashSet<string>(StringComparer.Ordinal)
         {
@@ -449,7 +449,7 @@ public static partial class InstallPackage
                 header.CopyTo(image, 0);
                 await ramdisk.ReadExactlyAsync(image.AsMemory(header.Length), ct).ConfigureAwait(false);
                 using var data = FitRamdisk.Open(image);
-                await using var fitGzip = new GZipStream(data, CompressionMode.Decompress);
+                using var fitGzip = new GZipStream(data, CompressionMode.Decompress);
                 return await ReadCpioInfoAsync(fitGzip, ct, isFit: true).ConfigureAwait(false);
             }
             const uint imageMagic = 0x27051956u;
@@ -458,7 +458,7 @@ public static partial class InstallPackage
             if (magic == imageMagic &&
                 BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(12)) == length - header.Length)
             {
-                await using var gzip = new GZipStream(ramdisk, CompressionMode.Decompress, leaveOpen: true);
+                using var gzip = new GZipStream(ramdisk, CompressionMode.Decompress, leaveOpen: true);
                 return await ReadCpioInfoAsync(gzip, ct).ConfigureAwait(false);
             }
         }
@@ -651,6 +651,33 @@ public static partial class InstallPackage
         return new(ramdiskInfo, release, isFit);
     }
 
+    /// <summary>
+    /// A small text member of the ramdisk, such as fw_version, without its trailing newline or NULs.
+    /// </summary>
+    private static string EntryData(Stream stream, long length, int maxLength = 128) =>
+        Encoding.UTF8.GetString(CpioEntryData(stream, length, maxLength)).TrimEnd('\0', '\r', '\n', ' ', '\t');
+
+    /// <summary>
+    /// An update archive is a gzip'd tar whose first member is not one of the three first-install
+    /// images. The stream is left where reading stopped.
+    /// </summary>
+    internal static bool HasUpdateHeader(Stream archive)
+    {
+        try
+        {
+            using var gzip = new GZipStream(archive, CompressionMode.Decompress, leaveOpen: true);
+            using var reader = new TarReader(gzip, leaveOpen: true);
+            var first = reader.GetNextEntry();
+            if (first is null) return false;
+            var name = first.Name.StartsWith("./", StringComparison.Ordinal) ? first.Name[2..] : first.Name;
+            return name is not ("devicetree.dtb" or "vmlinux.bin" or "uramdisk.image.gz");
+        }
+        catch (Exception ex) when (ex is InvalidDataException or IOException or ICSharpCode.SharpZipLib.SharpZipBaseException)
+        {
+            return false;
+        }
+    }
+
     private static byte[] CpioEntryData(Stream stream, long length, int maxLength)
     {
         if (length is <= 0 || length > maxLength)
@@ -690,6 +717,6 @@ public static partial class InstallPackage
             value.GetString() is { Length: > 0 and <= 128 } result
             ? result
             : null;
-    private sealed record RamdiskInfo(string Build, string Version, string Model, string Platform, string InstallType);
+    internal sealed record RamdiskInfo(string Build, string Version, string Model, string Platform, string InstallType);
     private sealed record RamdiskMetadata(RamdiskInfo? Info = null, FirmwareRelease? Release = null, bool IsFit = false);
 }

@@ -250,7 +250,7 @@ public static class TelemetryParser
         // Zero and values at or beyond -50 and 200 are dropped as unread sensors, so "0,63" yields
         // only 63.
         char separator = Regex.IsMatch(text, @"^\d+(?:\.\d+)?(?:-\d+(?:\.\d+)?)+$") ? '-' : ',';
-        return text.Split(separator, StringSplitOptions.TrimEntries)
+        return text.Split(separator).Select(part => part.Trim())
             .Select(Number).OfType<double>().Where(n => n is > -50 and < 200 && n != 0).ToArray();
     }
 

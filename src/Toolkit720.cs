@@ -13,6 +13,7 @@ internal sealed record FirmwareRelease(string Version, string Channel, string Up
     public const string FileName = "drasato-release.json";
     public const string ImagePath = "usr/share/dashd/ui/drasato-release.json";
     public const int MaxSize = 4096;
+    internal const int MaxReleaseJsonBytes = MaxSize;
     internal const string AmlTarget = "s19kpro-aml-nand";
     internal const string HydroTarget = "s19pro-plus-hydro-xil-nand";
     internal const string HydroBaseVersion = "1.2.6-rc3";
@@ -101,6 +102,21 @@ internal sealed record FirmwareRelease(string Version, string Channel, string Up
     }
 
     /// <summary>
+    /// The release file found inside an image: it must parse, and it must describe the ramdisk it
+    /// was found with (upstream version, model, platform and storage), or it throws.
+    /// </summary>
+    internal static FirmwareRelease ParseStrict(string json, string? ramdiskVersion, InstallPackage.RamdiskInfo? ramdisk, byte[]? bp1t)
+    {
+        using var document = JsonDocument.Parse(json);
+        var release = Parse(document.RootElement) ?? throw new InvalidDataException("Invalid release");
+        bool hydro = release.Target == FirmwareTarget.S19ProPlusHydroXilinxNand;
+        if (ramdiskVersion is not null && !release.MatchesUpstream(ramdiskVersion) ||
+            ramdisk is not null && (ramdisk.Platform != (hydro ? "xil" : "aml") || ramdisk.InstallType != "nand"))
+            throw new InvalidDataException("Release does not match the image");
+        return release;
+    }
+
+    /// <summary>
     /// Rejects repeated property names, compared ordinally, so every lookup sees one value.
     /// </summary>
     internal static bool UniqueObject(JsonElement element)
@@ -131,6 +147,17 @@ internal sealed record FirmwareRelease(string Version, string Channel, string Up
 internal static class FitRamdisk
 {
     internal const uint Magic = 0xD00DFEED;
+    internal const int MaxBp1t = 64 * 1024;
+    private const int MaxFitInfo = 64 * 1024;
+
+    /// <summary>The fit_info member of the ramdisk: a small JSON document, read whole.</summary>
+    internal static byte[] ReadFitInfo(Stream cpio, long length)
+    {
+        if (length is <= 0 or > MaxFitInfo) throw new InvalidDataException("Invalid fit_info");
+        var data = new byte[(int)length];
+        cpio.ReadExactly(data);
+        return data;
+    }
 
     internal static MemoryStream Open(byte[] image)
     {
