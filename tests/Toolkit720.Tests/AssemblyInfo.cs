@@ -1,0 +1,2 @@
+// ToolkitLanguage and the local data folder are process-wide: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
