@@ -30,7 +30,6 @@ public sealed class SocketsHttpHandler : DelegatingHandler
     public ICredentials? Credentials { get; set; }
     public TimeSpan PooledConnectionLifetime { get; set; } = Timeout.InfiniteTimeSpan;
 
-    /// <summary>Bounds the wait for the answer's headers, which on this transport includes the connect.</summary>
     public TimeSpan ConnectTimeout { get; set; } = Timeout.InfiniteTimeSpan;
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -48,10 +47,32 @@ public sealed class SocketsHttpHandler : DelegatingHandler
 
     private async Task<HttpResponseMessage> SendOnceAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        if (ConnectTimeout == Timeout.InfiniteTimeSpan) return await base.SendAsync(request, cancellationToken);
+        if (ConnectTimeout != Timeout.InfiniteTimeSpan) await ConnectAsync(request.RequestUri!, cancellationToken);
+        return await base.SendAsync(request, cancellationToken);
+    }
+
+    /// <summary>
+    /// HttpWebRequest has no connect timeout of its own, so the address is first reached once within
+    /// ConnectTimeout; a host that does not take the connection in time fails as SocketsHttpHandler does.
+    /// </summary>
+    private async Task ConnectAsync(Uri uri, CancellationToken cancellationToken)
+    {
+        using var client = new System.Net.Sockets.TcpClient();
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         deadline.CancelAfter(ConnectTimeout);
-        return await base.SendAsync(request, deadline.Token);
+        using (deadline.Token.Register(client.Close))
+        {
+            try { await client.ConnectAsync(uri.Host, uri.Port); }
+            catch (Exception error) when (deadline.IsCancellationRequested)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                throw new HttpRequestException($"Connection to {uri.Host}:{uri.Port} timed out.", error);
+            }
+            catch (System.Net.Sockets.SocketException error)
+            {
+                throw new HttpRequestException(error.Message, error);
+            }
+        }
     }
 
     /// <summary>RFC 7616 with MD5, and qop=auth where the server offers it.</summary>
