@@ -306,7 +306,7 @@ internal sealed partial class MainForm : Form
     int offline = exceptions.Items.OfType<Issue>().Count(issue => issue.Device.Offline);
     UpdateExceptionHeading(exceptions.Items.Count - offline, offline);
   }
-  void StyleButton(Button button, bool primary)
+  void StyleButton(Button button, bool primary = false)
   {
     // Only MonitorButton instances are restyled. Other buttons keep their colours.
     if (button is MonitorButton monitorButton)

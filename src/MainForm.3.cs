@@ -192,6 +192,11 @@ internal sealed partial class MainForm : Form
         var dialogs = new List<string>();
         (string Expected, string[] Visible)? expectedConfirmation = null;
         var checkedButtons = 0;
+        var checks = new OperationChecks { Owner = this, Dialogs = dialogs, DialogErrors = dialogErrors };
+        void inspect(Form dialog) => new dt { apk = checks, dialog = dialog }.apl();
+        void select(params string[] ips) => checks.VerifyOperationConfirmations(ips);
+        void assertEnabled(Button button, string title, params string[] ips) => checks.VerifyOperationConfirmation(button, title, ips);
+        void unavailable(string reason) => checks.VerifyBusy(reason);
         inspectSmokeDialog = inspect;
         try
         {
@@ -261,7 +266,7 @@ internal sealed partial class MainForm : Form
                 if (dialogs.Count(value => value == name) != 2)
                     throw new InvalidOperationException("Missing dialog check in both themes: " + name + ".");
             }
-            return checkedButtons;
+            return checkedButtons + checks.CheckedButtons;
         }
         finally
         {

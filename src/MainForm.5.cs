@@ -180,13 +180,13 @@ sealed partial class MainForm : Form
         pairingDashboard = true;
         try
         {
-            var (authentication, token) = await control!.PairHydroPanelAsync(target.Ip, profile);
+            var (authentication, token) = await control!.PairHydroPanelAsync(target.Ip, profile, "", CancellationToken.None);
             // A second pairing attempt happens only if the default was rejected and the user
             // supplies a password. Its token replaces the first and may still be null.
             if (authentication == DeviceAuthenticationStatus.Rejected &&
-                ConfirmAction(target, L("Настройки Hydro"),
+                ConfirmAction([target], L("Настройки Hydro"),
                     L("Если задан свой пароль, введите его один раз здесь, не в браузере."), true) is var (_, password))
-                token = (await control.PairHydroPanelAsync(target.Ip, profile, password)).Item2;
+                token = (await control.PairHydroPanelAsync(target.Ip, profile, password, CancellationToken.None)).Item2;
             // The form may have closed during the awaits.
             if (IsDisposed) return;
             // Токен идёт фрагментом: его нет в серверных логах.

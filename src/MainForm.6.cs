@@ -81,7 +81,7 @@ internal sealed partial class MainForm : Form
         using var timer = new System.Windows.Forms.Timer { Interval = 170 };
         // The Windows Forms timer ticks on the UI thread, so fleet is only written there. Probe
         // workers just enqueue their results, and each tick drains the whole queue.
-        timer.Tick += (_, _) =>
+        EventHandler drain = (_, _) =>
         {
             while (pending.TryDequeue(out var item))
                 if (fleet.TryGetValue(item.Address, out var old))
@@ -116,8 +116,16 @@ internal sealed partial class MainForm : Form
                     fleet[item.Address] = item.Device with { UnreachableAtUtc = null };
             RefreshMonitoringSummary(active: checkedCount);
         };
+        timer.Tick += drain;
         string outcome;
         string? failure;
+        // Takes in the queued results and shows how many of this batch's addresses have been
+        // checked so far.
+        void DrawMonitoringControls()
+        {
+            drain(this, EventArgs.Empty);
+            ShowMonitorProgress(automatic ? "Автообновление: {0} / {1} ASIC" : "Сканирование: {0} / {1} IP · найдено: {2}", checkedCount, addresses.Count, foundCount);
+        }
         DrawMonitoringControls();
         timer.Start();
         outcome = L("Сканирование завершено");
@@ -398,7 +406,7 @@ internal sealed partial class MainForm : Form
             : L("Майнинг остановится. Электропитание останется включённым.");
         if (ConfirmAction(targets, ActionTitle(action), impact, true, false) is
             not { } confirmation) return;
-        await ExecuteConfirmedAsync(targets, action, confirmation.Phrase, true);
+        await ExecuteConfirmedAsync(targets, action, confirmation.Password, true);
     }
 
     private async Task AskForInstallAsync()
@@ -427,7 +435,7 @@ internal sealed partial class MainForm : Form
             {
                 SetResult(F("Проверяем архив: {0}…", name), true);
                 ShowFirmwareProgress();
-                try { prepared = await InstallPackage.PrepareAsync(dialog.FileName); }
+                try { prepared = await InstallPackage.PrepareAsync(dialog.FileName, CancellationToken.None); }
                 catch (FirmwareArchiveNameRequiredException ex)
                 {
                     // A Hydro archive never gets the name fallback, which accepts only AML NAND

@@ -24,22 +24,26 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         public string StateText => Status switch {
             MonitorStatus.Offline => L("Нет связи"), MonitorStatus.Warning => Live.TempMax is >= 80 ? L("Перегрев") : Live.CurrentThs is 0 ? L("Нет хешрейта") : L("Стоит вент."),
             MonitorStatus.Running => L("В работе"), _ => L("Нет данных") };
+        /// <summary>Set when a known miner first stops answering; a reply clears it.</summary>
+        public DateTime? UnreachableAtUtc { get; init; }
+        /// <summary>The miner runs the maker's firmware, identified by its stock target.</summary>
+        public bool StockFirmware => StockTarget is not null;
     }
 
             private static readonly MonitorStatus?[] FilterStatuses = [null, MonitorStatus.Running, MonitorStatus.Warning, MonitorStatus.Offline, MonitorStatus.Unknown, null];
             private static readonly Color Canvas = Color.FromArgb(242, 246, 250), Ink = Color.FromArgb(22, 36, 56), Muted = Color.FromArgb(69, 85, 106);
             internal static int ButtonWidth(Button button) => button.GetPreferredSize(Size.Empty).Width + button.Margin.Horizontal;
-            internal static void Check(bool condition, string step) { if (!condition) throw new InvalidOperationException("Smoke: " + step); }
+            internal static void SmokeCheck(bool condition, string step) { if (!condition) throw new InvalidOperationException("Smoke: " + step); }
             /// <summary>
             /// Walks the whole control tree depth first and descends into every child, but yields
             /// only MonitorButton instances.
             /// </summary>
-            internal static IEnumerable<Button> InspectButtons(Control parent)
+            internal static IEnumerable<Button> ButtonsIn(Control parent)
             {
                 foreach (Control child in parent.Controls)
                 {
                     if (child is MonitorButton button) yield return button;
-                    foreach (var descendant in InspectButtons(child)) yield return descendant;
+                    foreach (var descendant in ButtonsIn(child)) yield return descendant;
                 }
             }
 
@@ -50,13 +54,13 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             private void SmokeDropDownLanguage(string code)
             {
                 language.DroppedDown = true;
-                Check(language.DroppedDown && ToolkitLanguage.Languages.SequenceEqual(language.Items.Cast<ToolkitLanguage.Language>()) &&
+                SmokeCheck(language.DroppedDown && ToolkitLanguage.Languages.SequenceEqual(language.Items.Cast<ToolkitLanguage.Language>()) &&
                     ((ToolkitLanguage.Language)language.SelectedItem!).Code == ToolkitLanguage.CurrentCode,
                     "language list opens with current selection");
 
                 language.SelectedItem = ToolkitLanguage.Languages.Single(option => option.Code == code);
                 language.DroppedDown = false;
-                Check(!language.DroppedDown && ToolkitLanguage.CurrentCode == code, "language list selection applies: " + code);
+                SmokeCheck(!language.DroppedDown && ToolkitLanguage.CurrentCode == code, "language list selection applies: " + code);
             }
     /// <summary>
     /// The refresh timer restarts only when persist is set.
@@ -130,7 +134,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         return (askUsername ? usernameInput.Text.Trim() : "", passwordText);
     }
     private async Task ExecuteConfirmedAsync(FleetDevice[] targets, DeviceAction action,
-        string password, bool showReport = true)
+        string password = "", bool showReport = false)
     {
         // All or nothing: if any target cannot take the action, no command is sent to any of them.
         if (targets.Length == 0 || targets.Any(target => !CanExecute(target, action))) return;
@@ -150,7 +154,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
                 SetResult($"{ActionTitle(action)} · {responses.Count + 1}/{targets.Length} · {target.Ip}", true);
                 var result = inDemo
                     ? new DeviceCommandResult(true, F("Демо: «{0}». Сетевых запросов не было.", ActionTitle(action)))
-                    : await control.ExecuteAsync(target.Ip, action, password);
+                    : await control!.ExecuteAsync(target.Ip, action, password, null, false, CancellationToken.None);
                 // A rejected target does not stop the loop. Each device is tried in turn, and only
                 // thrown exceptions end the batch early.
                 if (result.Accepted) accepted++;
@@ -168,7 +172,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             ShowTextDetails(ActionTitle(action), string.Join(Environment.NewLine, responses));
     }
 
-    private void ShowFirmwareProgress(int? percent)
+    private void ShowFirmwareProgress(int? percent = null)
     {
         // A null percent shows an indeterminate bar. The value is clamped, so 120 shows as 100 and
         // null as 0.
@@ -176,11 +180,11 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         firmwareProgress.Value = Math.Clamp(percent ?? 0, 0, 100);
         firmwareProgress.Visible = true;
     }
-    private async Task<bool> PrepareFirmwareComponentAsync()
+    private async Task<bool> PrepareFirmwareComponentAsync(CancellationToken ct)
     {
         // Order is cached package, then download, then a user-chosen ZIP. Only the listed
         // exception types lead to the import prompt; import failures propagate to the caller.
-        if (await HashCoreControl.VerifyCachedPackageAsync(CancellationToken.None))
+        if (await HashCoreControl.VerifyCachedPackageAsync(ct))
         {
             log?.Write("component", "HashCore 1.7.5 cache checksum verified");
             return true;
@@ -188,7 +192,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         log?.Write("component", "HashCore 1.7.5 cache missing or invalid; downloading official ZIP");
         try
         {
-            await HashCoreControl.DownloadPackageAsync();
+            await HashCoreControl.DownloadPackageAsync(ct);
             log?.Write("component", "Official download verified and cached");
             return true;
         }
@@ -204,114 +208,64 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
                 L("720 — модуль прошивки"), MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes ||
                 dialog.ShowDialog(this) != DialogResult.OK)
                 return false;
-            await HashCoreControl.ImportPackageAsync(dialog.FileName);
+            await HashCoreControl.ImportPackageAsync(dialog.FileName, ct);
             log?.Write("component", "Imported ZIP verified and cached");
             return true;
         }
     }
-    private async Task ExecuteFirmwareAsync(FleetDevice target, DeviceAction action, PreparedInstall prepared,
+    private async Task ExecuteFirmwareAsync(FleetDevice target, DeviceAction action, PreparedInstall? prepared = null,
         (string Username, string Password)? credentials = null)
     {
         // The component is prepared before runningAction is set, so declining the import returns
-        // with controls untouched.
-        if (!CanExecute(target, action) || !await PrepareFirmwareComponentAsync()) return;
+        // with controls untouched. Only the install runs through it, and a demo touches nothing.
+        if (!CanExecute(target, action) || !inDemo && action == DeviceAction.InstallFirmware &&
+            !await PrepareFirmwareComponentAsync(CancellationToken.None)) return;
         runningAction = true;
         UpdateControls();
-        log?.Protect(credentials?.Username, credentials?.Password, prepared.ToolchainPin);
-        log?.Write("command", $"{action}: confirmed target={target.Ip} imageSha256={prepared.Source.Sha256}");
+        log?.Protect(credentials?.Username, credentials?.Password);
+        log?.Write("command", $"{action}: confirmed target={target.Ip} imageSha256={prepared?.Sha256}");
         try
         {
             await PauseRefreshAsync();
-            var result = await HashCoreControl.InstallAsync(target.Ip, prepared, new Progress<int>(percent => ShowFirmwareProgress(percent)), CancellationToken.None,
-                action == DeviceAction.FirmwareRestoreStock, credentials?.Username, credentials?.Password);
-            // The install label is saved whether or not the device accepted the image.
-            SaveInstallLabel(action, prepared.Source, target.Live.Name);
-            log?.Write(result.Accepted ? "complete" : "diagnostic", $"{action}: {result.Message}");
-            SetResult(result.Message, result.Accepted);
-            // Post-install setup runs only after an accepted stock install that was given
-            // credentials.
-            if (result.Accepted && action == DeviceAction.FirmwareInstallStock && credentials != null)
+            if (inDemo)
             {
-                var strict = Settings.OfficialHardware;
-                PreparedInstall? restoration = null;
-                try
-                {
-                    // The restart step exists only when a restore artifact is registered for this
-                    // target, username and strict mode.
-                    if (StockFirmware.RestoreActions.TryGetValue((prepared.Source.Target, credentials.Value.Username, strict), out var restoreAction))
-                        restoration = await PrepareArtifactAsync(restoreAction);
-                    // Fixed order: unlock, pools, then in non-strict mode frequency, fan mode and
-                    // finally the restart with the restoration artifact. Five is the largest
-                    // possible count.
-                    var steps = new List<(DeviceAction Action, PreparedInstall? Prepared)>(5)
-                    {
-                        (DeviceAction.UnlockHardwareLimits, null), (DeviceAction.SetPools, null) };
-                    if (!strict)
-                    {
-                        steps.Add((DeviceAction.SetFrequency, null));
-                        steps.Add((DeviceAction.SetFanMode, null));
-                        if (restoration != null) steps.Add((DeviceAction.RestartStock, restoration));
-                    }
-                    bool deviceMayHaveChanged = false;
-                    foreach (var (postAction, postPrepared) in steps)
-                    {
-                        if (inDemo)
-                        {
-                            ApplyPreview(target, postAction);
-                            log?.Write("post-install", $"{postAction}: demo preview applied");
-                            continue;
-                        }
-
-                        DeviceCommandResult post;
-                        try { post = await control.ExecuteAsync(target.Ip, postAction, null, credentials: credentials, preparedPost: postPrepared); }
-                        catch (Exception error)
-                        {
-                            // Network errors get their own message; any other exception is
-                            // reported as a cancellation.
-                            post = new DeviceCommandResult(false, error is IOException || error is SocketException ? L("Сеть временно недоступна.") : L("Операция была отменена."));
-                        }
-                        if (post.Accepted) deviceMayHaveChanged = true;
-                        log?.Write("post-install", $"{postAction}: {post.Message}");
-                        // Step outcomes are appended to the message, while result.Accepted stays
-                        // that of the install itself.
-                        result = result with { Message = result.Message + $" {ActionTitle(postAction)} (" + post.Message + ")." };
-                        SetResult(result.Message, result.Accepted);
-                        // Later steps are not sent once one is rejected.
-                        if (!post.Accepted) break;
-                    }
-                    // A non-null sleepWakeRefresh is used instead of probing the device.
-                    if (deviceMayHaveChanged && (sleepWakeRefresh ?? await TryRefreshSingleDeviceAsync(target))) await RefreshAsync();
-                }
-                finally { restoration?.Dispose(); }
+                SetResult(F("{0}: Демо: «{1}». Сетевых запросов не было, файлы не изменены.", target.Ip, ActionTitle(action)));
+                return;
             }
-            // Records which image and device the restore used, timestamped in UTC, and persists
-            // it.
-            if (result.Accepted && action == DeviceAction.FirmwareRestoreStock)
+            bool accepted;
+            string message;
+            if (action == DeviceAction.RestoreStock)
             {
-                restoreBackup = prepared.Source;
-                restoreBackupDevice = target.Live.Name;
-                restoreBackupSince = DateTime.UtcNow;
-                SaveRestoreBackup();
-                RefreshMonitoringSummary();
+                var restore = await control!.RestoreMineControlAsync(target.Ip, target.Profile!, credentials?.Password ?? "", CancellationToken.None);
+                (accepted, message) = (restore.Accepted, restore.Message);
             }
-            if (!result.Accepted) return;
+            else
+            {
+                var install = await HashCoreControl.RunAsync(target.Ip, HashCoreFirmwareAction.Install, prepared,
+                    credentials?.Username ?? "", credentials?.Password ?? "", CancellationToken.None,
+                    new Progress<FirmwareProgress>(step => ShowFirmwareProgress(step.Percent)), log);
+                (accepted, message) = (install.NeedsVerification, install.Message);
+            }
+            log?.Write(accepted ? "complete" : "diagnostic", $"{action}: {message}");
+            SetResult(message, accepted);
+            if (!accepted) return;
 
-            // The readback runs on the thread pool, and its result is applied on the UI thread
-            // through Invoke.
-            var readback = await Task.Run(() => control.ReadFirmwareAsync(target.Ip));
+            // The readback waits for the miner to come back and reports what it now runs.
+            ShowFirmwareProgress(null);
+            SetResult(L("Ожидаем ASIC и читаем версию после перезапуска"));
+            var readback = await FirmwareReadback.WaitAsync(control!, target.Ip, target.Profile, action, prepared, CancellationToken.None, log);
             FleetDevice? refreshed = null;
-            if (sleepWakeRefresh ?? await TryRefreshSingleDeviceAsync(target))
-                refreshed = fleet.TryGetValue(target.Ip, out var current) ? current : null;
-            Invoke((Action)(() => ApplyFirmwareRefresh(target.Ip, refreshed, readback)));
+            try { refreshed = await discover!(target.Ip, CancellationToken.None); }
+            catch (Exception error) when (error is not OperationCanceledException) { log?.Write("firmware", $"Refresh failed: {error.GetType().Name}"); }
+            SetResult(readback.Message);
+            ApplyFirmwareRefresh(target.Ip, refreshed, readback);
         }
-        catch (OperationCanceledException) { AbortRefresh(); throw; }
         catch (Exception error)
         {
-            AbortRefresh();
             log?.Write("error", $"{action}: {error.GetType().Name}: {error.Message}");
             SetResult(F("{0}: не выполнено на устройстве {1}: {2} {3}", ActionTitle(action), target.Ip, error.GetType().Name, error.Message) + " " + L("Натяжные команды повторными попытками не повторялись."), false);
         }
-        finally { runningAction = false; UpdateControls(); }
+        finally { firmwareProgress.Visible = false; runningAction = false; UpdateControls(); }
     }
 
     private void ApplyFirmwareRefresh(string ip, FleetDevice? refreshed, FirmwareReadbackResult readback)
@@ -345,7 +299,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             device = device with
             {
                 Firmware = "Bitmain",
-                StockTarget = existing.Profile?.Release?.Target ?? FirmwareTarget.S19ProPlusAmlogicNand,
+                StockTarget = existing.Profile?.Release?.Target ?? FirmwareTarget.S19kProAmlNand,
                 LastResponse = DateTime.Now,
                 Offline = false
             };

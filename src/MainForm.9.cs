@@ -9,7 +9,7 @@ internal sealed partial class MainForm : Form
     private readonly Label inventory = Caption("Все устройства (0)");
     private readonly Label scanTime = Caption("Последний поиск: не выполнялся");
     private readonly Label scopeText = Caption("");
-    private readonly Label targetLabel = new();
+    private readonly Label targetLabel = new() { AutoEllipsis = true };
     private readonly Label deviceModel = Caption("Выберите устройство");
     private readonly Label deviceState = Caption("");
     private readonly Label deviceRate = new();
@@ -18,18 +18,18 @@ internal sealed partial class MainForm : Form
     private readonly Label exceptionHeading = Caption("Все TH/s и температура в норме");
     private readonly Label demoNotice = new();
     private readonly Label selectionCount = Caption("Выбрано: 0");
-    private readonly Label result = new();
-    private readonly ListBox exceptions = new();
+    private readonly Label result = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
+    private readonly ListBox exceptions = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, DrawMode = DrawMode.OwnerDrawFixed, IntegralHeight = false };
     private readonly ContextMenuStrip actionMenu = new();
     private readonly List<Control> metricSurfaces = [];
     private readonly List<Control> surfaces = [], headerControls = [];
     private readonly Dictionary<string, FleetDevice> fleet = [];
     private readonly HashSet<string> checkedIps = [];
-    private readonly MonitorStatusStrip statusStrip = new();
-    private readonly MonitorNetworkMap networkMap = new();
+    private readonly MonitorStatusStrip statusStrip = new() { Dock = DockStyle.Fill };
+    private readonly MonitorNetworkMap networkMap = new() { Dock = DockStyle.Fill };
     private MonitorPalette palette = MonitorPalette.Get(false);
     private List<MonitorRange> mapRanges = [];
-    private string selectedRange = "Все устройства";
+    private string? selectedRange;
     private DateTime? lastScan;
     private bool darkTheme;
     private bool changingView;
@@ -41,11 +41,25 @@ internal sealed partial class MainForm : Form
     /// this value.
     /// </summary>
     private const int SelectColumn = 0;
-    private readonly ComboBox groupPicker = new(), statusFilter = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly DataGridView ranges = new(), devices = new();
-    private readonly Button scope = Flat("Все"), theme = Flat("Тема: светлая"), resetFilters = Flat("↺  Сбросить"), details = Flat("Подробности"), createGroup = Flat("Новая группа"), renameGroup = Flat("Переименовать"), deleteGroup = Flat("Удалить группу"), addRange = Flat("Добавить диапазон"), deleteRange = Flat("Удалить выбранный"), scan = Accent("Найти ASIC"), cancelScan = Flat("Отмена"), demo = Flat("Демо: выкл"), install = Accent("Обновить прошивку"), remove = Flat("Удалить"), dashboard = Flat("Дашборд ASIC"), showIssues = Flat("Проблемы");
-    private readonly Button actions = Flat("Действия");
-    private readonly ProgressBar firmwareProgress = new();
+    private readonly ComboBox groupPicker = new() { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill }, statusFilter = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly DataGridView ranges = Table(false), devices = Table(false);
+    private readonly Button scope = MakeButton("Все"), theme = MakeButton("Тема: светлая"), resetFilters = MakeButton("↺  Сбросить"), details = MakeButton("Подробности"), createGroup = MakeButton("Новая группа"), renameGroup = MakeButton("Переименовать"), deleteGroup = MakeButton("Удалить группу"), addRange = MakeButton("Добавить диапазон"), deleteRange = MakeButton("Удалить выбранный"), scan = MakeButton("Найти ASIC", true), cancelScan = MakeButton("Отмена"), demo = MakeButton("Демо: выкл"), install = MakeButton("Обновить прошивку", true), remove = MakeButton("Удалить"), dashboard = MakeButton("Дашборд ASIC"), showIssues = MakeButton("Проблемы");
+    private readonly Button actions = MakeButton("Действия"), reboot = MakeButton("Перезагрузить"), stopMining = MakeButton("Остановить майнинг"), logs = MakeButton("Журналы");
+    private readonly ComboBox language = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly LinkLabel stockWebLogin = new() { AutoSize = true, Margin = new(3, 3, 3, 6) };
+    private readonly Label commandTarget = Caption(""), refreshStatus = Caption("");
+    private readonly ProgressBar monitorProgress = new() { Visible = false, Margin = new(0, 9, 10, 9) };
+    private readonly System.Windows.Forms.Timer refreshTimer = new() { Interval = 15000 };
+    private readonly List<Action> languageBindings = [];
+    private readonly ToolkitLog? log;
+    private readonly string? logError;
+    private Task refreshWork = Task.CompletedTask;
+    private CancellationTokenSource? refreshCancellation;
+    private TaskCompletionSource<bool>? smokeHold;
+    private bool pairingDashboard;
+    /// <summary>The device pane never gets narrower than its width before the reboot and stop pair.</summary>
+    private const int MinimumActionPaneWidth = 334;
+    private readonly ProgressBar firmwareProgress = new() { Dock = DockStyle.Fill };
     private readonly ToolTip hints = new();
     private readonly List<FleetGroup> groups;
     private readonly DeviceControl control;
@@ -69,11 +83,12 @@ internal sealed partial class MainForm : Form
 
         TableLayoutPanel top = new()
         {
-            Dock = DockStyle.Fill, ColumnCount = 5, AutoSize = true, MinimumSize = new(0, 48),
+            Dock = DockStyle.Fill, ColumnCount = 6, AutoSize = true, MinimumSize = new(0, 48),
             Padding = new(15, 3, 10, 3), Margin = Padding.Empty
         };
         top.ColumnStyles.Add(new(SizeType.AutoSize));
         top.ColumnStyles.Add(new(SizeType.Percent, 100));
+        top.ColumnStyles.Add(new(SizeType.AutoSize));
         top.ColumnStyles.Add(new(SizeType.AutoSize));
         top.ColumnStyles.Add(new(SizeType.AutoSize));
         top.ColumnStyles.Add(new(SizeType.AutoSize));
@@ -90,11 +105,52 @@ internal sealed partial class MainForm : Form
         demoNotice.AutoSize = true;
         top.Controls.Add(logo, 0, 0); top.Controls.Add(navigation, 1, 0);
         top.Controls.Add(demoNotice, 2, 0);
-        top.Controls.Add(demo, 3, 0); top.Controls.Add(theme, 4, 0);
+        language.Anchor = AnchorStyles.Left | AnchorStyles.Right;
+        language.Width = 130;
+        logs.Visible = log is not null || logError is not null;
+        top.Controls.Add(language, 3, 0); top.Controls.Add(logs, 4, 0); top.Controls.Add(theme, 5, 0);
         // Controls in headerControls and surfaces are collected here so that a theme change can
         // recolour them as a group. Each new panel has to be added to one of these lists to be
         // themed.
         headerControls.AddRange([top, navigation, demoNotice]);
+        languageBindings.Add(() =>
+        {
+            Text = L("drasato — управление ASIC");
+            navigation.Text = L("Toolkits   /   Мониторинг");
+            demoNotice.Text = L("Демонстрационные данные");
+            language.AccessibleName = L("Язык");
+            logs.Text = L("Журналы");
+            groupPicker.AccessibleName = L("Группа поиска ASIC");
+            scope.Text = L("Диапазоны");
+            scan.Text = L("Сканирование диапазонов");
+            cancelScan.Text = L("Отмена");
+            createGroup.Text = L("Новая");
+            renameGroup.Text = L("Переименовать");
+            deleteGroup.Text = L("Удалить");
+            addRange.Text = L("Добавить диапазон");
+            deleteRange.Text = L("Убрать");
+            ranges.AccessibleName = L("Диапазоны выбранной группы");
+            ranges.Columns["Active"]!.HeaderText = L("Вкл.");
+            search.AccessibleName = L("Поиск в таблице");
+            search.AccessibleDescription = L("IP, имя, модель или прошивка");
+            hints.SetToolTip(search, search.AccessibleDescription);
+            statusFilter.AccessibleName = L("Фильтр статуса");
+            int filter = Math.Max(0, statusFilter.SelectedIndex);
+            // The items are replaced without filtering the grid; ApplyLanguage refreshes the view.
+            changingView = true;
+            statusFilter.Items.Clear();
+            statusFilter.Items.AddRange(new[] { "Все статусы", "В работе", "Внимание", "Нет связи", "Нет данных", "Все проблемы" }.Select(L).ToArray());
+            statusFilter.SelectedIndex = filter;
+            changingView = false;
+            resetFilters.Text = L("Сбросить");
+            exceptions.AccessibleName = L("Проблемные ASIC");
+            reboot.Text = L("Перезагрузить");
+            stopMining.Text = L("Остановить майнинг");
+            remove.Text = L("Вернуть заводскую прошивку");
+            stockWebLogin.Text = L("Веб-доступ");
+            firmwareProgress.AccessibleName = L("Прогресс операции прошивки");
+            monitorProgress.AccessibleName = L("Сканирование / автообновление");
+        });
 
         TableLayoutPanel filterBar = new()
         {
@@ -119,33 +175,40 @@ internal sealed partial class MainForm : Form
             Padding = new(13, 7, 13, 5), Margin = Padding.Empty
         };
         content.ColumnStyles.Add(new(SizeType.Percent, 100));
-        content.ColumnStyles.Add(new(SizeType.Absolute, 334));
+        ColumnStyle paneWidth = new(SizeType.Absolute, MinimumActionPaneWidth);
+        content.ColumnStyles.Add(paneWidth);
         content.Controls.Add(BuildInventory(), 0, 0);
-        content.Controls.Add(BuildDevicePanel(), 1, 0);
+        Control devicePane = BuildDevicePanel();
+        content.Controls.Add(devicePane, 1, 0);
 
         TableLayoutPanel footer = new()
         {
-            Dock = DockStyle.Fill, ColumnCount = 4, Margin = Padding.Empty, Padding = new(13, 0, 10, 0)
+            Dock = DockStyle.Fill, ColumnCount = 6, Margin = Padding.Empty, Padding = new(13, 0, 10, 0)
         };
         // Kept in a local variable so that the same ColumnStyle instance can be passed to
-        // UpdateFirmwareLayout and adjusted later.
+        // BindFooterLayout and adjusted later.
         ColumnStyle scanTimeWidth = new(SizeType.Absolute, 147);
         footer.ColumnStyles.Add(scanTimeWidth);
         footer.ColumnStyles.Add(new(SizeType.Percent, 100));
-        // This column starts at zero width for the firmware progress bar. UpdateFirmwareLayout
-        // resizes it together with the scan-time column when the progress bar's visibility
-        // changes, on Shown and on DPI change.
+        // This column starts at zero width for the firmware progress bar. BindFooterLayout
+        // resizes it when the progress bar's visibility changes, and the scan-time column with
+        // the clock text and on DPI change.
         footer.ColumnStyles.Add(new(SizeType.Absolute, 0));
+        footer.ColumnStyles.Add(new(SizeType.AutoSize));
+        footer.ColumnStyles.Add(new(SizeType.AutoSize));
         footer.ColumnStyles.Add(new(SizeType.Absolute, 215));
         footer.Controls.Add(scanTime, 0, 0);
-        Shown += delegate { UpdateFirmwareLayout(footer, scanTimeWidth); };
-        DpiChanged += delegate { UpdateFirmwareLayout(footer, scanTimeWidth); };
         footer.Controls.Add(result, 1, 0);
         firmwareProgress.Margin = new(0, 9, 10, 9);
+        firmwareProgress.Visible = false;
         footer.Controls.Add(firmwareProgress, 2, 0);
-        footer.Controls.Add(selectionCount, 3, 0);
-        firmwareProgress.VisibleChanged += delegate { UpdateFirmwareLayout(footer, scanTimeWidth); };
-        headerControls.AddRange([footer, scanTime, result, selectionCount]);
+        refreshStatus.AutoSize = true;
+        footer.Controls.Add(refreshStatus, 3, 0);
+        monitorProgress.Width = 120;
+        footer.Controls.Add(monitorProgress, 4, 0);
+        footer.Controls.Add(selectionCount, 5, 0);
+        BindFooterLayout(paneWidth, devicePane, scanTimeWidth, footer);
+        headerControls.AddRange([footer, scanTime, result, selectionCount, refreshStatus]);
 
         shell.Controls.Add(top, 0, 0); shell.Controls.Add(filterBar, 0, 1);
         shell.Controls.Add(content, 0, 2); shell.Controls.Add(footer, 0, 3);
@@ -164,8 +227,8 @@ internal sealed partial class MainForm : Form
         // them here.
         panel.RowStyles.Add(new(SizeType.Absolute, statusStrip.LogicalToDeviceUnits(58)));
         panel.RowStyles.Add(new(SizeType.Absolute, networkMap.LogicalToDeviceUnits(82)));
-        // The filter row height is left unset at this point. ApplyResponsiveTools sets it from the
-        // width of the tools panel, so it has to run again on resize, on Shown and on DPI change.
+        // The filter row height is left unset at this point. BindFilterLayout sets it from the
+        // reset button and places the filters again on resize and on DPI change.
         RowStyle filterRow = new(SizeType.Absolute);
         panel.RowStyles.Add(filterRow);
         panel.RowStyles.Add(new(SizeType.Percent, 100));
@@ -176,16 +239,13 @@ internal sealed partial class MainForm : Form
 
         foreach (Control control in new Control[] { inventory, search, statusFilter,resetFilters })
         {
-            // Docking is turned off so that ApplyResponsiveTools can position these controls
+            // Docking is turned off so that BindFilterLayout can position these controls
             // itself. With Dock still set, the panel would override the positions it computes.
             control.Dock = DockStyle.None;
         }
         tools.Controls.AddRange([inventory, search, statusFilter, resetFilters]);
         surfaces.Add(tools);
-        ApplyResponsiveTools(tools, filterRow);
-        tools.SizeChanged += delegate { ApplyResponsiveTools(tools, filterRow); };
-        Shown += delegate { ApplyResponsiveTools(tools, filterRow); };
-        DpiChanged += delegate { ApplyResponsiveTools(tools, filterRow); };
+        BindFilterLayout(tools, filterRow);
         panel.Controls.Add(statusStrip, 0, 0);
         panel.Controls.Add(networkMap, 0, 1);
         panel.Controls.Add(tools, 0, 2);
@@ -197,14 +257,14 @@ internal sealed partial class MainForm : Form
     {
         TableLayoutPanel panel = new()
         {
-            Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 7,
+            Name = "devicePane", Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 8,
             Margin = Padding.Empty, Padding = new(10, 6, 10, 5)
         };
         panel.ColumnStyles.Add(new(SizeType.Percent, 100));
-        panel.RowStyles.Add(new(SizeType.AutoSize)); panel.RowStyles.Add(new(SizeType.AutoSize));
+        for (int row = 0; row < 3; row++) panel.RowStyles.Add(new(SizeType.AutoSize));
         panel.RowStyles.Add(new(SizeType.Percent, 100));
-        // Rows 3 to 6 hold the action buttons and size to their content. Row 2, the issue list,
-        // takes all the remaining height.
+        // Rows 4 to 7 hold the command target and the action buttons and size to their content.
+        // Row 3, the issue list, takes all the remaining height.
         for (int row = 0; row < 4; row++) panel.RowStyles.Add(new(SizeType.AutoSize));
         surfaces.Add(panel);
 
@@ -212,6 +272,7 @@ internal sealed partial class MainForm : Form
         // An empty ForeColor means the label inherits its colour from the parent, so the theme can
         // recolour it through the container.
         section.Font = new(Font, FontStyle.Bold); section.ForeColor = Color.Empty;
+        languageBindings.Add(() => section.Text = L("Устройство"));
         targetLabel.Font = new(Font.FontFamily, 15F, FontStyle.Bold);
         deviceState.Font = new(Font.FontFamily, 9F, FontStyle.Bold);
         deviceModel.Font = deviceMeta.Font = new(Font.FontFamily, 9F);
@@ -246,12 +307,13 @@ internal sealed partial class MainForm : Form
         // gives max(20, 20) = 20, and an 18 px font gives 23.
         exceptions.ItemHeight = Math.Max(20, exceptions.Font.Height + 5);
         exceptions.DrawItem += DrawIssue;
-        showIssues.Dock = dashboard.Dock = details.Dock = actions.Dock = install.Dock = DockStyle.Fill;
-        panel.Controls.Add(identity, 0, 0);
-        panel.Controls.Add(exceptionHeading, 0, 1); panel.Controls.Add(exceptions, 0, 2);
-        panel.Controls.Add(showIssues, 0, 3);
-        panel.Controls.Add(dashboard, 0, 4); panel.Controls.Add(ButtonPair(details, actions), 0, 5);
-        panel.Controls.Add(install, 0, 6);
+        reboot.Dock = stopMining.Dock = install.Dock = remove.Dock = DockStyle.Fill;
+        commandTarget.AutoSize = true;
+        panel.Controls.Add(identity, 0, 0); panel.Controls.Add(stockWebLogin, 0, 1);
+        panel.Controls.Add(exceptionHeading, 0, 2); panel.Controls.Add(exceptions, 0, 3);
+        panel.Controls.Add(commandTarget, 0, 4);
+        panel.Controls.Add(ButtonPair(reboot, stopMining), 0, 5);
+        panel.Controls.Add(install, 0, 6); panel.Controls.Add(remove, 0, 7);
         return panel;
     }
 
@@ -264,6 +326,7 @@ internal sealed partial class MainForm : Form
         };
         metric.ColumnStyles.Add(new(SizeType.Percent, 100));
         Label caption = Caption(title);
+        languageBindings.Add(() => caption.Text = L(title));
         caption.AutoSize = true; caption.Font = new(Font.FontFamily, 9F);
         // Cleared so that the caption inherits its colour from the metric panel, which is
         // registered in metricSurfaces for theming.
@@ -280,113 +343,73 @@ internal sealed partial class MainForm : Form
         {
             AutoSize = true, Dock = DockStyle.Fill, ColumnCount = 2, Margin = Padding.Empty
         };
-        panel.ColumnStyles.Add(new(SizeType.Percent, 50));
-        panel.ColumnStyles.Add(new(SizeType.Percent, 50));
+        // The first button gets 45% and the second 55%, the shares BindFooterLayout sizes the pane by.
+        panel.ColumnStyles.Add(new(SizeType.Percent, 45));
+        panel.ColumnStyles.Add(new(SizeType.Percent, 55));
         panel.Controls.Add(first, 0, 0); panel.Controls.Add(second, 1, 0);
         return panel;
     }
 
-    private void DrawIssue(object? sender, DrawItemEventArgs e)
+
+    private void ChangeLanguage(string code)
     {
-        // A negative index is raised when the list is empty, and anything other than an Issue is
-        // skipped. Either way nothing is painted, and no focus rectangle is drawn.
-        if (e.Index < 0 || exceptions.Items[e.Index] is not Issue issue) return;
-        FleetDevice device = issue.Device;
-        // The row for the device that is selected elsewhere in the form stays highlighted even
-        // when the list itself has no selection. Other rows alternate between two background
-        // shades by even and odd index.
-        Color background = e.State.HasFlag(DrawItemState.Selected) ||
-            device.Ip == selected?.Ip ? palette.Selection :
-            e.Index % 2 == 0 ? palette.Surface : palette.Alternate;
-        using SolidBrush brush = new(background);
-        e.Graphics.FillRectangle(brush, e.Bounds);
-        // The row is split in half. The left half holds the IP, with a 5 px indent and a 6 px gap
-        // before the middle. The right half holds the status text, right-aligned with a 6 px inset
-        // from the right edge.
-        int left = e.Bounds.Width / 2;
-        Rectangle ipBounds = new(e.Bounds.X + 5, e.Bounds.Y, left - 6, e.Bounds.Height);
-        Rectangle statusBounds = new(e.Bounds.X + left, e.Bounds.Y,
-            e.Bounds.Width - left - 6, e.Bounds.Height);
-        TextRenderer.DrawText(e.Graphics, device.Ip, exceptions.Font, ipBounds, palette.Text,
-            TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
-        // The marker is put in front of the state text so that status can be read without relying
-        // on colour alone. Any status not named in StatusMarker gets the hollow circle.
-        TextRenderer.DrawText(e.Graphics, StatusMarker(device.Status) + device.StateText,
-            exceptions.Font, statusBounds, palette.StatusColor(device.Status),
-            TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.Right);
-        e.DrawFocusRectangle();
+        if (code == ToolkitLanguage.CurrentCode) return;
+        ToolkitLanguage.Set(code);
+        ApplyLanguage();
+        SetResult(L("Язык изменён."));
+        // Smoke and demo-only runs keep the saved choice as it is, like the groups.
+        if (!persist) return;
+        try { FleetPreferences.SaveLanguage(ToolkitLanguage.CurrentCode); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        { SetResult(F("Не удалось сохранить язык: {0}", exception.Message)); }
     }
 
-    private static string StatusMarker(MonitorStatus status)
+    /// <summary>Relabels every control in the current language and keeps the selected device.</summary>
+    private void ApplyLanguage()
     {
-        return status switch
-        { MonitorStatus.Running => "●  ", MonitorStatus.Warning => "▲  ",
-            MonitorStatus.Offline => "×  ", _ => "○  " };
+        foreach (Action bind in languageBindings) bind();
+        language.SelectedItem = ToolkitLanguage.Languages.Single(option => option.Code == ToolkitLanguage.CurrentCode);
+        statusStrip.RefreshLanguage();
+        if (!monitorProgress.Visible) SetRefreshStatus(inDemo ? "" : L("Автообновление каждые 15 с"));
+        SetTheme(darkTheme);
+        UpdateScopeText();
+        RefreshMonitoringSummary();
+        UpdateControls();
+        devices.Invalidate();
     }
-    private void ConfigureDeviceTable()
-    {
-        devices.AccessibleName = "ASIC. Пробел в первом столбце изменяет отметку. Enter на IP открывает дашборд.";
-        devices.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        // Cells never enter edit mode from user input, so the checkbox column cannot be toggled by
-        // a click on its own. Checking and unchecking has to go through code, as the accessible
-        // name's Space hint describes.
-        devices.EditMode = DataGridViewEditMode.EditProgrammatically;
-        devices.ShowCellToolTips = true; devices.AllowUserToOrderColumns = true;
-        devices.Font = new(Font.FontFamily, 9F);
-        devices.ColumnHeadersHeight = 29; devices.RowTemplate.Height = 20;
-        devices.Columns.Add(new DataGridViewCheckBoxColumn
-        {
-            Name = "Checked", HeaderText = "□", ToolTipText = "Отметить или снять отметки у всех видимых ASIC",
-            Width = 35, Frozen = true, ReadOnly = true
-        });
-        foreach ((string name, string header, int width) in new[]
-        {
-            ("Ip", "IP-адрес", 112), ("Name", "Имя ASIC", 110),
-            ("Model", "Модель", 140), ("Firmware", "Прошивка", 112),
-            ("Status", "Статус", 94), ("Pcb", "PCB", 104),
-            ("Chips", "Чипы", 98), ("Current", "Мгн. TH/s", 89),
-            ("Average", "Ср. TH/s", 87), ("Temperature", "Макс. °C", 104),
-            ("Fans", "Вент. RPM", 123), ("Uptime", "Время работы", 112),
-            ("Pools", "Пулы", 235), ("Workers", "Воркеры", 185)
-        })
-        {
-            // Only the IP column is a link column, so the IP cell can be clicked like a link. It
-            // is frozen together with the checkbox column, so both stay in view while the wide
-            // pool and worker columns scroll horizontally.
-            DataGridViewColumn column = name == "Ip" ? new DataGridViewLinkColumn
-            { TrackVisitedState = false, LinkBehavior = LinkBehavior.NeverUnderline, Frozen = true }
-            : new DataGridViewTextBoxColumn();
-            column.Name = name; column.HeaderText = header; column.Width = width;
-            // Programmatic sort mode means clicking a header never reorders rows by itself; any
-            // sorting has to be done by the form's own code.
-            column.ReadOnly = true; column.SortMode = DataGridViewColumnSortMode.Programmatic;
-            devices.Columns.Add(column);
-        }
-        string[] states = ["Status", "Current", "Temperature"];
-        for (int index = 0; index < states.Length; index++)
-        {
-            // Moves Status, Current and Temperature into display slots 2, 3 and 4, just after the
-            // checkbox (slot 0) and IP (slot 1). With SelectColumn = 0 that gives index + 2, so
-            // 0→2, 1→3, 2→4. This changes only the on-screen order; lookups by name or index still
-            // see the declaration order.
-            devices.Columns[states[index]].DisplayIndex = index + SelectColumn + 2;
-        }
 
-        Shown += (_, _) => FitDeviceTableToDpi();
-        // Deferred with BeginInvoke so that it runs after the DPI change has been applied to the
-        // controls, and the sizes it reads are already scaled.
-        DpiChanged += (_, _) => BeginInvoke(new Action(FitDeviceTableToDpi));
-        foreach (string name in new[] { "Current", "Average", "Temperature" })
-        {
-            devices.Columns[name].DefaultCellStyle.Alignment =
-                DataGridViewContentAlignment.MiddleRight;
-        }
-        // Raises the fixed header height and row height when the grid font is taller than they
-        // allow, so text is not clipped at large fonts or high DPI. The heights can only grow,
-        // never drop below the values set earlier.
-        devices.ColumnHeadersHeight = Math.Max(devices.ColumnHeadersHeight,
-            devices.Font.Height + 10);
-        devices.RowTemplate.Height = Math.Max(devices.RowTemplate.Height,
-            devices.Font.Height + 4);
+    private void SetRefreshStatus(string text)
+    {
+        refreshStatus.Text = text;
+        refreshStatus.AccessibleDescription = text;
+    }
+
+    /// <summary>Restyles the window once its controls exist, and again when the DPI changes.</summary>
+    private void UpdateMonitoringTheme() => SetTheme(darkTheme);
+
+    /// <summary>Shows the results a running scan or refresh has taken in so far.</summary>
+    private void RefreshMonitoringSummary(int active)
+    {
+        ApplyFilters();
+        RefreshMonitoringSummary();
+        monitorProgress.Value = Math.Min(active, monitorProgress.Maximum);
+    }
+
+    private void ShowMonitorProgress(string format, int done, int total, int found)
+    {
+        monitorProgress.Value = 0;
+        monitorProgress.Maximum = Math.Max(1, total);
+        monitorProgress.Value = Math.Min(done, monitorProgress.Maximum);
+        monitorProgress.Visible = true;
+        SetRefreshStatus(F(format, done, total, found));
+    }
+
+    /// <summary>
+    /// The smoke fixture reads no control board through a stock web login, so a probe that found
+    /// a device has nothing more to wait for.
+    /// </summary>
+    private static class SpeedControllerReadSmokeFixture
+    {
+        public static Task CompletedAsync(string ip, FleetDevice device) => Task.CompletedTask;
     }
 }

@@ -77,20 +77,18 @@ internal sealed partial class MainForm : Form
             (Name: "Fans", Title: L("Вентиляторы"), Width: 162),
             (Name: "Power", Title: L("Мощность, Вт"), Width: 106),
             (Name: "Efficiency", Title: L("Эффективность, Дж/TH"), Width: 155),
-            (Name: "Pool1", Title: L("Пул {0}", 1), Width: 225),
-            (Name: "Worker1", Title: L("Воркер {0}", 1), Width: 140),
-            (Name: "Pool2", Title: L("Пул {0}", 2), Width: 225),
-            (Name: "Worker2", Title: L("Воркер {0}", 2), Width: 140),
-            (Name: "Pool3", Title: L("Пул {0}", 3), Width: 225),
-            (Name: "Worker3", Title: L("Воркер {0}", 3), Width: 140)
+            (Name: "Pool1", Title: F("Пул {0}", 1), Width: 225),
+            (Name: "Worker1", Title: F("Воркер {0}", 1), Width: 140),
+            (Name: "Pool2", Title: F("Пул {0}", 2), Width: 225),
+            (Name: "Worker2", Title: F("Воркер {0}", 2), Width: 140),
+            (Name: "Pool3", Title: F("Пул {0}", 3), Width: 225),
+            (Name: "Worker3", Title: F("Воркер {0}", 3), Width: 140)
         };
         foreach ((string name, string title, int width) in specs)
         {
             DataGridViewColumn spec = name == "Ip"
                 ? new DataGridViewLinkColumn
                 {
-                    TrackVisitedState = false,
-                    LinkBehavior = LinkBehavior.HoverUnderline,
                     Frozen = true
                 }
                 : new DataGridViewTextBoxColumn();
@@ -101,6 +99,8 @@ internal sealed partial class MainForm : Form
             // Programmatic mode routes header clicks through SortGrid and the SortCompare handler.
             spec.SortMode = DataGridViewColumnSortMode.Programmatic;
             devices.Columns.Add(spec);
+            // Mono's link column reaches for its grid when these are set, so they are set once added.
+            if (spec is DataGridViewLinkColumn link) (link.TrackVisitedState, link.LinkBehavior) = (false, LinkBehavior.HoverUnderline);
         }
         // Titles are repeated here so a language switch relabels existing columns, and they must
         // stay in step with the list above.
@@ -123,10 +123,12 @@ internal sealed partial class MainForm : Form
             devices.Columns["Efficiency"]!.HeaderText = L("Эффективность, Дж/TH");
             for (int number = 1; number <= 3; number++)
             {
-                devices.Columns[$"Pool{number}"]!.HeaderText = L("Пул {0}", number);
-                devices.Columns[$"Worker{number}"]!.HeaderText = L("Воркер {0}", number);
+                devices.Columns[$"Pool{number}"]!.HeaderText = F("Пул {0}", number);
+                devices.Columns[$"Worker{number}"]!.HeaderText = F("Воркер {0}", number);
             }
+            ApplyColumnWidths(specs);
         });
+        BindColumnWidths(specs);
         Shown += (_, _) => UpdateMonitoringTheme();
         DpiChanged += (_, _) => UpdateMonitoringTheme();
         foreach (string name in new[] {
@@ -319,7 +321,7 @@ internal sealed partial class MainForm : Form
         e.Paint(e.ClipBounds, e.PaintParts & ~DataGridViewPaintParts.ContentForeground);
         // At 150% scaling, 12 becomes 18 device pixels, and a 20-pixel row caps it at min(18, 16)
         // = 16.
-        int diameter = Math.Min(devices.LogicalToDeviceUnits(12), e.CellBounds.Height - 4);
+        int diameter = Math.Min(LogicalToDeviceUnits(12), e.CellBounds.Height - 4);
         // A box under 6 pixels is skipped, leaving just the background.
         if (diameter < 6)
         {
@@ -337,7 +339,7 @@ internal sealed partial class MainForm : Form
         if (value)
         {
             using var pen = new Pen(palette.PrimaryText,
-                devices.LogicalToDeviceUnits(2));
+                LogicalToDeviceUnits(2));
             // For diameter 10 the tick runs through offsets (2,5), (4,7) and (8,2).
             graphics.DrawLines(pen,
             [
@@ -423,7 +425,8 @@ internal sealed partial class MainForm : Form
             ? ListSortDirection.Descending : ListSortDirection.Ascending;
         // The first visible row is remembered by IP, not by index, because clearing, refiltering
         // and resorting all change indices.
-        string? anchor = devices.FirstDisplayedScrollingRowIndex >= 0
+        // Mono reports row 0 as the first displayed one even when the grid is empty.
+        string? anchor = devices.FirstDisplayedScrollingRowIndex >= 0 && devices.Rows.Count > 0
             ? (devices.Rows[devices.FirstDisplayedScrollingRowIndex].Tag as FleetDevice)?.Ip
             : null;
         int horizontalScroll = devices.HorizontalScrollingOffset;

@@ -11,10 +11,10 @@ internal sealed partial class MainForm
         {
             // Reboot must fit in 45% of the pane and stop in 55%. A 90 px reboot button needs a
             // pane of at least 200 px.
-            var preferredRestoreWidth = (int)Math.Ceiling(MeasuredWidth(reboot) * 100D / 45);
-            var preferredStopWidth = (int)Math.Ceiling(MeasuredWidth(stopMining) * 100D / 55);
+            var preferredRestoreWidth = (int)Math.Ceiling(ButtonWidth(reboot) * 100D / 45);
+            var preferredStopWidth = (int)Math.Ceiling(ButtonWidth(stopMining) * 100D / 55);
             var requiredActionWidth = Math.Max(preferredRestoreWidth, preferredStopWidth);
-            var requiredLabelWidth = Math.Max(MeasuredWidth(install), MeasuredWidth(remove));
+            var requiredLabelWidth = Math.Max(ButtonWidth(install), ButtonWidth(remove));
             // One extra pixel absorbs rounding between the two percentage columns. The pane never
             // drops below MinimumActionPaneWidth.
             paneWidth.Width = Math.Max(MinimumActionPaneWidth, Math.Max(requiredActionWidth + 1, requiredLabelWidth) + devicePane.Padding.Horizontal);

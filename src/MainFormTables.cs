@@ -15,7 +15,7 @@ internal sealed partial class MainForm
     private void ApplyColumnWidths((string Name, string Label, int LogicalWidth)[] specs)
     {
         // The checkbox column stays at least 35 px even at low scaling.
-        devices.Columns["Checked"]!.Width = Math.Max(35, devices.LogicalToDeviceUnits(31));
+        devices.Columns["Checked"]!.Width = Math.Max(35, LogicalToDeviceUnits(31));
         foreach (var spec in specs)
         {
             var column = devices.Columns[spec.Name]!;
@@ -30,14 +30,14 @@ internal sealed partial class MainForm
                 _ => column.HeaderText,
             };
             // Example: logical 100 at 150% gives 150; text measuring 140 gives 164, so 164 wins.
-            column.Width = Math.Max(devices.LogicalToDeviceUnits(spec.LogicalWidth), TextRenderer.MeasureText(label, devices.Font).Width + 24);
+            column.Width = Math.Max(LogicalToDeviceUnits(spec.LogicalWidth), TextRenderer.MeasureText(label, devices.Font).Width + 24);
         }
     }
 
     private void ApplyColumnHeaders((string Name, string Label, int LogicalWidth)[] specs)
     {
         // Only the first 13 specs have plain labels. Pool and worker headers are numbered below.
-        foreach (var spec in specs[..13])
+        foreach (var spec in specs.Take(13))
         {
             devices.Columns[spec.Name]!.HeaderText = L(spec.Label);
         }

@@ -6,7 +6,7 @@ namespace Toolkit720;
 // Standard button at rest. Only the default button is outlined with a
 // padded inner border. High Contrast yields to the system button
 // presentation.
-internal sealed class MonitorButton : Button
+internal sealed partial class MonitorButton : Button
 {
     private MonitorPalette palette = MonitorPalette.Light;
     public void ApplyPalette(MonitorPalette value, bool primary)

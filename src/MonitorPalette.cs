@@ -89,6 +89,8 @@ sealed record MonitorPalette(
     /// The arguments are positional and must follow the record's parameter order. Moving one of
     /// them silently swaps two roles.
     /// </summary>
+    public static MonitorPalette Get(bool dark) => dark ? Dark : Light;
+
     public static MonitorPalette Light { get; } = new(
         FromHex(0xf6f8fd), Color.White, FromHex(0xf4f7fc), FromHex(0xd9e2f0),
         FromHex(0x1b2940), FromHex(0x4d5f79), FromHex(0x2457d3), FromHex(0xedf3ff),

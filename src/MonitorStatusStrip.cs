@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace Toolkit720;
 
-internal sealed class MonitorStatusStrip : Control
+internal sealed partial class MonitorStatusStrip : Control
 {
     /// <summary>
     /// FilterValues, FilterLabels, counts and filters share one index order. Index 0 (null) is the

@@ -14,6 +14,8 @@ namespace Toolkit720 {
 
     sealed partial class MainForm : Form {
         private sealed partial class dt {
+            internal OperationChecks apk = null!;
+            internal Form dialog = null!;
             /// <summary>
             /// Records the dialog first, then closes it with Cancel in finally even when a check
             /// fails, so a mismatch lands in dialogErrors instead of escaping.

@@ -40,6 +40,13 @@ internal static class Net48Shims
             Thread.MemoryBarrier();
             return value;
         }
+
+        public static int Read(in int location)
+        {
+            int value = location;
+            Thread.MemoryBarrier();
+            return value;
+        }
     }
 
     public static string Replace(this string text, string oldValue, string? newValue, StringComparison comparison)
