@@ -60,7 +60,7 @@ sealed partial class MainForm : Form
     }
 
     static Label Caption(string value) => new() { Text = value, Dock = DockStyle.Fill, ForeColor = Ink, TextAlign = ContentAlignment.MiddleLeft };
-    static DataGridView Table(bool readOnly) => new()
+    static DataGridView Table(bool readOnly) => new SortCompareDataGridView()
     {
         Dock = DockStyle.Fill, Margin = Padding.Empty, ReadOnly = readOnly, AutoGenerateColumns = false,
         AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false,

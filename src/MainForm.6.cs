@@ -149,11 +149,12 @@ internal sealed partial class MainForm : Form
                 try
                 {
                     var device = await probeDevice(ip, limit.Token);
+                    // A miss is queued too, so that the refresh can mark a known miner offline.
+                    pending.Enqueue((ip, device));
                     if (device != null)
                     {
                         var displayed = ip == "10.44.0.3" && smokeProbes.IsEmpty &&
                             fleet.TryGetValue(ip, out var previous) ? previous : device;
-                        pending.Enqueue((ip, device));
                         await SpeedControllerReadSmokeFixture.CompletedAsync(ip, displayed);
                     }
                     Interlocked.Increment(ref checkedCount);

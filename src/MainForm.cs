@@ -425,8 +425,8 @@ internal sealed partial class MainForm : Form
             ? ListSortDirection.Descending : ListSortDirection.Ascending;
         // The first visible row is remembered by IP, not by index, because clearing, refiltering
         // and resorting all change indices.
-        // Mono reports row 0 as the first displayed one even when the grid is empty.
-        string? anchor = devices.FirstDisplayedScrollingRowIndex >= 0 && devices.Rows.Count > 0
+        // Mono can report a first displayed row that the grid no longer has.
+        string? anchor = devices.FirstDisplayedScrollingRowIndex >= 0 && devices.FirstDisplayedScrollingRowIndex < devices.Rows.Count
             ? (devices.Rows[devices.FirstDisplayedScrollingRowIndex].Tag as FleetDevice)?.Ip
             : null;
         int horizontalScroll = devices.HorizontalScrollingOffset;

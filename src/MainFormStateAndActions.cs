@@ -27,6 +27,8 @@ internal sealed partial class MainForm
         UpdateActionPaneWidth();
         ApplyScanTimeWidth();
         Resize += (_, _) => UpdateActionPaneWidth();
+        // A language change relabels the buttons without resizing the window.
+        foreach (var button in new[] { reboot, stopMining, install, remove }) button.TextChanged += (_, _) => UpdateActionPaneWidth();
         DpiChanged += (_, _) => BeginInvoke(UpdateActionPaneWidth);
         scanTime.TextChanged += (_, _) => ApplyScanTimeWidth();
         DpiChanged += (_, _) => BeginInvoke(ApplyScanTimeWidth);
