@@ -658,8 +658,8 @@ public static partial class InstallPackage
         Encoding.UTF8.GetString(CpioEntryData(stream, length, maxLength)).TrimEnd('\0', '\r', '\n', ' ', '\t');
 
     /// <summary>
-    /// An update archive is a gzip'd tar whose first member is not one of the three first-install
-    /// images. The stream is left where reading stopped.
+    /// An update archive is a gzip'd tar with a member header for fw.tar.gz, the firmware image
+    /// that the device unpacks. The stream is left where reading stopped.
     /// </summary>
     internal static bool HasUpdateHeader(Stream archive)
     {
@@ -667,10 +667,10 @@ public static partial class InstallPackage
         {
             using var gzip = new GZipStream(archive, CompressionMode.Decompress, leaveOpen: true);
             using var reader = new TarReader(gzip, leaveOpen: true);
-            var first = reader.GetNextEntry();
-            if (first is null) return false;
-            var name = first.Name.StartsWith("./", StringComparison.Ordinal) ? first.Name[2..] : first.Name;
-            return name is not ("devicetree.dtb" or "vmlinux.bin" or "uramdisk.image.gz");
+            while (reader.GetNextEntry() is { } entry)
+                if ((entry.Name.StartsWith("./", StringComparison.Ordinal) ? entry.Name[2..] : entry.Name) == "fw.tar.gz")
+                    return true;
+            return false;
         }
         catch (Exception ex) when (ex is InvalidDataException or IOException or ICSharpCode.SharpZipLib.SharpZipBaseException)
         {
