@@ -486,12 +486,12 @@ public static partial class InstallPackage
             }
             if (read != header.Length ||
                 !Encoding.ASCII.GetString(header, 0, 6).Equals("070701", StringComparison.Ordinal) ||
-                !ReadHex(header.AsSpan(54, 8), out var mode) ||
+                !ReadHex(header.AsSpan(14, 8), out var mode) ||
                 !ReadHex(header.AsSpan(94, 8), out var nameSize) ||
                 !ReadHex(header.AsSpan(6, 8), out var inode) ||
                 !ReadHex(header.AsSpan(22, 8), out var nlink) ||
                 !ReadHex(header.AsSpan(38, 8), out var mtime) ||
-                !ReadHex(header.AsSpan(46, 8), out var entrySize) ||
+                !ReadHex(header.AsSpan(54, 8), out var entrySize) ||
                 !ReadHex(header.AsSpan(70, 8), out var devMajor) ||
                 !ReadHex(header.AsSpan(78, 8), out var devMinor) ||
                 !ReadHex(header.AsSpan(86, 8), out var rdevMajor) ||
