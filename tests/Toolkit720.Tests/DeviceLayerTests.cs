@@ -105,6 +105,34 @@ public class DeviceLayerTests
         Assert.Equal(DeviceAuthenticationStatus.Rejected, await FirmwareReadback.AuthenticateStockAsync(device.Address, device.WebUser, "not-" + device.WebPassword, Within(20)));
     }
 
+    [Fact]
+    public async Task ReadsTheControlBoardWithTheLoginSavedInTheCredentialStore()
+    {
+        AsicStandIn device = AsicStandIn.Find("stock");
+        string store = Path.Combine(Path.GetTempPath(), "t720-credentials-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("TOOLKIT720_CREDENTIAL_STORE", store);
+        try
+        {
+            StockWebCredentials.Save(device.Address, "Antminer S19k Pro", device.WebUser, device.WebPassword);
+            Assert.Null(StockWebCredentials.Load(device.Address, "Antminer S19 Pro"));
+            var saved = StockWebCredentials.Load(device.Address, "Antminer S19k Pro")!;
+            StockControllerRead read = await FleetTelemetryReader.ReadStockControllerAsync(device.Address, saved, Within(20));
+            Assert.Equal((StockControllerReadStatus.Read, "AML"), (read.Status, read.ControlBoard));
+
+            StockWebCredentials.Save(device.Address, "Antminer S19k Pro", device.WebUser, "not-" + device.WebPassword);
+            saved = StockWebCredentials.Load(device.Address, "Antminer S19k Pro")!;
+            Assert.Equal(StockControllerReadStatus.Rejected, (await FleetTelemetryReader.ReadStockControllerAsync(device.Address, saved, Within(20))).Status);
+            StockWebCredentials.Delete(device.Address);
+            Assert.Null(StockWebCredentials.Load(device.Address, "Antminer S19k Pro"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TOOLKIT720_CREDENTIAL_STORE", null);
+            File.Delete(store);
+            File.Delete(store + ".lock");
+        }
+    }
+
     private static async Task UntilIdentifiedAsync(string ip)
     {
         using var control = new DeviceControl();
