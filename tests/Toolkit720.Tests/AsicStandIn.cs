@@ -24,10 +24,19 @@ internal sealed record AsicStandIn(string Address, string Kind, string Password,
 
     private JsonElement Config { get; init; }
 
+    /// <summary>A JSON reply on TCP 4028, not just a connection, which something else on the route may take.</summary>
     private static bool Answers(string address)
     {
-        using var client = new TcpClient();
-        return client.ConnectAsync(address, 80).Wait(TimeSpan.FromSeconds(2)) && client.Connected;
+        try
+        {
+            using var client = new TcpClient { ReceiveTimeout = 2000, SendTimeout = 2000 };
+            if (!client.ConnectAsync(address, 4028).Wait(TimeSpan.FromSeconds(2))) return false;
+            byte[] request = System.Text.Encoding.ASCII.GetBytes("{\"command\":\"version\"}");
+            client.GetStream().Write(request, 0, request.Length);
+            byte[] reply = new byte[1];
+            return client.GetStream().Read(reply, 0, 1) == 1 && reply[0] == (byte)'{';
+        }
+        catch (Exception error) when (error is IOException or SocketException or AggregateException) { return false; }
     }
 
     private static AsicStandIn[] Load()
