@@ -103,7 +103,7 @@ internal sealed record FirmwareRelease(string Version, string Channel, string Up
 
     /// <summary>
     /// The release file found inside an image: it must parse, and it must describe the ramdisk it
-    /// was found with (upstream version, model, platform and storage), or it throws.
+    /// was found with (upstream version, platform and storage), or it throws.
     /// </summary>
     internal static FirmwareRelease ParseStrict(string json, string? ramdiskVersion, InstallPackage.RamdiskInfo? ramdisk, byte[]? bp1t)
     {
