@@ -1,0 +1,97 @@
+using System.Reflection;
+
+namespace Toolkit720.Tests;
+
+/// <summary>
+/// Runs the main window as Program does (persistent mode, its own log), on a thread of its own with
+/// a message loop, in a local data folder of the test's, and lets a test click it, read its state and
+/// answer its dialogs. Needs an X display.
+/// </summary>
+internal sealed class WindowDriver : IDisposable
+{
+    private readonly Thread thread;
+    private readonly string? previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private MainForm form = null!;
+
+    public WindowDriver(params string[] ranges)
+    {
+        DataFolder = Path.Combine(Path.GetTempPath(), "t720-window-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
+        ToolkitLanguage.Set("en");
+        if (ranges.Length > 0)
+            FleetPreferences.Save([new FleetGroup("Test", [.. ranges.Select(range => new ScanRange(true, range))])]);
+        Log = ToolkitLog.Open(ToolkitLog.DirectoryPath, out _)!;
+        using var shown = new ManualResetEventSlim();
+        thread = new Thread(() =>
+        {
+            form = new MainForm(false, false, OpenedUrls.Add, false, Log, null);
+            form.Shown += (_, _) => shown.Set();
+            Application.Run(form);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "the window did not open");
+    }
+
+    public string DataFolder { get; }
+    public ToolkitLog Log { get; }
+    public List<string> OpenedUrls { get; } = [];
+
+    /// <summary>Runs on the window's thread.</summary>
+    public T Ui<T>(Func<T> action) => (T)form.Invoke(action);
+    public void Ui(Action action) => form.Invoke(action);
+
+    /// <summary>A private field of the window, by its name in the source.</summary>
+    public T Field<T>(string name) => Ui(() => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!);
+
+    /// <summary>Clicks without waiting, so that a dialog the click opens can be answered.</summary>
+    public void Click(string button) => form.BeginInvoke(() => Field<Button>(button).PerformClick());
+
+    public string Status => Ui(() => Field<Control>("result").Text);
+
+    /// <summary>The devices the window knows, by address, as the FleetDevice records it keeps.</summary>
+    public IReadOnlyDictionary<string, object> Fleet => Ui(() =>
+    {
+        var fleet = (System.Collections.IDictionary)Field<object>("fleet");
+        return fleet.Keys.Cast<string>().ToDictionary(ip => ip, ip => fleet[ip]!);
+    });
+
+    public static T Property<T>(object record, string name) => (T)record.GetType().GetProperty(name)!.GetValue(record)!;
+
+    public void Until(Func<bool> condition, string what, int seconds = 60)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"timed out waiting for {what}; status: {Status}");
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>Waits for a modal dialog over the window, lets the test fill it in on the window's thread, and hands back its text.</summary>
+    public string Answer(Action<Form> fill, int seconds = 30)
+    {
+        Form? dialog = null;
+        Until(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form && f.Visible))) != null, "a dialog", seconds);
+        return Ui(() => { string text = dialog!.Text + "\n" + string.Join("\n", Texts(dialog)); fill(dialog); return text; });
+    }
+
+    public static IEnumerable<string> Texts(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c.Text }.Concat(Texts(c)));
+
+    public static T Find<T>(Control parent, Func<T, bool>? where = null) where T : Control =>
+        All<T>(parent).First(c => where?.Invoke(c) ?? true);
+
+    public static IEnumerable<T> All<T>(Control parent) where T : Control =>
+        parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
+
+    public void Dispose()
+    {
+        if (thread.IsAlive)
+        {
+            form.BeginInvoke(() => form.Close());
+            thread.Join(TimeSpan.FromSeconds(30));
+        }
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+        try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+    }
+}
