@@ -22,4 +22,16 @@ public class MainWindowTests
         File.Delete(output);
         Assert.True(process.ExitCode == 0 && result.StartsWith("{\"result\":\"PASS\"", StringComparison.Ordinal), result + errors);
     }
+
+    /// <summary>The language box relabels the window and keeps the choice in the local data folder.</summary>
+    [Fact]
+    public void LanguageBoxRelabelsAndSaves()
+    {
+        using var window = new WindowDriver();
+        string english = window.Ui(() => window.Field<Button>("scan").Text);
+        window.Ui(() => window.Field<ComboBox>("language").SelectedItem = ToolkitLanguage.Languages.Single(l => l.Code == "fr"));
+        Assert.Equal("fr", FleetPreferences.LoadLanguage());
+        Assert.Equal(ToolkitLanguage.T("Сканирование диапазонов"), window.Ui(() => window.Field<Button>("scan").Text));
+        Assert.NotEqual(english, window.Ui(() => window.Field<Button>("scan").Text));
+    }
 }
