@@ -23,7 +23,8 @@ public static class HashCoreControl
     public const string Version = "1.7.5";
     public const string ExecutableName = "hashcore-toolkit.exe";
     internal const long PackageSize = 29986637;
-    internal const string PackageUrl =
+    /// <summary>TOOLKIT720_HASHCORE_URL points the download at another server, such as one on this machine.</summary>
+    internal static string PackageUrl => Environment.GetEnvironmentVariable("TOOLKIT720_HASHCORE_URL") ??
         "https://hashcore.s3.eu-central-1.amazonaws.com/toolkit/release/" +
         $"HashcoreToolkit-{Version}-Windows.zip";
     const string PackageSha256 =

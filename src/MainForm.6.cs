@@ -534,13 +534,13 @@ internal sealed partial class MainForm : Form
             !CanExecute(target, DeviceAction.RestoreStock))
             return;
         var impact = L("ASIC перезапустится с заводской прошивкой Bitmain. Текущие настройки могут быть потеряны.");
-        // The confirmation flag is set, and the confirmation is passed on, only when the profile
-        // allows a Hydro restore.
+        // Every restore sends the device's password, directly or through HashCore, so it is asked
+        // and passed on.
         if (ConfirmAction(new[] { target }, ActionTitle(DeviceAction.RestoreStock), impact,
-                target.Profile?.CanRestoreHydro == true, false) is
+                true, false) is
             { } confirmation)
             await ExecuteFirmwareAsync(target, DeviceAction.RestoreStock, null,
-                target.Profile?.CanRestoreHydro == true ? confirmation : null);
+                confirmation);
         else log?.Write("firmware", "RestoreStock cancelled before confirmation; target=" + target.Ip);
     }
 }

@@ -216,9 +216,11 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
     private async Task ExecuteFirmwareAsync(FleetDevice target, DeviceAction action, PreparedInstall? prepared = null,
         (string Username, string Password)? credentials = null)
     {
-        // The component is prepared before runningAction is set, so declining the import returns
-        // with controls untouched. Only the install runs through it, and a demo touches nothing.
-        if (!CanExecute(target, action) || !inDemo && action == DeviceAction.InstallFirmware &&
+        // A restore goes directly through the device's API where its profile allows it, anything
+        // else through HashCore. The component is prepared before runningAction is set, so declining
+        // the import returns with controls untouched; a demo touches nothing.
+        bool direct = action == DeviceAction.RestoreStock && target.Profile?.CanRestoreDirectly == true;
+        if (!CanExecute(target, action) || !inDemo && !direct &&
             !await PrepareFirmwareComponentAsync(CancellationToken.None)) return;
         runningAction = true;
         UpdateControls();
@@ -234,14 +236,17 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             }
             bool accepted;
             string message;
-            if (action == DeviceAction.RestoreStock)
+            if (direct)
             {
+                // The device may have acted on any reply but a refusal, so the readback follows
+                // whenever the device layer asks for it.
                 var restore = await control!.RestoreMineControlAsync(target.Ip, target.Profile!, credentials?.Password ?? "", CancellationToken.None);
-                (accepted, message) = (restore.Accepted, restore.Message);
+                (accepted, message) = (restore.NeedsReadback, restore.Message);
             }
             else
             {
-                var install = await HashCoreControl.RunAsync(target.Ip, HashCoreFirmwareAction.Install, prepared,
+                var install = await HashCoreControl.RunAsync(target.Ip,
+                    action == DeviceAction.RestoreStock ? HashCoreFirmwareAction.Remove : HashCoreFirmwareAction.Install, prepared,
                     credentials?.Username ?? "", credentials?.Password ?? "", CancellationToken.None,
                     new Progress<FirmwareProgress>(step => ShowFirmwareProgress(step.Percent)), log);
                 (accepted, message) = (install.NeedsVerification, install.Message);

@@ -64,9 +64,9 @@ public sealed class InstallPackageTests : IDisposable
         Assert.Empty(Directory.GetFileSystemEntries(Root));
     }
 
-    private static (string, byte[]) Image(string name) => (name, Encoding.ASCII.GetBytes("image:" + name));
+    internal static (string, byte[]) Image(string name) => (name, Encoding.ASCII.GetBytes("image:" + name));
 
-    private string Archive(string name, params (string Name, byte[] Data)[] members)
+    internal string Archive(string name, params (string Name, byte[] Data)[] members)
     {
         string path = Path.Combine(folder, name);
         using (var tar = new TarOutputStream(new GZipOutputStream(File.Create(path)), Encoding.UTF8))

@@ -94,4 +94,12 @@ internal sealed class WindowDriver : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
         try { Directory.Delete(DataFolder, true); } catch (IOException) { }
     }
+
+    /// <summary>Clicks a cell of the device grid in the row of an address (column 0 holds the check box).</summary>
+    public void ClickCell(string ip, int column) => Ui(() =>
+    {
+        var grid = Field<DataGridView>("devices");
+        int row = grid.Rows.Cast<DataGridViewRow>().Single(r => Property<string>(r.Tag!, "Ip") == ip).Index;
+        typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(grid, [new DataGridViewCellEventArgs(column, row)]);
+    });
 }

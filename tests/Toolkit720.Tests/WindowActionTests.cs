@@ -1,0 +1,94 @@
+using static Toolkit720.ToolkitLanguage;
+
+namespace Toolkit720.Tests;
+
+/// <summary>The window's device actions, run from the window against the ASIC stand-in.</summary>
+public class WindowActionTests
+{
+    [Fact]
+    public void RebootAndStopMiningReachEachCheckedDeviceAndReportEveryAnswer()
+    {
+        AsicStandIn first = WindowJobsTests.Device("managed"), second = Window("window-24");
+        using var window = Scanned(first.Address, second.Address);
+        // The 15 s refresh would mark a restarting device offline, which disables the commands.
+        window.Ui(() => window.Field<System.Windows.Forms.Timer>("refreshTimer").Stop());
+        window.ClickCell(first.Address, 0);
+        window.ClickCell(second.Address, 0);
+        void Run(string button, string password, string title, int accepted, string answer)
+        {
+            window.Click(button);
+            window.Answer(dialog => { WindowDriver.Find<TextBox>(dialog, box => box.UseSystemPasswordChar).Text = password; Confirm(dialog); });
+            string report = window.Answer(dialog => dialog.Close());
+            Assert.Contains($"{first.Address}: {answer}{Environment.NewLine}{second.Address}: {answer}", report);
+            Assert.Equal(F("{0}: принято {1} из {2}.", T(title), accepted, 2), window.Status);
+        }
+        Run("stopMining", first.Password, "Остановка майнинга", 2, T("ASIC принял остановку майнинга; питание не отключается."));
+        Run("reboot", "wrong", "Перезагрузка", 0, T("ASIC не принял пароль."));
+        Run("reboot", first.Password, "Перезагрузка", 2, F("ASIC ответил: перезагрузка через {0} сек. Проверьте результат после запуска.", 5));
+        // Both devices are restarting and do not answer.
+        Run("stopMining", first.Password, "Остановка майнинга", 0, T("Не удалось подтвердить совместимый API устройства; пароль не отправлен."));
+    }
+
+    [Fact]
+    public void InstallPreparesTheArchiveUnderItsGivenNameAndStopsAtTheFirmwareModule()
+    {
+        AsicStandIn stock = WindowJobsTests.Device("stock");
+        using var files = new InstallPackageTests();
+        string archive = files.Archive("firmware.tar.gz", InstallPackageTests.Image("devicetree.dtb"), InstallPackageTests.Image("vmlinux.bin"), InstallPackageTests.Image("uramdisk.image.gz"));
+        string module = files.Archive("HashcoreToolkit-1.7.5-Windows.zip", InstallPackageTests.Image("hashcore-toolkit.exe"));
+        // The module's download is pointed at a closed port of this machine.
+        Environment.SetEnvironmentVariable("TOOLKIT720_HASHCORE_URL", "http://127.0.0.1:9/HashcoreToolkit-1.7.5-Windows.zip");
+        try
+        {
+            using var window = Scanned(stock.Address);
+            window.ClickCell(stock.Address, 2);
+            window.Click("install");
+            window.Answer(dialog => Open(dialog, archive));
+            window.Answer(dialog => { WindowDriver.Find<TextBox>(dialog).Text = "vnishnet-s19kpro-aml-nand-v1.2.6-install.tar.gz"; Confirm(dialog); });
+            string confirmation = window.Answer(dialog => { WindowDriver.Find<CheckBox>(dialog).Checked = true; Confirm(dialog); });
+            Assert.Contains("1.2.6", confirmation);
+            string question = window.Answer(dialog => WindowDriver.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Yes").PerformClick());
+            Assert.Contains(T("Не удалось загрузить официальный модуль прошивки. Указать уже скачанный ZIP Windows Portable 1.7.5?"), question);
+            window.Answer(dialog => Open(dialog, module));
+            window.Until(() => !window.Field<bool>("runningAction") && window.Status.StartsWith(F("Запись не началась: {0}", "")), "the refusal");
+            Assert.Equal(F("Запись не началась: {0}", T("Выберите исходный HashCore Toolkit 1.7.5 Windows Portable ZIP. Файл не совпадает с официальным архивом.")), window.Status);
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(window.DataFolder, "720Toolkit", "Firmware")));
+        }
+        finally { Environment.SetEnvironmentVariable("TOOLKIT720_HASHCORE_URL", null); }
+    }
+
+    [Fact]
+    public void RestoreGoesDirectlyThroughTheDeviceAndReadsBackTheStockFirmware()
+    {
+        AsicStandIn managed = Window("window-25");
+        using var window = Scanned(managed.Address);
+        window.ClickCell(managed.Address, 2);
+        window.Click("remove");
+        window.Answer(dialog => { WindowDriver.Find<TextBox>(dialog, box => box.UseSystemPasswordChar).Text = managed.Password; Confirm(dialog); });
+        window.Until(() => window.Status == T("По этому IP отвечает заводская Bitmain S19k Pro (проверка после перезапуска)."), "the readback", 120);
+        object device = window.Fleet[managed.Address];
+        Assert.Equal(FirmwareTarget.S19kProAmlNand, WindowDriver.Property<FirmwareTarget?>(device, "StockTarget"));
+        Assert.Null(WindowDriver.Property<DeviceProfile?>(device, "Profile"));
+    }
+
+    private static AsicStandIn Window(string hostname) =>
+        AsicStandIn.Find("managed", d => d.TryGetProperty("hostname", out var name) && name.GetString() == hostname);
+
+    /// <summary>Each address is a range of its own.</summary>
+    private static WindowDriver Scanned(params string[] addresses)
+    {
+        var window = new WindowDriver(addresses);
+        window.Click("scan");
+        window.Until(() => addresses.All(window.Fleet.ContainsKey) && window.Field<CancellationTokenSource?>("scanCancellation") == null, "the scan");
+        return window;
+    }
+
+    private static void Confirm(Form dialog) => WindowDriver.Find<Button>(dialog, button => button.DialogResult == DialogResult.OK).PerformClick();
+
+    /// <summary>Mono's file dialog takes a full path in its file name box.</summary>
+    private static void Open(Form dialog, string path)
+    {
+        WindowDriver.Find<ComboBox>(dialog, box => box.Text.Length == 0 || box.Text.EndsWith(".gz") || box.Text.EndsWith(".zip")).Text = path;
+        WindowDriver.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Open").PerformClick();
+    }
+}
