@@ -3,13 +3,23 @@ using System.Reflection;
 namespace Toolkit720.Tests;
 
 /// <summary>
-/// Runs the main window as Program does (persistent mode, its own log), on a thread of its own with
-/// a message loop, in a local data folder of the test's, and lets a test click it, read its state and
-/// answer its dialogs. Needs an X display.
+/// Runs the main window as Program does (persistent mode, its own log), on a thread with a message
+/// loop, in a local data folder of the test's, and lets a test click it, read its state and answer its
+/// dialogs. Needs an X display. All windows share one thread: Mono's WindowsFormsSynchronizationContext
+/// posts every await's continuation to the thread that first used it, so a later thread's awaits hang.
 /// </summary>
 internal sealed class WindowDriver : IDisposable
 {
-    private readonly Thread thread;
+    private static readonly Lazy<Control> UiThread = new(() =>
+    {
+        Control marshal = null!;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() => { marshal = new Control(); marshal.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return marshal;
+    });
     private readonly string? previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private MainForm form = null!;
 
@@ -22,14 +32,12 @@ internal sealed class WindowDriver : IDisposable
             FleetPreferences.Save([new FleetGroup("Test", [.. ranges.Select(range => new ScanRange(true, range))])]);
         Log = ToolkitLog.Open(ToolkitLog.DirectoryPath, out _)!;
         using var shown = new ManualResetEventSlim();
-        thread = new Thread(() =>
+        UiThread.Value.Invoke(() =>
         {
             form = new MainForm(false, false, OpenedUrls.Add, false, Log, null);
             form.Shown += (_, _) => shown.Set();
-            Application.Run(form);
+            form.Show();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
         Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "the window did not open");
     }
 
@@ -86,10 +94,10 @@ internal sealed class WindowDriver : IDisposable
 
     public void Dispose()
     {
-        if (thread.IsAlive)
+        if (!form.IsDisposed)
         {
             form.BeginInvoke(() => form.Close());
-            thread.Join(TimeSpan.FromSeconds(30));
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); !form.IsDisposed && DateTime.UtcNow < deadline;) Thread.Sleep(100);
         }
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
         try { Directory.Delete(DataFolder, true); } catch (IOException) { }
