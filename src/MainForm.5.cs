@@ -171,8 +171,6 @@ sealed partial class MainForm : Form
         }
     }
 
-    // Пароль запрашивается только если стоковый вход отклонил дефолт: так панель
-    // открывается без диалога, пока пароль по‑прежнему заводской.
     async Task OpenPairedDashboardAsync(FleetDevice target, DeviceProfile profile)
     {
         // Repeated clicks during pairing, or any running action, are ignored.
@@ -181,9 +179,10 @@ sealed partial class MainForm : Form
         try
         {
             var (authentication, token) = await control!.PairHydroPanelAsync(target.Ip, profile, "", CancellationToken.None);
-            // A second pairing attempt happens only if the default was rejected and the user
-            // supplies a password. Its token replaces the first and may still be null.
-            if (authentication == DeviceAuthenticationStatus.Rejected &&
+            // The device layer refuses the empty password without asking the device, so a second
+            // attempt happens whenever the first was not accepted and the user supplies a password.
+            // Its token replaces the first and may still be null.
+            if (authentication != DeviceAuthenticationStatus.Accepted &&
                 ConfirmAction([target], L("Настройки Hydro"),
                     L("Если задан свой пароль, введите его один раз здесь, не в браузере."), true) is var (_, password))
                 token = (await control.PairHydroPanelAsync(target.Ip, profile, password, CancellationToken.None)).Item2;

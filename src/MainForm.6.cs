@@ -75,58 +75,18 @@ internal sealed partial class MainForm : Form
             ?? throw new InvalidOperationException("Device discovery is unavailable.");
         var metricArea = automatic ? "refresh" : "scan";
         log?.Write(metricArea, $"Started; addresses={addresses.Count}");
-        var pending = new ConcurrentQueue<(string Address, FleetDevice? Device)>();
-        var foundCount = 0;
-        var checkedCount = 0;
-        using var timer = new System.Windows.Forms.Timer { Interval = 170 };
-        // The Windows Forms timer ticks on the UI thread, so fleet is only written there. Probe
-        // workers just enqueue their results, and each tick drains the whole queue.
-        EventHandler drain = (_, _) =>
+        // The pass probes, reads the configured stock board on a manual scan and queues the
+        // results; fleet changes only when it drains them on the UI thread.
+        var pass = new FleetRefreshPass
         {
-            while (pending.TryDequeue(out var item))
-                if (fleet.TryGetValue(item.Address, out var old))
-                {
-                    // A manual scan that misses a known miner leaves its entry untouched; only the
-                    // automatic refresh turns a miss into Offline. On such a miss an Unavailable
-                    // board read is kept. A miner that could take a stock web login has its board
-                    // read cleared and keeps its first unreachable time. Anything else is only
-                    // marked offline. A refresh hit keeps the previous BoardRead, because these
-                    // probes do not read the board, while a manual hit replaces it.
-                    if (item.Device != null || automatic)
-                        fleet[item.Address] = item.Device == null ? true switch
-                        {
-                            _ when old.BoardRead == StockControllerReadStatus.Unavailable => old with
-                            {
-                                BoardRead = StockControllerReadStatus.Unavailable, Offline = true
-                            },
-                            _ when CanSetStockWebLogin(old) => old with
-                            {
-                                BoardRead = null,
-                                UnreachableAtUtc = old.UnreachableAtUtc ?? DateTime.UtcNow,
-                                Offline = true
-                            },
-                            _ => old with { Offline = true }
-                        } : automatic ? item.Device with
-                        {
-                            BoardRead = old.BoardRead,
-                            UnreachableAtUtc = null
-                        } : item.Device with { UnreachableAtUtc = null };
-                }
-                else if (item.Device != null)
-                    fleet[item.Address] = item.Device with { UnreachableAtUtc = null };
-            RefreshMonitoringSummary(active: checkedCount);
+            Owner = this, Automatic = automatic, Cancel = cancel, Addresses = addresses, ProbeDevice = probeDevice
         };
-        timer.Tick += drain;
+        using var timer = new System.Windows.Forms.Timer { Interval = 170 };
+        // The Windows Forms timer ticks on the UI thread, so fleet is only written there.
+        timer.Tick += pass.UpdateTimer_Tick;
         string outcome;
         string? failure;
-        // Takes in the queued results and shows how many of this batch's addresses have been
-        // checked so far.
-        void DrawMonitoringControls()
-        {
-            drain(this, EventArgs.Empty);
-            ShowMonitorProgress(automatic ? "Автообновление: {0} / {1} ASIC" : "Сканирование: {0} / {1} IP · найдено: {2}", checkedCount, addresses.Count, foundCount);
-        }
-        DrawMonitoringControls();
+        pass.DrainPending();
         timer.Start();
         outcome = L("Сканирование завершено");
         failure = null;
@@ -148,25 +108,22 @@ internal sealed partial class MainForm : Form
                 // escapes and stops Parallel.ForEachAsync.
                 try
                 {
-                    var device = await probeDevice(ip, limit.Token);
                     // A miss is queued too, so that the refresh can mark a known miner offline.
-                    pending.Enqueue((ip, device));
+                    var device = await pass.ProbeAndQueueAsync(ip, limit.Token);
                     if (device != null)
                     {
                         var displayed = ip == "10.44.0.3" && smokeProbes.IsEmpty &&
                             fleet.TryGetValue(ip, out var previous) ? previous : device;
                         await SpeedControllerReadSmokeFixture.CompletedAsync(ip, displayed);
                     }
-                    Interlocked.Increment(ref checkedCount);
-                    if (device != null) Interlocked.Increment(ref foundCount);
                 }
                 catch (Exception ex) when (
                     ex is OperationCanceledException && !token.IsCancellationRequested ||
                     ex is not OperationCanceledException)
                 {
                     // Count only requests which completed without discovering a device.
-                    Interlocked.Increment(ref checkedCount);
-                    pending.Enqueue((ip, null));
+                    pass.Pending.Enqueue((ip, null));
+                    Interlocked.Increment(ref pass.CheckedCount);
                 }
             });
         }
@@ -181,24 +138,24 @@ internal sealed partial class MainForm : Form
         }
         finally
         {
+            timer.Stop();
+            // Takes in the last results; the pass leaves a form closed during the batch alone.
+            pass.DrainPending();
             // Logged before the IsDisposed check, so the outcome is recorded even if the form
             // closed during the batch.
-            log?.Write(metricArea, $"Finished; checked={checkedCount}/{addresses.Count}; found={foundCount}; {outcome}");
-            timer.Stop();
+            log?.Write(metricArea, $"Finished; checked={pass.CheckedCount}/{addresses.Count}; found={pass.FoundCount}; {outcome}");
             // The form can be closed while the batch is awaited, so controls are only touched
             // while it still exists.
             if (!IsDisposed)
             {
-                // Reflect remaining work before success/failure state becomes visible.
-                DrawMonitoringControls();
                 monitorProgress.Visible = false;
                 if (!automatic)
                 {
                     // Even a manual stop carries the useful part: the fleet that was already seen.
                     lastScan = DateTime.Now;
                     RefreshMonitoringSummary();
-                    SetResult(F("{0}. Проверено {1} / {2} IP · найдено: {3}.", outcome, checkedCount,
-                        addresses.Count, foundCount), true);
+                    SetResult(F("{0}. Проверено {1} / {2} IP · найдено: {3}.", outcome, pass.CheckedCount,
+                        addresses.Count, pass.FoundCount), true);
                     SetRefreshStatus(L("Автообновление каждые 15 с"));
                 }
                 else if (!cancel.IsCancellationRequested)
@@ -208,7 +165,7 @@ internal sealed partial class MainForm : Form
                     // interval text, which is empty in demo mode.
                     SetRefreshStatus(failure == null
                         ? F("Автообновление: {0:HH:mm:ss} · {1} / {2} ASIC на связи", DateTime.Now,
-                            foundCount, addresses.Count)
+                            pass.FoundCount, addresses.Count)
                         : F("Автообновление: ошибка — {0}", failure));
                 }
                 else SetRefreshStatus(inDemo ? "" : L("Автообновление каждые 15 с"));

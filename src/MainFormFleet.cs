@@ -77,7 +77,7 @@ internal sealed partial class MainForm
 
         public void UpdateTimer_Tick(object? sender, EventArgs e) => DrainPending();
 
-        public async ValueTask ProbeAndQueueAsync(string ip, CancellationToken ct)
+        public async ValueTask<FleetDevice?> ProbeAndQueueAsync(string ip, CancellationToken ct)
         {
             var device = await ProbeDevice(ip, ct);
             // Only manual scans with persist enabled pay for reading the configured stock board.
@@ -90,6 +90,7 @@ internal sealed partial class MainForm
             // queued.
             Pending.Enqueue((ip, device));
             Interlocked.Increment(ref CheckedCount);
+            return device;
         }
     }
 }

@@ -14,6 +14,17 @@ public sealed class SocketsHttpHandler : DelegatingHandler
     private readonly WebRequestHandler transport;
     private int nonceCount;
 
+    /// <summary>
+    /// Mono's HttpWebRequest holds a pool thread while it waits for a task of its own on another
+    /// (ServicePointScheduler), so a scan's parallel requests would starve a pool of one thread
+    /// per core until each request timed out: the pool starts with room for them.
+    /// </summary>
+    static SocketsHttpHandler()
+    {
+        ThreadPool.GetMinThreads(out int workers, out int completion);
+        ThreadPool.SetMinThreads(Math.Max(workers, 64), completion);
+    }
+
     public SocketsHttpHandler() : this(new WebRequestHandler()) { }
 
     private SocketsHttpHandler(WebRequestHandler transport) : base(transport)

@@ -94,4 +94,11 @@ internal sealed class WindowDriver : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
         try { Directory.Delete(DataFolder, true); } catch (IOException) { }
     }
+
+    /// <summary>Asks the window to close, as its close box does; true once it has closed.</summary>
+    public bool Close(int seconds = 30)
+    {
+        form.BeginInvoke(() => form.Close());
+        return thread.Join(TimeSpan.FromSeconds(seconds));
+    }
 }
