@@ -24,6 +24,11 @@ internal sealed class WindowDriver : IDisposable
         using var shown = new ManualResetEventSlim();
         thread = new Thread(() =>
         {
+            // Mono's WindowsFormsSynchronizationContext posts every await to one control, made on the
+            // first window's thread: a later window's thread needs its own, or its awaits never resume.
+            var invoke = new Control();
+            invoke.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, invoke);
             form = new MainForm(false, false, OpenedUrls.Add, false, Log, null);
             form.Shown += (_, _) => shown.Set();
             Application.Run(form);

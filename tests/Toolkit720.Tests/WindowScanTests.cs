@@ -32,9 +32,12 @@ public class WindowScanTests
         using (var control = new DeviceControl())
             Assert.True((await control.ExecuteAsync(device.Address, DeviceAction.Reboot, device.Password, null, false, CancellationToken.None)).Accepted);
         // The device stays silent for a few seconds after the reboot; the refresh timer's tick comes now.
-        window.Ui(() => typeof(System.Windows.Forms.Timer).GetMethod("OnTick", Hidden)!.Invoke(window.Field<System.Windows.Forms.Timer>("refreshTimer"), [EventArgs.Empty]));
+        void Tick() => window.Ui(() => typeof(System.Windows.Forms.Timer).GetMethod("OnTick", Hidden)!.Invoke(window.Field<System.Windows.Forms.Timer>("refreshTimer"), [EventArgs.Empty]));
+        Tick();
         window.Until(() => WindowDriver.Property<bool>(window.Fleet[device.Address], "Offline"), "the device offline");
         window.Until(() => window.Ui(() => window.Field<Control>("refreshStatus").Text).EndsWith("· 0 / 1 ASICs online"), "the refresh result");
+        // Once it is up again, a later refresh brings it back (and the next test finds it answering).
+        window.Until(() => { Tick(); Thread.Sleep(500); return !WindowDriver.Property<bool>(window.Fleet[device.Address], "Offline"); }, "the device back");
     }
 
     [Fact]
@@ -48,7 +51,7 @@ public class WindowScanTests
             using var window = new WindowDriver(stock.Address);
             Scan(window, stock.Address);
             Assert.Null(WindowDriver.Property<FleetTelemetry>(window.Fleet[stock.Address], "Live").ControlBoard);
-            ClickCell(window, stock.Address, "Model");
+            ClickCell(window, stock.Address, "Model").Wait();
             OpenWebLogin(window);
             window.Answer(dialog =>
             {
@@ -113,20 +116,23 @@ public class WindowScanTests
         using var window = new WindowDriver(managed.Address, hydro.Address);
         window.Click("scan");
         window.Until(() => window.Fleet.Count == 2 && window.Field<CancellationTokenSource?>("scanCancellation") == null, "the scan");
-        ClickCell(window, managed.Address, "Ip");
+        ClickCell(window, managed.Address, "Ip").Wait();
         Assert.Equal([$"http://{managed.Address}/"], window.OpenedUrls);
 
+        // A wrong unlock password opens the panel for viewing only; the right one pairs it.
         foreach (var password in new[] { "not-" + hydro.Password, hydro.Password })
         {
+            int opened = window.OpenedUrls.Count;
             ClickCell(window, hydro.Address, "Ip");
             window.Answer(dialog =>
             {
                 WindowDriver.Find<TextBox>(dialog, box => box.UseSystemPasswordChar).Text = password;
                 WindowDriver.Find<Button>(dialog, b => b.Text == "Run").PerformClick();
             });
+            window.Until(() => window.OpenedUrls.Count > opened, "the panel");
         }
-        window.Until(() => window.OpenedUrls.Count == 3, "the panel opened twice");
         Assert.Equal($"http://{hydro.Address}/", window.OpenedUrls[1]);
+        Assert.Equal("The Hydro dashboard opened in view mode; settings access could not be verified.", window.Status);
         Assert.Matches($"^http://{hydro.Address.Replace(".", "\\.")}/#drasato-pair=[0-9a-f]{{64}}$", window.OpenedUrls[2]);
     }
 
@@ -152,13 +158,13 @@ public class WindowScanTests
         window.Until(() => window.Field<CancellationTokenSource?>("scanCancellation") == null && window.Fleet.ContainsKey(address), "the scan");
     }
 
-    /// <summary>Clicks a cell of the device's row, as a mouse click on the table does.</summary>
-    private static void ClickCell(WindowDriver window, string address, string column) => window.Ui(() =>
+    /// <summary>Clicks a cell of the device's row, as a mouse click on the table does; a dialog it opens keeps the task waiting.</summary>
+    private static Task ClickCell(WindowDriver window, string address, string column) => Task.Run(() => window.Ui(() =>
     {
         var devices = window.Field<DataGridView>("devices");
         int row = devices.Rows.Cast<DataGridViewRow>().First(r => r.Tag != null && WindowDriver.Property<string>(r.Tag, "Ip") == address).Index;
         typeof(DataGridView).GetMethod("OnCellClick", Hidden)!.Invoke(devices, [new DataGridViewCellEventArgs(devices.Columns[column].Index, row)]);
-    });
+    }));
 
     /// <summary>Clicks the selected device's web login link; the dialog it opens is answered by the caller.</summary>
     private static void OpenWebLogin(WindowDriver window) => _ = Task.Run(() => window.Ui(() =>
