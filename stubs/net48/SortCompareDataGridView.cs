@@ -3,7 +3,8 @@
 // values itself (and fails on formatted numbers) and never raises SortCompare; this grid orders the
 // rows by SortCompare, lets Mono's Sort record the column, order and glyph on the emptied grid,
 // and puts the rows back in that order. Mono's header cells also take no font from the grid when
-// their style names none, and then fail to paint; they are given the grid's font.
+// their style names none, and then fail to paint; they are given the grid's font, and so is the
+// default cell style, whose font Mono's mouse click measures a cell's text with.
 using System.ComponentModel;
 
 namespace Toolkit720;
@@ -14,6 +15,12 @@ internal sealed class SortCompareDataGridView : DataGridView
     {
         e.CellStyle.Font ??= Font;
         base.OnCellPainting(e);
+    }
+
+    protected override void OnMouseClick(MouseEventArgs e)
+    {
+        DefaultCellStyle.Font ??= Font;
+        base.OnMouseClick(e);
     }
 
     public override void Sort(DataGridViewColumn dataGridViewColumn, ListSortDirection direction)
