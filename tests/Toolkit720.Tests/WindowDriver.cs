@@ -94,11 +94,7 @@ internal sealed class WindowDriver : IDisposable
 
     public void Dispose()
     {
-        if (!form.IsDisposed)
-        {
-            form.BeginInvoke(() => form.Close());
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); !form.IsDisposed && DateTime.UtcNow < deadline;) Thread.Sleep(100);
-        }
+        if (!form.IsDisposed) Close();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
         try { Directory.Delete(DataFolder, true); } catch (IOException) { }
     }
@@ -110,4 +106,12 @@ internal sealed class WindowDriver : IDisposable
         int row = grid.Rows.Cast<DataGridViewRow>().Single(r => Property<string>(r.Tag!, "Ip") == ip).Index;
         typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(grid, [new DataGridViewCellEventArgs(column, row)]);
     });
+
+    /// <summary>Asks the window to close, as its close box does; true once it has closed.</summary>
+    public bool Close(int seconds = 30)
+    {
+        form.BeginInvoke(() => form.Close());
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); !form.IsDisposed && DateTime.UtcNow < deadline;) Thread.Sleep(100);
+        return form.IsDisposed;
+    }
 }
