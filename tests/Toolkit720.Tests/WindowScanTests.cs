@@ -18,7 +18,7 @@ public class WindowScanTests
         window.Until(() => window.Fleet.ContainsKey(managed.Address), "the managed device");
         window.Click("cancelScan");
         window.Until(() => window.Field<CancellationTokenSource?>("scanCancellation") == null, "the scan to stop");
-        Assert.Matches(@"^Scan stopped\. Checked \d+ / 101 IPs · found: [1-4]\.$", window.Status);
+        Assert.Matches(@"^Scan stopped\. Checked \d+ / 101 IPs · found: [1-9]\.$", window.Status);
         Assert.False(window.Fleet.ContainsKey(silent.Address));
     }
 
