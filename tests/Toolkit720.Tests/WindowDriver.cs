@@ -76,11 +76,16 @@ internal sealed class WindowDriver : IDisposable
         }
     }
 
-    /// <summary>Waits for a modal dialog over the window, lets the test fill it in on the window's thread, and hands back its text.</summary>
-    public string Answer(Action<Form> fill, int seconds = 30)
+    /// <summary>
+    /// Waits for a modal dialog over the window that is not closing (the one that has a button of that
+    /// text, where a dialog may already be open below it), lets the test fill it in on the window's thread, and
+    /// hands back its text.
+    /// </summary>
+    public string Answer(Action<Form> fill, string? button = null, int seconds = 30)
     {
         Form? dialog = null;
-        Until(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form && f.Visible))) != null, "a dialog", seconds);
+        Until(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form && f.Visible
+            && f.DialogResult == DialogResult.None && (button == null || All<Button>(f).Any(b => b.Text == button))))) != null, "a dialog", seconds);
         return Ui(() => { string text = dialog!.Text + "\n" + string.Join("\n", Texts(dialog)); fill(dialog); return text; });
     }
 

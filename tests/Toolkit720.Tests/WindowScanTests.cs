@@ -91,8 +91,8 @@ public class WindowScanTests
         {
             WindowDriver.Find<TextBox>(dialog).Text = "Site B";
             WindowDriver.Find<Button>(dialog, b => b.Text == "Save").PerformClick();
-        });
-        window.Answer(dialog => WindowDriver.Find<Button>(dialog, b => b.Text == "Done").PerformClick());
+        }, "Save");
+        window.Answer(dialog => WindowDriver.Find<Button>(dialog, b => b.Text == "Done").PerformClick(), "Done");
         window.Click("scan");
         window.Until(() => window.Status == "Scan did not start: Enable at least one range.", "the empty group refused");
 
