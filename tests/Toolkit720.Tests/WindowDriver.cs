@@ -22,6 +22,7 @@ internal sealed class WindowDriver : IDisposable
     });
     private readonly string? previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private MainForm form = null!;
+    private Form[] earlier = [];
 
     public WindowDriver(params string[] ranges)
     {
@@ -34,6 +35,7 @@ internal sealed class WindowDriver : IDisposable
         using var shown = new ManualResetEventSlim();
         UiThread.Value.Invoke(() =>
         {
+            earlier = [.. Application.OpenForms.Cast<Form>()];
             form = new MainForm(false, false, OpenedUrls.Add, false, Log, null);
             form.Shown += (_, _) => shown.Set();
             form.Show();
@@ -66,12 +68,14 @@ internal sealed class WindowDriver : IDisposable
 
     public static T Property<T>(object record, string name) => (T)record.GetType().GetProperty(name)!.GetValue(record)!;
 
+    static string Pool() { ThreadPool.GetAvailableThreads(out int w, out int c); ThreadPool.GetMaxThreads(out int mw, out int mc); return $"busy workers {mw - w}, io {mc - c}"; }
+
     public void Until(Func<bool> condition, string what, int seconds = 60)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
-            Assert.True(DateTime.UtcNow < deadline, $"timed out waiting for {what}; status: {Status}");
+            Assert.True(DateTime.UtcNow < deadline, $"timed out waiting for {what}; status: {Status}; {Pool()}; log:\n{string.Join("\n", File.ReadAllLines(Log.FilePath).TakeLast(15))}");
             Thread.Sleep(100);
         }
     }
@@ -84,7 +88,7 @@ internal sealed class WindowDriver : IDisposable
     public string Answer(Action<Form> fill, string? button = null, int seconds = 30)
     {
         Form? dialog = null;
-        Until(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form && f.Visible
+        Until(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form && !earlier.Contains(f) && f.Visible
             && f.DialogResult == DialogResult.None && (button == null || All<Button>(f).Any(b => b.Text == button))))) != null, "a dialog", seconds);
         return Ui(() => { string text = dialog!.Text + "\n" + string.Join("\n", Texts(dialog)); fill(dialog); return text; });
     }
@@ -99,6 +103,8 @@ internal sealed class WindowDriver : IDisposable
 
     public void Dispose()
     {
+        // A dialog the test left open would stay over the next test's window.
+        UiThread.Value.Invoke(() => { foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && !earlier.Contains(f)).ToArray()) dialog.Close(); });
         if (!form.IsDisposed) Close();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
         try { Directory.Delete(DataFolder, true); } catch (IOException) { }

@@ -59,7 +59,7 @@ public class WindowScanTests
                 boxes[0].Text = stock.WebUser;
                 boxes[1].Text = stock.WebPassword;
                 WindowDriver.Find<Button>(dialog, b => b.Text == "Save").PerformClick();
-            });
+            }, "Save");
             window.Until(() => window.Status == "Web login saved. Scan ranges again.", "the login saved");
             Scan(window, stock.Address);
             object device = window.Fleet[stock.Address];
@@ -67,7 +67,7 @@ public class WindowScanTests
             Assert.Equal("AML", WindowDriver.Property<FleetTelemetry>(device, "Live").ControlBoard);
 
             OpenWebLogin(window);
-            window.Answer(dialog => WindowDriver.Find<Button>(dialog, b => b.Text == "Remove login").PerformClick());
+            window.Answer(dialog => WindowDriver.Find<Button>(dialog, b => b.Text == "Remove login").PerformClick(), "Remove login");
             window.Until(() => window.Status == "Web login removed.", "the login removed");
             Assert.Null(StockWebCredentials.Load(stock.Address, WindowDriver.Property<string>(device, "Model")));
             Assert.Null(WindowDriver.Property<StockControllerReadStatus?>(window.Fleet[stock.Address], "BoardRead"));
