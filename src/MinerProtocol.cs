@@ -52,7 +52,9 @@ public static class MinerProtocol
             {
                 await client.ConnectAsync(address, Port);
                 NetworkStream stream = client.GetStream();
-                byte[] request = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { command }));
+                // Written by hand: the serializer's first use in a process can outlast the timeout,
+                // and the command names are plain words.
+                byte[] request = Encoding.UTF8.GetBytes("{\"command\":\"" + command + "\"}");
                 await stream.WriteAsync(request, 0, request.Length, deadline.Token);
                 using var reply = new MemoryStream();
                 byte[] buffer = new byte[8192];
