@@ -98,6 +98,9 @@ internal sealed class WindowDriver : IDisposable
         return Ui(() => { string text = dialog!.Text + "\n" + string.Join("\n", Texts(dialog)); fill(dialog); return text; });
     }
 
+    /// <summary>A dialog of this test's is still over the window.</summary>
+    public bool DialogOpen => Ui(() => Application.OpenForms.Cast<Form>().Any(f => f != form && !earlier.Contains(f) && f.Visible));
+
     public static IEnumerable<string> Texts(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c.Text }.Concat(Texts(c)));
 
     public static T Find<T>(Control parent, Func<T, bool>? where = null) where T : Control =>

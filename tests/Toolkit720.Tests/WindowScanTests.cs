@@ -93,6 +93,7 @@ public class WindowScanTests
             WindowDriver.Find<Button>(dialog, b => b.Text == "Save").PerformClick();
         }, "Save");
         window.Answer(dialog => WindowDriver.Find<Button>(dialog, b => b.Text == "Done").PerformClick(), "Done");
+        window.Until(() => window.Status == "Group “Site B” selected." && !window.DialogOpen, "the new group");
         window.Click("scan");
         window.Until(() => window.Status == "Scan did not start: Enable at least one range.", "the empty group refused");
 
@@ -104,6 +105,7 @@ public class WindowScanTests
             window.Field<DataGridView>("ranges").EditingControl!.Text = managed.Address;
             WindowDriver.Find<Button>(dialog, b => b.Text == "Done").PerformClick();
         });
+        window.Until(() => !window.DialogOpen, "the ranges dialog closed");
         Scan(window, managed.Address);
         Assert.True(window.Close());
         Assert.Equal([("Test", true), ("Site B", true)], FleetPreferences.Load().Select(g => (g.Name, g.Ranges.Any(r => r.Address == managed.Address))));
