@@ -14,9 +14,14 @@ internal sealed class WindowDriver : IDisposable
     {
         // A cold Mono process spends longer than the window's 1.1 s probe limit compiling the network
         // code on its first use; one read of a stand-in device through the same classes warms it.
+        // On the pool, so that no continuation waits for the test's own synchronization context.
         string warm = WindowJobsTests.Device("managed").Address;
-        using (var control = new DeviceControl()) control.IdentifyAsync(warm, CancellationToken.None).Wait();
-        MinerProtocol.ReadOnlyAsync(warm, 10_000, CancellationToken.None).Wait();
+        Task.Run(async () =>
+        {
+            using var control = new DeviceControl();
+            await control.IdentifyAsync(warm, CancellationToken.None);
+            await MinerProtocol.ReadOnlyAsync(warm, 10_000, CancellationToken.None);
+        }).Wait();
         Control marshal = null!;
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() => { marshal = new Control(); marshal.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
