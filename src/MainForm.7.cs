@@ -24,8 +24,6 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         public string StateText => Status switch {
             MonitorStatus.Offline => L("Нет связи"), MonitorStatus.Warning => Live.TempMax is >= 80 ? L("Перегрев") : Live.CurrentThs is 0 ? L("Нет хешрейта") : L("Стоит вент."),
             MonitorStatus.Running => L("В работе"), _ => L("Нет данных") };
-        /// <summary>Set when a known miner first stops answering; a reply clears it.</summary>
-        public DateTime? UnreachableAtUtc { get; init; }
         /// <summary>The miner runs the maker's firmware, identified by its stock target.</summary>
         public bool StockFirmware => StockTarget is not null;
     }
