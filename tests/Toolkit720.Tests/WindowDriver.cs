@@ -64,6 +64,14 @@ internal sealed class WindowDriver : IDisposable
     /// <summary>A private field of the window, by its name in the source.</summary>
     public T Field<T>(string name) => Ui(() => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!);
 
+    /// <summary>Runs on the window's thread through BeginInvoke; the task ends when the action has returned.</summary>
+    public Task Later(Action action)
+    {
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        form.BeginInvoke(() => { try { action(); done.SetResult(true); } catch (Exception error) { done.SetException(error); } });
+        return done.Task;
+    }
+
     /// <summary>Clicks without waiting, so that a dialog the click opens can be answered.</summary>
     public void Click(string button) => form.BeginInvoke(() => Field<Button>(button).PerformClick());
 

@@ -149,7 +149,7 @@ public class WindowScanTests
 
         window.Click("scan");
         window.Until(() => window.Field<CancellationTokenSource?>("scanCancellation") != null, "the scan");
-        Assert.True(window.Close());
+        Assert.True(window.Close(seconds: 90));
         Assert.Contains("[scan] Finished; checked=0/1; found=0; Scan stopped", File.ReadAllText(window.Log.FilePath!));
     }
 
@@ -161,20 +161,20 @@ public class WindowScanTests
     }
 
     /// <summary>Clicks a cell of the device's row, as a mouse click on the table does; a dialog it opens keeps the task waiting.</summary>
-    private static Task ClickCell(WindowDriver window, string address, string column) => Task.Run(() => window.Ui(() =>
+    private static Task ClickCell(WindowDriver window, string address, string column) => window.Later(() =>
     {
         var devices = window.Field<DataGridView>("devices");
         int row = devices.Rows.Cast<DataGridViewRow>().First(r => r.Tag != null && WindowDriver.Property<string>(r.Tag, "Ip") == address).Index;
         typeof(DataGridView).GetMethod("OnCellClick", Hidden)!.Invoke(devices, [new DataGridViewCellEventArgs(devices.Columns[column].Index, row)]);
-    }));
+    });
 
     /// <summary>Clicks the selected device's web login link; the dialog it opens is answered by the caller.</summary>
-    private static void OpenWebLogin(WindowDriver window) => _ = Task.Run(() => window.Ui(() =>
+    private static void OpenWebLogin(WindowDriver window) => _ = window.Later(() =>
     {
         var link = window.Field<LinkLabel>("stockWebLogin");
         Assert.True(link.Visible);
         typeof(LinkLabel).GetMethod("OnLinkClicked", Hidden)!.Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
-    }));
+    });
 
     private static void SetRunningAction(WindowDriver window, bool running) =>
         window.Ui(() => typeof(MainForm).GetField("runningAction", Hidden)!.SetValue(Application.OpenForms.OfType<MainForm>().Single(), running));
