@@ -85,10 +85,18 @@ public class WindowActionTests
 
     private static void Confirm(Form dialog) => WindowDriver.Find<Button>(dialog, button => button.DialogResult == DialogResult.OK).PerformClick();
 
-    /// <summary>Mono's file dialog takes a full path in its file name box.</summary>
+    /// <summary>
+    /// Mono's file dialog takes a full path in its file name box. It goes to the file's folder first: the
+    /// dialog refuses a file while the folder it shows (Desktop) does not exist, in a message box of its own.
+    /// </summary>
     private static void Open(Form dialog, string path)
     {
-        WindowDriver.Find<ComboBox>(dialog, box => box.Text.Length == 0 || box.Text.EndsWith(".gz") || box.Text.EndsWith(".zip")).Text = path;
-        WindowDriver.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Open").PerformClick();
+        ComboBox name = WindowDriver.Find<ComboBox>(dialog, box => box.Text.Length == 0 || box.Text.EndsWith(".gz") || box.Text.EndsWith(".zip"));
+        Button open = WindowDriver.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Open");
+        foreach (string entry in new[] { Path.GetDirectoryName(path)!, path })
+        {
+            name.Text = entry;
+            open.PerformClick();
+        }
     }
 }

@@ -24,10 +24,18 @@ internal sealed class WindowDriver : IDisposable
         }).Wait();
         Control marshal = null!;
         using var ready = new ManualResetEventSlim();
-        var thread = new Thread(() => { marshal = new Control(); marshal.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        Exception? failed = null;
+        var thread = new Thread(() =>
+        {
+            try { marshal = new Control(); marshal.CreateControl(); }
+            catch (Exception error) { failed = error; }
+            finally { ready.Set(); }
+            if (failed == null) Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
+        if (failed != null) throw new InvalidOperationException("the window thread did not start", failed);
         return marshal;
     });
     private readonly string? previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -57,20 +65,31 @@ internal sealed class WindowDriver : IDisposable
     public ToolkitLog Log { get; }
     public List<string> OpenedUrls { get; } = [];
 
-    /// <summary>Runs on the window's thread.</summary>
-    public T Ui<T>(Func<T> action) => (T)form.Invoke(action);
-    public void Ui(Action action) => form.Invoke(action);
+    /// <summary>
+    /// Runs on the window's thread. Fails rather than waits for ever when the action does not return,
+    /// as when a click in it opens a modal dialog of its own.
+    /// </summary>
+    public T Ui<T>(Func<T> action)
+    {
+        if (!form.InvokeRequired) return action();
+        Task<T> task = Later(action);
+        if (Task.WhenAny(task, Task.Delay(30_000)).Result != task)
+            throw new TimeoutException("the window's thread did not return within 30 s; open: " + string.Join(" | ", Application.OpenForms.Cast<Form>().Select(f => f.Text)));
+        return task.GetAwaiter().GetResult();
+    }
+    public void Ui(Action action) => Ui(() => { action(); return true; });
 
     /// <summary>A private field of the window, by its name in the source.</summary>
     public T Field<T>(string name) => Ui(() => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!);
 
     /// <summary>Runs on the window's thread through BeginInvoke; the task ends when the action has returned.</summary>
-    public Task Later(Action action)
+    public Task<T> Later<T>(Func<T> action)
     {
-        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        form.BeginInvoke(() => { try { action(); done.SetResult(true); } catch (Exception error) { done.SetException(error); } });
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        form.BeginInvoke(() => { try { done.SetResult(action()); } catch (Exception error) { done.SetException(error); } });
         return done.Task;
     }
+    public Task Later(Action action) => Later(() => { action(); return true; });
 
     /// <summary>Clicks without waiting, so that a dialog the click opens can be answered.</summary>
     public void Click(string button) => form.BeginInvoke(() => Field<Button>(button).PerformClick());
