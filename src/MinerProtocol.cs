@@ -50,7 +50,11 @@ public static class MinerProtocol
         {
             try
             {
-                await client.ConnectAsync(address, Port);
+                // Mono leaves a connect pending for good once its socket is closed, so the deadline ends the wait.
+                Task connect = client.ConnectAsync(address, Port);
+                if (await Task.WhenAny(connect, Task.Delay(Timeout.Infinite, deadline.Token)) != connect)
+                    throw new OperationCanceledException(deadline.Token);
+                await connect;
                 NetworkStream stream = client.GetStream();
                 // Written by hand: the serializer's first use in a process can outlast the timeout,
                 // and the command names are plain words.

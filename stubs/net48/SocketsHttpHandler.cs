@@ -59,7 +59,17 @@ public sealed class SocketsHttpHandler : DelegatingHandler
     private async Task<HttpResponseMessage> SendOnceAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         if (ConnectTimeout != Timeout.InfiniteTimeSpan) await ConnectAsync(request.RequestUri!, cancellationToken);
-        return await base.SendAsync(request, cancellationToken);
+        Task<HttpResponseMessage> send = base.SendAsync(request, cancellationToken);
+        await WithinAsync(send, cancellationToken);
+        return send.Result;
+    }
+
+    /// <summary>Mono leaves a connect pending for good once its socket is closed, so the token also ends the wait.</summary>
+    private static async Task WithinAsync(Task work, CancellationToken cancellationToken)
+    {
+        if (await Task.WhenAny(work, Task.Delay(Timeout.Infinite, cancellationToken)) != work)
+            throw new OperationCanceledException(cancellationToken);
+        await work;
     }
 
     /// <summary>
@@ -73,7 +83,7 @@ public sealed class SocketsHttpHandler : DelegatingHandler
         deadline.CancelAfter(ConnectTimeout);
         using (deadline.Token.Register(client.Close))
         {
-            try { await client.ConnectAsync(uri.Host, uri.Port); }
+            try { await WithinAsync(client.ConnectAsync(uri.Host, uri.Port), deadline.Token); }
             catch (Exception error) when (deadline.IsCancellationRequested)
             {
                 cancellationToken.ThrowIfCancellationRequested();

@@ -28,6 +28,14 @@ public class DeviceLayerTests
         string silent = AsicStandIn.Find("silent").Address;
         Assert.Null(await control.IdentifyAsync(silent, Within(10)));
         Assert.Null(await MinerProtocol.ReadOnlyAsync(silent, 1100, Within(10)));
+        // A cancelled scan ends its probes at once, also those cancelled while they connect.
+        for (int attempt = 0; attempt < 20; attempt++)
+        {
+            using var cancel = new CancellationTokenSource();
+            Task probes = Task.WhenAll(control.IdentifyAsync(silent, cancel.Token), MinerProtocol.ReadOnlyAsync(silent, 1100, cancel.Token));
+            cancel.Cancel();
+            Assert.Same(probes, await Task.WhenAny(probes, Task.Delay(3000)));
+        }
     }
 
     [Fact]
