@@ -12,8 +12,8 @@ public class WindowActionTests
         using var window = Scanned(first.Address, second.Address);
         // The 15 s refresh would mark a restarting device offline, which disables the commands.
         window.Ui(() => window.Field<System.Windows.Forms.Timer>("refreshTimer").Stop());
-        window.ClickCell(first.Address, 0);
-        window.ClickCell(second.Address, 0);
+        window.ClickCell(first.Address, "Checked").Wait();
+        window.ClickCell(second.Address, "Checked").Wait();
         void Run(string button, string password, string title, int accepted, string answer)
         {
             window.Click(button);
@@ -41,7 +41,7 @@ public class WindowActionTests
         try
         {
             using var window = Scanned(stock.Address);
-            window.ClickCell(stock.Address, 2);
+            window.ClickCell(stock.Address, "Status").Wait();
             window.Click("install");
             window.Answer(dialog => Open(dialog, archive));
             window.Answer(dialog => { WindowDriver.Find<TextBox>(dialog).Text = "vnishnet-s19kpro-aml-nand-v1.2.6-install.tar.gz"; Confirm(dialog); });
@@ -62,7 +62,7 @@ public class WindowActionTests
     {
         AsicStandIn managed = Window("window-25");
         using var window = Scanned(managed.Address);
-        window.ClickCell(managed.Address, 2);
+        window.ClickCell(managed.Address, "Status").Wait();
         window.Click("remove");
         window.Answer(dialog => { WindowDriver.Find<TextBox>(dialog, box => box.UseSystemPasswordChar).Text = managed.Password; Confirm(dialog); });
         window.Until(() => window.Status == T("По этому IP отвечает заводская Bitmain S19k Pro (проверка после перезапуска)."), "the readback", 120);
@@ -78,8 +78,7 @@ public class WindowActionTests
     private static WindowDriver Scanned(params string[] addresses)
     {
         var window = new WindowDriver(addresses);
-        window.Click("scan");
-        window.Until(() => addresses.All(window.Fleet.ContainsKey) && window.Field<CancellationTokenSource?>("scanCancellation") == null, "the scan");
+        window.Scan(addresses);
         return window;
     }
 

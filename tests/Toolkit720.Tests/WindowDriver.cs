@@ -150,13 +150,21 @@ internal sealed class WindowDriver : IDisposable
         try { Directory.Delete(DataFolder, true); } catch (IOException) { }
     }
 
-    /// <summary>Clicks a cell of the device grid in the row of an address (column 0 holds the check box).</summary>
-    public void ClickCell(string ip, int column) => Ui(() =>
+    /// <summary>Clicks a cell of the device's row, as a mouse click on the table does; a dialog it opens keeps the task waiting.</summary>
+    public Task ClickCell(string ip, string column) => Later(() =>
     {
         var grid = Field<DataGridView>("devices");
-        int row = grid.Rows.Cast<DataGridViewRow>().Single(r => Property<string>(r.Tag!, "Ip") == ip).Index;
-        typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(grid, [new DataGridViewCellEventArgs(column, row)]);
+        int row = grid.Rows.Cast<DataGridViewRow>().First(r => r.Tag != null && Property<string>(r.Tag, "Ip") == ip).Index;
+        typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(grid, [new DataGridViewCellEventArgs(grid.Columns[column].Index, row)]);
     });
+
+    /// <summary>Scans the window's ranges and waits for the scan to end with each address in the fleet.</summary>
+    public void Scan(params string[] addresses)
+    {
+        Click("scan");
+        Until(() => Field<CancellationTokenSource?>("scanCancellation") != null || Status.StartsWith("Scan complete"), "the scan to start");
+        Until(() => Field<CancellationTokenSource?>("scanCancellation") == null && addresses.All(Fleet.ContainsKey), "the scan");
+    }
 
     /// <summary>Asks the window to close, as its close box does; true once it has closed.</summary>
     public bool Close(int seconds = 30)

@@ -8,9 +8,7 @@ public class WindowJobsTests
     {
         AsicStandIn managed = Device("managed"), stock = Device("stock");
         using var window = new WindowDriver($"{managed.Address}-{stock.Address}");
-        window.Click("scan");
-        window.Until(() => window.Fleet.ContainsKey(managed.Address) && window.Fleet.ContainsKey(stock.Address)
-            && window.Field<CancellationTokenSource?>("scanCancellation") == null, "the scan");
+        window.Scan(managed.Address, stock.Address);
         object device = window.Fleet[managed.Address];
         Assert.Equal("Antminer S19k Pro", WindowDriver.Property<string>(device, "Model"));
         Assert.NotNull(WindowDriver.Property<FleetTelemetry>(device, "Live").CurrentThs);

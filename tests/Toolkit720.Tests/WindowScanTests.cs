@@ -27,8 +27,7 @@ public class WindowScanTests
     {
         AsicStandIn device = WindowJobsTests.Device("managed");
         using var window = new WindowDriver(device.Address);
-        window.Click("scan");
-        window.Until(() => window.Fleet.ContainsKey(device.Address) && window.Field<CancellationTokenSource?>("scanCancellation") == null, "the scan");
+        window.Scan(device.Address);
         using (var control = new DeviceControl())
             Assert.True((await control.ExecuteAsync(device.Address, DeviceAction.Reboot, device.Password, null, false, CancellationToken.None)).Accepted);
         // The device stays silent for a few seconds after the reboot; the refresh timer's tick comes now.
@@ -49,9 +48,9 @@ public class WindowScanTests
         try
         {
             using var window = new WindowDriver(stock.Address);
-            Scan(window, stock.Address);
+            window.Scan(stock.Address);
             Assert.Null(WindowDriver.Property<FleetTelemetry>(window.Fleet[stock.Address], "Live").ControlBoard);
-            ClickCell(window, stock.Address, "Model").Wait();
+            window.ClickCell(stock.Address, "Model").Wait();
             OpenWebLogin(window);
             window.Answer(dialog =>
             {
@@ -61,7 +60,7 @@ public class WindowScanTests
                 WindowDriver.Find<Button>(dialog, b => b.Text == "Save").PerformClick();
             }, "Save");
             window.Until(() => window.Status == "Web login saved. Scan ranges again.", "the login saved");
-            Scan(window, stock.Address);
+            window.Scan(stock.Address);
             object device = window.Fleet[stock.Address];
             Assert.Equal(StockControllerReadStatus.Read, WindowDriver.Property<StockControllerReadStatus?>(device, "BoardRead"));
             Assert.Equal("AML", WindowDriver.Property<FleetTelemetry>(device, "Live").ControlBoard);
@@ -106,7 +105,7 @@ public class WindowScanTests
             WindowDriver.Find<Button>(dialog, b => b.Text == "Done").PerformClick();
         });
         window.Until(() => !window.DialogOpen, "the ranges dialog closed");
-        Scan(window, managed.Address);
+        window.Scan(managed.Address);
         Assert.True(window.Close());
         Assert.Equal([("Test", true), ("Site B", true)], FleetPreferences.Load().Select(g => (g.Name, g.Ranges.Any(r => r.Address == managed.Address))));
     }
@@ -116,16 +115,15 @@ public class WindowScanTests
     {
         AsicStandIn managed = WindowJobsTests.Device("managed"), hydro = WindowJobsTests.Device("hydro");
         using var window = new WindowDriver(managed.Address, hydro.Address);
-        window.Click("scan");
-        window.Until(() => window.Fleet.Count == 2 && window.Field<CancellationTokenSource?>("scanCancellation") == null, "the scan");
-        ClickCell(window, managed.Address, "Ip").Wait();
+        window.Scan(managed.Address, hydro.Address);
+        window.ClickCell(managed.Address, "Ip").Wait();
         Assert.Equal([$"http://{managed.Address}/"], window.OpenedUrls);
 
         // A wrong unlock password opens the panel for viewing only; the right one pairs it.
         foreach (var password in new[] { "not-" + hydro.Password, hydro.Password })
         {
             int opened = window.OpenedUrls.Count;
-            ClickCell(window, hydro.Address, "Ip");
+            window.ClickCell(hydro.Address, "Ip");
             window.Answer(dialog =>
             {
                 WindowDriver.Find<TextBox>(dialog, box => box.UseSystemPasswordChar).Text = password;
@@ -152,21 +150,6 @@ public class WindowScanTests
         Assert.True(window.Close(seconds: 90));
         Assert.Contains("[scan] Finished; checked=0/1; found=0; Scan stopped", File.ReadAllText(window.Log.FilePath!));
     }
-
-    private static void Scan(WindowDriver window, string address)
-    {
-        window.Click("scan");
-        window.Until(() => window.Field<CancellationTokenSource?>("scanCancellation") != null || window.Status.StartsWith("Scan complete"), "the scan to start");
-        window.Until(() => window.Field<CancellationTokenSource?>("scanCancellation") == null && window.Fleet.ContainsKey(address), "the scan");
-    }
-
-    /// <summary>Clicks a cell of the device's row, as a mouse click on the table does; a dialog it opens keeps the task waiting.</summary>
-    private static Task ClickCell(WindowDriver window, string address, string column) => window.Later(() =>
-    {
-        var devices = window.Field<DataGridView>("devices");
-        int row = devices.Rows.Cast<DataGridViewRow>().First(r => r.Tag != null && WindowDriver.Property<string>(r.Tag, "Ip") == address).Index;
-        typeof(DataGridView).GetMethod("OnCellClick", Hidden)!.Invoke(devices, [new DataGridViewCellEventArgs(devices.Columns[column].Index, row)]);
-    });
 
     /// <summary>Clicks the selected device's web login link; the dialog it opens is answered by the caller.</summary>
     private static void OpenWebLogin(WindowDriver window) => _ = window.Later(() =>
