@@ -147,7 +147,7 @@ public class WindowScanTests
 
         window.Click("scan");
         window.Until(() => window.Field<CancellationTokenSource?>("scanCancellation") != null, "the scan");
-        Assert.True(window.Close(seconds: 90));
+        Assert.True(window.Close());
         Assert.Contains("[scan] Finished; checked=0/1; found=0; Scan stopped", File.ReadAllText(window.Log.FilePath!));
     }
 
