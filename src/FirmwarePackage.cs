@@ -32,7 +32,7 @@ public sealed record PreparedInstall(string Folder, string FileName, string Buil
 }
 
 public sealed class FirmwareArchiveNameRequiredException(bool firstInstall)
-    : IOException(ToolkitLanguage.T("Формат архива распознан, но по содержимому нельзя определить его имя для установки или обновления."))
+    : IOException("Provide the firmware archive path on the command line.")
 {
     /// <summary>
     /// Tells the handler which kind of install needed the archive.

@@ -350,7 +350,6 @@ internal sealed partial class MainForm : Form
         return panel;
     }
 
-
     private void ChangeLanguage(string code)
     {
         if (code == ToolkitLanguage.CurrentCode) return;
@@ -388,13 +387,6 @@ internal sealed partial class MainForm : Form
     private void UpdateMonitoringTheme() => SetTheme(darkTheme);
 
     /// <summary>Shows the results a running scan or refresh has taken in so far.</summary>
-    private void RefreshMonitoringSummary(int active)
-    {
-        ApplyFilters();
-        RefreshMonitoringSummary();
-        monitorProgress.Value = Math.Min(active, monitorProgress.Maximum);
-    }
-
     private void ShowMonitorProgress(string format, int done, int total, int found)
     {
         monitorProgress.Value = 0;

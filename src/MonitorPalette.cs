@@ -89,8 +89,6 @@ sealed record MonitorPalette(
     /// The arguments are positional and must follow the record's parameter order. Moving one of
     /// them silently swaps two roles.
     /// </summary>
-    public static MonitorPalette Get(bool dark) => dark ? Dark : Light;
-
     public static MonitorPalette Light { get; } = new(
         FromHex(0xf6f8fd), Color.White, FromHex(0xf4f7fc), FromHex(0xd9e2f0),
         FromHex(0x1b2940), FromHex(0x4d5f79), FromHex(0x2457d3), FromHex(0xedf3ff),
@@ -102,4 +100,6 @@ sealed record MonitorPalette(
         FromHex(0xebf3ff), FromHex(0xadbed4), FromHex(0x76c7ff), FromHex(0x233650),
         FromHex(0x5bd2a0), FromHex(0xffd17a), FromHex(0xff879f), FromHex(0xacb9cf),
         FromHex(0x273e58), FromHex(0x141f2e), FromHex(0xebf3ff), FromHex(0x76c7ff), FromHex(0x102033), FromHex(0x617899));
+
+    public static MonitorPalette Get(bool dark) => dark ? Dark : Light;
 }

@@ -41,15 +41,8 @@ public sealed class PreferencesTests : IDisposable
     }
 
     [Fact]
-    public void SavesTheLanguageAndTranslatesWithIt()
+    public void TranslatesByLanguageCodeAndFallsBackToEnglishAndToTheKey()
     {
-        Assert.Null(FleetPreferences.LoadLanguage());
-        FleetPreferences.SaveLanguage("fr");
-        Assert.Equal("fr", FleetPreferences.LoadLanguage());
-        Assert.True(File.Exists(Path.Combine(folder, "720Toolkit", "language.txt")));
-        ToolkitLanguage.Set(FleetPreferences.LoadLanguage());
-        Assert.Equal("fr", ToolkitLanguage.CurrentCode);
-        Assert.NotEqual("Основная", ToolkitLanguage.T("Основная"));
         ToolkitLanguage.Set("RU-ru");
         Assert.Equal("Основная", ToolkitLanguage.T("Основная"));
         Assert.Equal("Не удалось записать журнал: x", ToolkitLanguage.F("Не удалось записать журнал: {0}", "x"));

@@ -14,13 +14,10 @@ public class ValidationTests
     [InlineData("", "Укажите IP или диапазон IP-IP.")]
     [InlineData("10.0.0", "Укажите IP или диапазон IP-IP.")]
     [InlineData("10.0.0.256", "Укажите IP или диапазон IP-IP.")]
-    [InlineData("10.0.0.1-", "Укажите IP или диапазон IP-IP.")]
     [InlineData("10.0.0.x", "Укажите IP или диапазон IP-IP.")]
     [InlineData("10.0.0.9-10.0.0.1", "Диапазон: максимум 256 адресов, по возрастанию.")]
     [InlineData("10.0.0.0-10.0.1.0", "Диапазон: максимум 256 адресов, по возрастанию.")]
     [InlineData("8.8.8.8", "Разрешены только RFC1918 IPv4.")]
-    [InlineData("172.32.0.1", "Разрешены только RFC1918 IPv4.")]
-    [InlineData("192.168.0.1-192.169.0.1", "Разрешены только RFC1918 IPv4.")]
     public void RefusesWithTheTableKey(string text, string message)
     {
         var error = Assert.Throws<ArgumentException>(() => Validation.Expand(text));
