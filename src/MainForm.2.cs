@@ -202,7 +202,7 @@ internal sealed partial class MainForm : Form
   }
   void EditScope()
   {
-    using Form editor = CreateMonitorDialog("rangesDialog", F("720 — диапазоны · {0}", groups[activeGroup].Name));
+    using Form editor = CreateMonitorDialog("rangesDialog", F("drasato — диапазоны · {0}", groups[activeGroup].Name));
     editor.AutoSize = false;
     editor.ClientSize = new Size(560, 360);
     TableLayoutPanel layout = new() { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(12) };

@@ -149,9 +149,13 @@ sealed partial class MainForm : Form
     // Демо и smoke-проверки не уходят во внешний браузер: подмена в конструкторе.
     static void OpenDefaultBrowser(string url)
     {
-        var start = new ProcessStartInfo(url) { UseShellExecute = true };
+        var start = Shell(url);
         System.Diagnostics.Process.Start(start)?.Dispose();
     }
+
+    // Mono's shell execute finds xdg-open but never starts it, so off Windows it is started directly.
+    static ProcessStartInfo Shell(string target) => OperatingSystem.IsWindows()
+        ? new(target) { UseShellExecute = true } : new("xdg-open", "\"" + target + "\"") { UseShellExecute = false };
 
     void OpenDashboard(FleetDevice? target)
     {
@@ -378,8 +382,7 @@ sealed partial class MainForm : Form
             // Without a log instance, the default log directory is opened instead.
             var directory = log is null ? ToolkitLog.DirectoryPath : Path.GetDirectoryName(log.FilePath)!;
             Directory.CreateDirectory(directory);
-            using var process = System.Diagnostics.Process.Start(new ProcessStartInfo(directory)
-            { UseShellExecute = true });
+            using var process = System.Diagnostics.Process.Start(Shell(directory));
         }
         catch (Exception exception) when (exception is Win32Exception or IOException or
             UnauthorizedAccessException)

@@ -199,11 +199,11 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             log?.Write("component", $"Download failed: {error.GetType().Name}: {error.Message}");
             using var dialog = new OpenFileDialog
             {
-                Title = L("720 — выберите оригинальный ZIP HashCore Toolkit 1.7.5 для Windows"),
+                Title = L("drasato — выберите оригинальный ZIP HashCore Toolkit 1.7.5 для Windows"),
                 Filter = L("Переносимый ZIP (*.zip)|*.zip"), CheckFileExists = true, RestoreDirectory = true
             };
             if (MessageBox.Show(this, L("Не удалось загрузить официальный модуль прошивки. Указать уже скачанный ZIP Windows Portable 1.7.5?"),
-                L("720 — модуль прошивки"), MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes ||
+                L("drasato — модуль прошивки"), MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes ||
                 dialog.ShowDialog(this) != DialogResult.OK)
                 return false;
             await HashCoreControl.ImportPackageAsync(dialog.FileName, ct);

@@ -4,7 +4,9 @@
 // rows by SortCompare, lets Mono's Sort record the column, order and glyph on the emptied grid,
 // and puts the rows back in that order. Mono's header cells also take no font from the grid when
 // their style names none, and then fail to paint; they are given the grid's font, and so is the
-// default cell style, whose font Mono's mouse click measures a cell's text with.
+// default cell style, whose font Mono's mouse click measures a cell's text with. Mono draws a text
+// cell's line only when it fits whole, and measures CJK text by its taller fallback font, so that in
+// Chinese a row of the font's height showed blank Status and Uptime cells; such a line is drawn here.
 using System.ComponentModel;
 
 namespace Toolkit720;
@@ -15,6 +17,17 @@ internal sealed class SortCompareDataGridView : DataGridView
     {
         e.CellStyle.Font ??= Font;
         base.OnCellPainting(e);
+        if (e.Handled || e.RowIndex < 0 || e.FormattedValue is not string text || this[e.ColumnIndex, e.RowIndex] is not DataGridViewTextBoxCell
+            || TextRenderer.MeasureText(text, e.CellStyle.Font).Height <= e.CellBounds.Height - e.CellStyle.Padding.Vertical - 4)
+            return;
+        e.Paint(e.ClipBounds, e.PaintParts & ~DataGridViewPaintParts.ContentForeground);
+        int alignment = (int)e.CellStyle.Alignment;
+        var flags = TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter
+            | ((alignment & 0x444) != 0 ? TextFormatFlags.Right : (alignment & 0x222) != 0 ? TextFormatFlags.HorizontalCenter : 0);
+        var bounds = new Rectangle(e.CellBounds.X + e.CellStyle.Padding.Left, e.CellBounds.Y, e.CellBounds.Width - e.CellStyle.Padding.Horizontal - 2, e.CellBounds.Height - 1);
+        bool selected = (e.State & DataGridViewElementStates.Selected) != 0;
+        TextRenderer.DrawText(e.Graphics, text, e.CellStyle.Font, bounds, selected ? e.CellStyle.SelectionForeColor : e.CellStyle.ForeColor, flags);
+        e.Handled = true;
     }
 
     protected override void OnMouseClick(MouseEventArgs e)

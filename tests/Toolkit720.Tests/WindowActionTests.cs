@@ -48,7 +48,7 @@ public class WindowActionTests
             string confirmation = window.Answer(dialog => { WindowDriver.Find<CheckBox>(dialog).Checked = true; Confirm(dialog); });
             Assert.Contains("1.2.6", confirmation);
             string question = window.Answer(dialog => WindowDriver.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Yes").PerformClick());
-            Assert.StartsWith(T("720 — модуль прошивки"), question);
+            Assert.StartsWith("drasato — Firmware module", question);
             window.Answer(dialog => Open(dialog, module));
             window.Until(() => !window.Field<bool>("runningAction") && window.Status.StartsWith(F("Запись не началась: {0}", "")), "the refusal");
             Assert.Equal(F("Запись не началась: {0}", T("Выберите исходный HashCore Toolkit 1.7.5 Windows Portable ZIP. Файл не совпадает с официальным архивом.")), window.Status);

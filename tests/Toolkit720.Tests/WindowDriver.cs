@@ -39,6 +39,7 @@ internal sealed class WindowDriver : IDisposable
         return marshal;
     });
     private readonly string? previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string? previousPath = Environment.GetEnvironmentVariable("PATH");
     private MainForm form = null!;
     private Form[] earlier = [];
 
@@ -50,11 +51,16 @@ internal sealed class WindowDriver : IDisposable
         if (ranges.Length > 0)
             FleetPreferences.Save([new FleetGroup("Test", [.. ranges.Select(range => new ScanRange(true, range))])]);
         Log = ToolkitLog.Open(ToolkitLog.DirectoryPath, out _)!;
+        // An xdg-open first on the PATH that records what the window hands it, one line each.
+        string bin = Directory.CreateDirectory(Path.Combine(DataFolder, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nprintf '%s\\n' \"$1\" >> '{Path.Combine(DataFolder, "opened")}'\n");
+        System.Diagnostics.Process.Start("chmod", $"+x '{Path.Combine(bin, "xdg-open")}'")!.WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + previousPath);
         using var shown = new ManualResetEventSlim();
         UiThread.Value.Invoke(() =>
         {
             earlier = [.. Application.OpenForms.Cast<Form>()];
-            form = new MainForm(false, false, OpenedUrls.Add, false, Log, null);
+            form = new MainForm(false, false, null, false, Log, null);
             form.Shown += (_, _) => shown.Set();
             form.Show();
         });
@@ -63,7 +69,8 @@ internal sealed class WindowDriver : IDisposable
 
     public string DataFolder { get; }
     public ToolkitLog Log { get; }
-    public List<string> OpenedUrls { get; } = [];
+    /// <summary>What the window handed xdg-open, in order.</summary>
+    public string[] Opened => File.Exists(Path.Combine(DataFolder, "opened")) ? File.ReadAllLines(Path.Combine(DataFolder, "opened")) : [];
 
     /// <summary>
     /// Runs on the window's thread. Fails rather than waits for ever when the action does not return,
@@ -105,14 +112,12 @@ internal sealed class WindowDriver : IDisposable
 
     public static T Property<T>(object record, string name) => (T)record.GetType().GetProperty(name)!.GetValue(record)!;
 
-    static string Pool() { ThreadPool.GetAvailableThreads(out int w, out int c); ThreadPool.GetMaxThreads(out int mw, out int mc); return $"busy workers {mw - w}, io {mc - c}"; }
-
     public void Until(Func<bool> condition, string what, int seconds = 60)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
-            Assert.True(DateTime.UtcNow < deadline, $"timed out waiting for {what}; status: {Status}; {Pool()}; log:\n{string.Join("\n", File.ReadAllLines(Log.FilePath).TakeLast(15))}");
+            Assert.True(DateTime.UtcNow < deadline, $"timed out waiting for {what}; status: {Status}; log:\n{string.Join("\n", File.ReadAllLines(Log.FilePath).TakeLast(15))}");
             Thread.Sleep(100);
         }
     }
@@ -147,6 +152,7 @@ internal sealed class WindowDriver : IDisposable
         UiThread.Value.Invoke(() => { foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && !earlier.Contains(f)).ToArray()) dialog.Close(); });
         if (!form.IsDisposed) Close();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+        Environment.SetEnvironmentVariable("PATH", previousPath);
         try { Directory.Delete(DataFolder, true); } catch (IOException) { }
     }
 

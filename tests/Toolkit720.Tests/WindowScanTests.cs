@@ -84,7 +84,7 @@ public class WindowScanTests
         AsicStandIn managed = WindowJobsTests.Device("managed");
         using var window = new WindowDriver(managed.Address);
         window.Click("scope");
-        window.Answer(_ => { });
+        Assert.StartsWith("drasato — Ranges · Test", window.Answer(_ => { }));
         window.Click("createGroup");
         window.Answer(dialog =>
         {
@@ -117,23 +117,24 @@ public class WindowScanTests
         using var window = new WindowDriver(managed.Address, hydro.Address);
         window.Scan(managed.Address, hydro.Address);
         window.ClickCell(managed.Address, "Ip").Wait();
-        Assert.Equal([$"http://{managed.Address}/"], window.OpenedUrls);
+        window.Until(() => window.Opened.Length == 1, "the dashboard");
+        Assert.Equal($"http://{managed.Address}/", window.Opened[0]);
 
         // A wrong unlock password opens the panel for viewing only; the right one pairs it.
         foreach (var password in new[] { "not-" + hydro.Password, hydro.Password })
         {
-            int opened = window.OpenedUrls.Count;
+            int opened = window.Opened.Length;
             window.ClickCell(hydro.Address, "Ip");
             window.Answer(dialog =>
             {
                 WindowDriver.Find<TextBox>(dialog, box => box.UseSystemPasswordChar).Text = password;
                 WindowDriver.Find<Button>(dialog, b => b.Text == "Run").PerformClick();
             });
-            window.Until(() => window.OpenedUrls.Count > opened, "the panel");
+            window.Until(() => window.Opened.Length > opened, "the panel");
         }
-        Assert.Equal($"http://{hydro.Address}/", window.OpenedUrls[1]);
+        Assert.Equal($"http://{hydro.Address}/", window.Opened[1]);
         Assert.Equal("The Hydro dashboard opened in view mode; settings access could not be verified.", window.Status);
-        Assert.Matches($"^http://{hydro.Address.Replace(".", "\\.")}/#drasato-pair=[0-9a-f]{{64}}$", window.OpenedUrls[2]);
+        Assert.Matches($"^http://{hydro.Address.Replace(".", "\\.")}/#drasato-pair=[0-9a-f]{{64}}$", window.Opened[2]);
     }
 
     [Fact]
