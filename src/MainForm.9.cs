@@ -386,7 +386,6 @@ internal sealed partial class MainForm : Form
     /// <summary>Restyles the window once its controls exist, and again when the DPI changes.</summary>
     private void UpdateMonitoringTheme() => SetTheme(darkTheme);
 
-    /// <summary>Shows the results a running scan or refresh has taken in so far.</summary>
     private void ShowMonitorProgress(string format, int done, int total, int found)
     {
         monitorProgress.Value = 0;

@@ -21,9 +21,10 @@ internal sealed class SortCompareDataGridView : DataGridView
             || TextRenderer.MeasureText(text, e.CellStyle.Font).Height <= e.CellBounds.Height - e.CellStyle.Padding.Vertical - 4)
             return;
         e.Paint(e.ClipBounds, e.PaintParts & ~DataGridViewPaintParts.ContentForeground);
-        int alignment = (int)e.CellStyle.Alignment;
+        DataGridViewContentAlignment alignment = e.CellStyle.Alignment;
         var flags = TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter
-            | ((alignment & 0x444) != 0 ? TextFormatFlags.Right : (alignment & 0x222) != 0 ? TextFormatFlags.HorizontalCenter : 0);
+            | ((alignment & (DataGridViewContentAlignment.TopRight | DataGridViewContentAlignment.MiddleRight | DataGridViewContentAlignment.BottomRight)) != 0 ? TextFormatFlags.Right
+            : (alignment & (DataGridViewContentAlignment.TopCenter | DataGridViewContentAlignment.MiddleCenter | DataGridViewContentAlignment.BottomCenter)) != 0 ? TextFormatFlags.HorizontalCenter : 0);
         var bounds = new Rectangle(e.CellBounds.X + e.CellStyle.Padding.Left, e.CellBounds.Y, e.CellBounds.Width - e.CellStyle.Padding.Horizontal - 2, e.CellBounds.Height - 1);
         bool selected = (e.State & DataGridViewElementStates.Selected) != 0;
         TextRenderer.DrawText(e.Graphics, text, e.CellStyle.Font, bounds, selected ? e.CellStyle.SelectionForeColor : e.CellStyle.ForeColor, flags);

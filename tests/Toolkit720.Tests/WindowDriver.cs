@@ -52,9 +52,9 @@ internal sealed class WindowDriver : IDisposable
             FleetPreferences.Save([new FleetGroup("Test", [.. ranges.Select(range => new ScanRange(true, range))])]);
         Log = ToolkitLog.Open(ToolkitLog.DirectoryPath, out _)!;
         // An xdg-open first on the PATH that records what the window hands it, one line each.
-        string bin = Directory.CreateDirectory(Path.Combine(DataFolder, "bin")).FullName;
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nprintf '%s\\n' \"$1\" >> '{Path.Combine(DataFolder, "opened")}'\n");
-        System.Diagnostics.Process.Start("chmod", $"+x '{Path.Combine(bin, "xdg-open")}'")!.WaitForExit();
+        string bin = Directory.CreateDirectory(Path.Combine(DataFolder, "bin")).FullName, script = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(script, $"#!/bin/sh\nprintf '%s\\n' \"$1\" >> '{OpenedFile}'\n");
+        System.Diagnostics.Process.Start("chmod", $"+x '{script}'")!.WaitForExit();
         Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + previousPath);
         using var shown = new ManualResetEventSlim();
         UiThread.Value.Invoke(() =>
@@ -70,7 +70,8 @@ internal sealed class WindowDriver : IDisposable
     public string DataFolder { get; }
     public ToolkitLog Log { get; }
     /// <summary>What the window handed xdg-open, in order.</summary>
-    public string[] Opened => File.Exists(Path.Combine(DataFolder, "opened")) ? File.ReadAllLines(Path.Combine(DataFolder, "opened")) : [];
+    public string[] Opened => File.Exists(OpenedFile) ? File.ReadAllLines(OpenedFile) : [];
+    private string OpenedFile => Path.Combine(DataFolder, "opened");
 
     /// <summary>
     /// Runs on the window's thread. Fails rather than waits for ever when the action does not return,
@@ -80,7 +81,7 @@ internal sealed class WindowDriver : IDisposable
     {
         if (!form.InvokeRequired) return action();
         Task<T> task = Later(action);
-        if (Task.WhenAny(task, Task.Delay(30_000)).Result != task)
+        if (!((IAsyncResult)task).AsyncWaitHandle.WaitOne(30_000))
             throw new TimeoutException("the window's thread did not return within 30 s; open: " + string.Join(" | ", Application.OpenForms.Cast<Form>().Select(f => f.Text)));
         return task.GetAwaiter().GetResult();
     }
