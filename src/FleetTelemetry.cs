@@ -35,7 +35,7 @@ public sealed record FleetTelemetry
 
     public static string ShortModel(string? model)
     {
-        var trimmed = model!.Trim();
+        var trimmed = model?.Trim() ?? "";
         // Strips any run of leading "bitmain"/"antminer" prefixes that are followed by a separator
         // or directly by a model code, e.g. "Bitmain Antminer S21" or "AntminerS19" become "S21"
         // or "S19".

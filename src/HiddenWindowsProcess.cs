@@ -109,7 +109,7 @@ sealed class HiddenWindowsProcess : WaitHandle
             // CreateProcessW may write into the command-line buffer, which is why it is a
             // StringBuilder rather than a string.
             if (!CreateProcess(start.FileName, commandLine, 0, 0, false, 0, 0,
-                start.WorkingDirectory, ref startup, out ProcessInformation process))
+                string.IsNullOrEmpty(start.WorkingDirectory) ? null : start.WorkingDirectory, ref startup, out ProcessInformation process))
             {
                 throw new Win32Exception();
             }

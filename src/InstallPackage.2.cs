@@ -104,9 +104,9 @@ public static partial class InstallPackage
         FirmwarePackage? derived = null;
         if (info is not null)
         {
-            if (!info.Model.Equals("s19kpro", StringComparison.OrdinalIgnoreCase) ||
-                !info.Platform.Equals("aml", StringComparison.OrdinalIgnoreCase) ||
-                !info.InstallType.Equals("nand", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(info.Model, "s19kpro", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(info.Platform, "aml", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(info.InstallType, "nand", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Данные внутри архива указывают, что он не предназначен для S19k Pro AML / NAND.");
             var canonical = $"{info.Build}-s19kpro-aml-nand-v{info.Version}-install.tar.gz".ToLowerInvariant();
             // Rejects builds or versions that contain path separators, since the name later

@@ -309,9 +309,9 @@ public static partial class InstallPackage
         FirmwarePackage? fromInfo = null;
         if (info is not null)
         {
-            if (!info.Model.Equals("s19kpro", StringComparison.OrdinalIgnoreCase) ||
-                !info.Platform.Equals("aml", StringComparison.OrdinalIgnoreCase) ||
-                !info.InstallType.Equals("nand", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(info.Model, "s19kpro", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(info.Platform, "aml", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(info.InstallType, "nand", StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException(ToolkitLanguage.T("Данные внутри архива указывают, что он не предназначен для S19k Pro AML / NAND."));
             }

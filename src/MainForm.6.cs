@@ -493,11 +493,19 @@ internal sealed partial class MainForm : Form
         var impact = L("ASIC перезапустится с заводской прошивкой Bitmain. Текущие настройки могут быть потеряны.");
         // Every restore sends the device's password, directly or through HashCore, so it is asked
         // and passed on.
-        if (ConfirmAction(new[] { target }, ActionTitle(DeviceAction.RestoreStock), impact,
-                true, false) is
-            { } confirmation)
-            await ExecuteFirmwareAsync(target, DeviceAction.RestoreStock, null,
-                confirmation);
-        else log?.Write("firmware", "RestoreStock cancelled before confirmation; target=" + target.Ip);
+        try
+        {
+            if (ConfirmAction(new[] { target }, ActionTitle(DeviceAction.RestoreStock), impact,
+                    true, false) is
+                { } confirmation)
+                await ExecuteFirmwareAsync(target, DeviceAction.RestoreStock, null,
+                    confirmation);
+            else log?.Write("firmware", "RestoreStock cancelled before confirmation; target=" + target.Ip);
+        }
+        // A firmware module that cannot be imported is reported as the install reports it.
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            SetResult(F("Запись не началась: {0}", L(ex.Message)), true);
+        }
     }
 }

@@ -260,7 +260,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             FleetDevice? refreshed = null;
             try { refreshed = await discover!(target.Ip, CancellationToken.None); }
             catch (Exception error) when (error is not OperationCanceledException) { log?.Write("firmware", $"Refresh failed: {error.GetType().Name}"); }
-            SetResult(readback.Message);
+            SetResult(readback?.Message ?? L("Результат операции не подтверждён. Проверьте прошивку после запуска ASIC. Автоповтора не было."));
             ApplyFirmwareRefresh(target.Ip, refreshed, readback);
         }
         catch (Exception error)
@@ -271,7 +271,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         finally { firmwareProgress.Visible = false; runningAction = false; UpdateControls(); }
     }
 
-    private void ApplyFirmwareRefresh(string ip, FleetDevice? refreshed, FirmwareReadbackResult readback)
+    private void ApplyFirmwareRefresh(string ip, FleetDevice? refreshed, FirmwareReadbackResult? readback)
     {
         // A device removed from the fleet meanwhile is left removed.
         if (!fleet.TryGetValue(ip, out var existing)) return;
@@ -286,7 +286,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         };
         // A readback profile is used only when the fresh reading carries none, and it marks the
         // device online.
-        var readProfile = readback.Profile;
+        var readProfile = readback?.Profile;
         if (readProfile != null && refreshed?.Profile == null)
             device = device with
             {
@@ -298,7 +298,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
                 Offline = false,
                 Live = device.Live with { ControlBoard = FleetTelemetry.ControlBoardName(readProfile.Platform) ?? device.Live.ControlBoard }
             };
-        else if (readback.Kind == FirmwareReadbackKind.FactoryFirmwareObserved && refreshed?.Profile == null)
+        else if (readback?.Kind == FirmwareReadbackKind.FactoryFirmwareObserved && refreshed?.Profile == null)
             device = device with
             {
                 Firmware = "Bitmain",

@@ -27,7 +27,8 @@ internal sealed partial class MainForm
             var detail = phase.Percent is { } completed ? $" · {F("{0}% этапа", completed)}" : "";
             SetResult($"{target.Ip}: {phase.Message}{detail} · {elapsed.Elapsed:mm\\:ss}");
         }
-        progressTimer.Tick += (_, _) => Render();
+        EventHandler tick = (_, _) => Render();
+        progressTimer.Tick += tick;
         bool started = false;
         // This flag gates onProgress, so callbacks arriving after the engine returns or throws
         // cannot overwrite the phase.
@@ -113,7 +114,7 @@ internal sealed partial class MainForm
             // Task.Run keeps the engine's synchronous start off the UI thread.
             var engine = await Task.Run(() => (isGate
                 ? new FirmwareEngine(log: log).InstallGateAsync(displayedIp, gateZip!, gateDigest!, secret, target.Profile!, onProgress)
-                : new FirmwareEngine(log: log).RestoreStockSafelyAsync(displayedIp, secret, target.Profile, directResult?.OutcomeUncertain ?? false, hydroBoard!.Value.ControlBoard, onProgress)));
+                : new FirmwareEngine(log: log).RestoreStockSafelyAsync(displayedIp, secret, target.Profile, directResult?.OutcomeUncertain ?? false, hydroBoard?.ControlBoard, onProgress)));
             receivingEngineProgress = false;
             if (isGate)
             {
@@ -131,7 +132,10 @@ internal sealed partial class MainForm
             }
             else if (target.StockTarget is { } restoreTarget)
             {
-                await FirmwareReadback.AuthenticateStockAsync(displayedIp, engine.Credential!.UserName, engine.Credential.Password, log: log, target: restoreTarget);
+                if (await FirmwareReadback.AuthenticateStockAsync(displayedIp, engine.Credential!.UserName, engine.Credential.Password, log: log, target: restoreTarget) != DeviceAuthenticationStatus.Verified)
+                {
+                    Fail(L("ASIC отклонил данные входа. Проверьте логин и пароль.")); return;
+                }
             }
         }
         catch (Exception ex)
@@ -152,6 +156,7 @@ internal sealed partial class MainForm
         finally
         {
             progressTimer.Enabled = false;
+            progressTimer.Tick -= tick;
             SetBusy(false);
             // Only a started direct restore triggers an automatic fleet refresh.
             if (started) { _ = RefreshFleetAsync(automatic: true); }

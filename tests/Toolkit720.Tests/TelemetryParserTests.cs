@@ -27,6 +27,8 @@ public class TelemetryParserTests
         Assert.Equal(76, miner.Live.ChipTempMax);
         Assert.Equal(76, miner.Live.TempMax);
         Assert.Equal([5400d, 5520d, 0d], miner.Live.Fans.Select(f => f.Rpm!.Value));
+        // The fan at 0 rpm counts as stopped even when no model is known.
+        Assert.True(miner.Live.HasStoppedFan(null));
         Assert.Equal(["stratum+tcp://a.example:3333", "stratum+tcp://b.example:3333"], miner.Live.Pools.Select(p => p.Url));
         Assert.True(miner.Live.Pools[0].Active);
         Assert.Contains("devs: Invalid command", (string)miner.Metrics["ApiNotes"]!);

@@ -58,17 +58,39 @@ public class WindowActionTests
     }
 
     [Fact]
-    public void RestoreGoesDirectlyThroughTheDeviceAndReadsBackTheStockFirmware()
+    public void RestoreGoesDirectlyThroughTheDeviceOrThroughTheFirmwareModuleAndReadsBackWhatRuns()
     {
-        AsicStandIn managed = Window("window-25");
-        using var window = Scanned(managed.Address);
-        window.ClickCell(managed.Address, "Status").Wait();
-        window.Click("remove");
-        window.Answer(dialog => { WindowDriver.Find<TextBox>(dialog, box => box.UseSystemPasswordChar).Text = managed.Password; Confirm(dialog); });
-        window.Until(() => window.Status == T("По этому IP отвечает заводская Bitmain S19k Pro (проверка после перезапуска)."), "the readback", 120);
-        object device = window.Fleet[managed.Address];
-        Assert.Equal(FirmwareTarget.S19kProAmlNand, WindowDriver.Property<FirmwareTarget?>(device, "StockTarget"));
-        Assert.Null(WindowDriver.Property<DeviceProfile?>(device, "Profile"));
+        // window-26 reports Vnish 1.2.6-rc1, which only HashCore restores; window-27 stays down past the readback's 100 s.
+        AsicStandIn managed = Window("window-25"), module = Window("window-26"), slow = Window("window-27");
+        using var files = new InstallPackageTests();
+        string zip = files.Archive("HashcoreToolkit-1.7.5-Windows.zip", InstallPackageTests.Image("hashcore-toolkit.exe"));
+        Environment.SetEnvironmentVariable("TOOLKIT720_HASHCORE_URL", "http://127.0.0.1:9/HashcoreToolkit-1.7.5-Windows.zip");
+        try
+        {
+            using var window = Scanned(managed.Address, module.Address, slow.Address);
+            void Restore(AsicStandIn target)
+            {
+                window.ClickCell(target.Address, "Status").Wait();
+                window.Click("remove");
+                window.Answer(dialog => { WindowDriver.Find<TextBox>(dialog, box => box.UseSystemPasswordChar).Text = target.Password; Confirm(dialog); });
+            }
+            Restore(module);
+            window.Answer(dialog => WindowDriver.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Yes").PerformClick());
+            window.Answer(dialog => Open(dialog, zip));
+            window.Until(() => window.Status.StartsWith(F("Запись не началась: {0}", "")), "the module refused");
+            Assert.Equal(F("Запись не началась: {0}", T("Выберите исходный HashCore Toolkit 1.7.5 Windows Portable ZIP. Файл не совпадает с официальным архивом.")), window.Status);
+
+            Restore(managed);
+            window.Until(() => window.Status == T("По этому IP отвечает заводская Bitmain S19k Pro (проверка после перезапуска)."), "the readback", 120);
+            object device = window.Fleet[managed.Address];
+            Assert.Equal(FirmwareTarget.S19kProAmlNand, WindowDriver.Property<FirmwareTarget?>(device, "StockTarget"));
+            Assert.Null(WindowDriver.Property<DeviceProfile?>(device, "Profile"));
+
+            Restore(slow);
+            window.Until(() => window.Status == T("Результат операции не подтверждён. Проверьте прошивку после запуска ASIC. Автоповтора не было."), "the readback's limit", 150);
+            Assert.True(WindowDriver.Property<bool>(window.Fleet[slow.Address], "Offline"));
+        }
+        finally { Environment.SetEnvironmentVariable("TOOLKIT720_HASHCORE_URL", null); }
     }
 
     private static AsicStandIn Window(string hostname) =>
