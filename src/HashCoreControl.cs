@@ -713,7 +713,7 @@ public static class HashCoreControl
             {
                 // CONOUT$ opens the screen buffer of this process's current console.
                 using var output = OpenConsole("CONOUT$",
-                    unchecked((uint)3221225472L), 3, 0, 3, 0, 0);
+                    0xC0000000, 3, 0, 3, 0, 0);
                 // Without a new console an invalid handle is a launch failure; with one, reading
                 // is just skipped.
                 if (!createdConsole && output.IsInvalid)
