@@ -388,13 +388,13 @@ public static class HashCoreControl
     {
         string[] lines = output.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
             .Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
-        int taskResult = Array.FindLastIndex(lines, line =>
+        int lastCompleted = Array.FindLastIndex(lines, line =>
             line.Equals("Task: Remove firmware completed", StringComparison.OrdinalIgnoreCase) ||
             line.Equals("Task: Install firmware completed", StringComparison.OrdinalIgnoreCase) ||
             line.Equals("Task: Update firmware completed", StringComparison.OrdinalIgnoreCase));
-        if (taskResult >= 0)
+        if (lastCompleted >= 0)
         {
-            var taskLines = lines.Skip(taskResult + 1)
+            var taskLines = lines.Skip(lastCompleted + 1)
                 .TakeWhile(line => !line.StartsWith(
                     "Task: ", StringComparison.OrdinalIgnoreCase));
             string unsupported = targetIp + ": Action not supported";
@@ -424,7 +424,7 @@ public static class HashCoreControl
         // One found miner plus a model-filter line, before any completed firmware task, means
         // discovery worked but the filter refused the device. This is checked before the generic
         // case below, which also matches the model line.
-        if (taskResult < 0 &&
+        if (lastCompleted < 0 &&
                 lines.Any(ReportsOneMiner) &&
                 lines.Any(ReportsModelMismatch))
             return new HashCoreFirmwareResult(false, T(
@@ -1001,13 +1001,13 @@ public static class HashCoreControl
         width = info.Size.X;
         // Refuse pathological dimensions before unconstrained allocation.
         if (width is < 1 or > 1024) return null;
-        int logicalRow = Math.Max(0, info.Cursor.Y - rows + 1);
-        read = (info.Cursor.Y - logicalRow) * width + info.Cursor.X;
+        int firstRow = Math.Max(0, info.Cursor.Y - rows + 1);
+        read = (info.Cursor.Y - firstRow) * width + info.Cursor.X;
         if (read <= 0) return [];
         var cells = new char[read];
         if (!ReadConsoleOutputCharacter(
                 console, cells, unchecked((uint)read),
-                new Coordinate(0, (short)logicalRow), out uint cellsRead) ||
+                new Coordinate(0, (short)firstRow), out uint cellsRead) ||
             cellsRead > cells.Length)
             return null;
         read = (int)cellsRead;
