@@ -63,7 +63,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
     /// <summary>
     /// The refresh timer restarts only when persist is set.
     /// </summary>
-    private void RestoreVisibleLayoutEarly(object? sender, EventArgs e) { RestoreSelection(-1); if (persist) refreshTimer.Start(); }
+    private void RestoreSelectionAndResumeRefresh(object? sender, EventArgs e) { RestoreSelection(-1); if (persist) refreshTimer.Start(); }
 
     private (string Username, string Password)? ConfirmAction(IReadOnlyList<FleetDevice> targets, string title, string prompt, bool askPassword = true,
         bool stockInstall = false)
@@ -86,7 +86,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
         using var dialog = CreateMonitorDialog("confirmActionDialog", "720 — " + title);
         dialog.CancelButton = cancel;
         var layout = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14), Dock = DockStyle.Fill };
-        void stockChanged(object? sender, EventArgs e)
+        void inputsChanged(object? sender, EventArgs e)
         {
             bool needPassword = askPassword && !inDemo;
             // Board confirmation is required for a stock install without a password, or for a
@@ -98,12 +98,12 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
                 (!needBoard || stockBoard.Checked);
             confirm.Enabled = ready;
         }
-        passwordInput.TextChanged += stockChanged;
-        usernameInput.TextChanged += stockChanged;
-        stockBoard.CheckedChanged += stockChanged;
+        passwordInput.TextChanged += inputsChanged;
+        usernameInput.TextChanged += inputsChanged;
+        stockBoard.CheckedChanged += inputsChanged;
         // Runs once before the dialog is shown, so Confirm starts disabled until the inputs
         // satisfy the rules.
-        stockChanged(this, EventArgs.Empty);
+        inputsChanged(this, EventArgs.Empty);
         layout.Controls.Add(DialogLine(targets.Count == 1 ? $"{targets[0].Ip}  ·  {targets[0].Model}" : F("Будет затронуто ASIC: {0}", targets.Count), true));
         if (targets.Count > 1) layout.Controls.Add(new TextBox
         {
@@ -119,7 +119,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             if (askUsername) layout.Controls.AddRange([DialogLine(L("Логин веб-интерфейса ASIC")), usernameInput]);
             layout.Controls.AddRange([DialogLine(targets.Count == 1 ? L("Пароль веб-интерфейса ASIC") : L("Общий пароль веб-интерфейса выбранных ASIC")), passwordInput]);
         }
-        // Mirrors the needBoard test in stockChanged, since hydro implies stockInstall; the
+        // Mirrors the needBoard test in inputsChanged, since hydro implies stockInstall; the
         // checkbox is shown exactly when it is required.
         if (!inDemo && ((stockInstall && !askPassword) || hydro)) layout.Controls.Add(stockBoard);
         layout.Controls.Add(Bar([confirm, cancel]));

@@ -399,7 +399,7 @@ internal sealed partial class MainForm : Form
     /// The smoke fixture reads no control board through a stock web login, so a probe that found
     /// a device has nothing more to wait for.
     /// </summary>
-    private static class SpeedControllerReadSmokeFixture
+    private static class StockControllerReadSmokeFixture
     {
         public static Task CompletedAsync(string ip, FleetDevice device) => Task.CompletedTask;
     }

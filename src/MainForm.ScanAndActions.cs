@@ -73,8 +73,8 @@ internal sealed partial class MainForm : Form
     {
         Func<string, CancellationToken, Task<FleetDevice?>> probeDevice = discover
             ?? throw new InvalidOperationException("Device discovery is unavailable.");
-        var metricArea = automatic ? "refresh" : "scan";
-        log?.Write(metricArea, $"Started; addresses={addresses.Count}");
+        var logArea = automatic ? "refresh" : "scan";
+        log?.Write(logArea, $"Started; addresses={addresses.Count}");
         // The pass probes, reads the configured stock board on a manual scan and queues the
         // results; fleet changes only when it drains them on the UI thread.
         var pass = new FleetRefreshPass
@@ -114,7 +114,7 @@ internal sealed partial class MainForm : Form
                     {
                         var displayed = ip == "10.44.0.3" && smokeProbes.IsEmpty &&
                             fleet.TryGetValue(ip, out var previous) ? previous : device;
-                        await SpeedControllerReadSmokeFixture.CompletedAsync(ip, displayed);
+                        await StockControllerReadSmokeFixture.CompletedAsync(ip, displayed);
                     }
                 }
                 catch (Exception ex) when (
@@ -143,7 +143,7 @@ internal sealed partial class MainForm : Form
             pass.DrainPending();
             // Logged before the IsDisposed check, so the outcome is recorded even if the form
             // closed during the batch.
-            log?.Write(metricArea, $"Finished; checked={pass.CheckedCount}/{addresses.Count}; found={pass.FoundCount}; {outcome}");
+            log?.Write(logArea, $"Finished; checked={pass.CheckedCount}/{addresses.Count}; found={pass.FoundCount}; {outcome}");
             // The form can be closed while the batch is awaited, so controls are only touched
             // while it still exists.
             if (!IsDisposed)
@@ -188,12 +188,12 @@ internal sealed partial class MainForm : Form
         // The display falls back from the release label to the platform firmware, then the
         // telemetry firmware, then a dash.
         var display = profile?.Release?.Label ?? profile?.DisplayFirmware ?? live?.Firmware ?? "—";
-        var telemetry720 = live?.Live ?? FleetTelemetry.Empty;
+        var liveTelemetry = live?.Live ?? FleetTelemetry.Empty;
         // When telemetry does not name the control board, the platform identity supplies it.
-        if (telemetry720.ControlBoard == null && profile != null)
-            telemetry720 = telemetry720 with { ControlBoard = FleetTelemetry.ControlBoardName(profile.Platform) };
+        if (liveTelemetry.ControlBoard == null && profile != null)
+            liveTelemetry = liveTelemetry with { ControlBoard = FleetTelemetry.ControlBoardName(profile.Platform) };
         // Without a platform identity the stock target is read from the miner's firmware data.
-        return new FleetDevice(ip, profile?.Model ?? live!.Model, display, telemetry720, profile, DateTime.Now, false,
+        return new FleetDevice(ip, profile?.Model ?? live!.Model, display, liveTelemetry, profile, DateTime.Now, false,
             profile == null ? FirmwareReadback.ReadStockTarget(live?.Raw) : null);
     }
 

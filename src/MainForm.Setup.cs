@@ -162,9 +162,9 @@ sealed partial class MainForm : Form
         if (target is null) return;
         // Demo blocks the browser unless this is a smoke run.
         if (inDemo && smokeProbes is null) { SetResult(L("Демо: браузер не открывается.")); return; }
-        var capability = target.Profile;
-        if (capability is { CanPairHydroPanel: true } && control is not null)
-        { _ = OpenPairedDashboardAsync(target, capability); return; }
+        var profile = target.Profile;
+        if (profile is { CanPairHydroPanel: true } && control is not null)
+        { _ = OpenPairedDashboardAsync(target, profile); return; }
         try { openBrowser(DeviceColumns.WebUrl(target.Ip)); }
         catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or
             ArgumentException)
@@ -189,7 +189,7 @@ sealed partial class MainForm : Form
             if (authentication != DeviceAuthenticationStatus.Accepted &&
                 ConfirmAction([target], L("Настройки Hydro"),
                     L("Если задан свой пароль, введите его один раз здесь, не в браузере."), true) is var (_, password))
-                token = (await control.PairHydroPanelAsync(target.Ip, profile, password, CancellationToken.None)).Item2;
+                token = (await control.PairHydroPanelAsync(target.Ip, profile, password, CancellationToken.None)).Ticket;
             // The form may have closed during the awaits.
             if (IsDisposed) return;
             // Токен идёт фрагментом: его нет в серверных логах.
