@@ -94,9 +94,8 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             bool needBoard = !inDemo && stockInstall && (!askPassword || hydro);
             // The username is trimmed before the emptiness test, but the password is not, so a
             // password of spaces counts as entered.
-            bool ready = (!needPassword || ((!askUsername || usernameInput.Text.Trim().Length > 0) && passwordInput.Text.Length > 0)) &&
+            confirm.Enabled = (!needPassword || ((!askUsername || usernameInput.Text.Trim().Length > 0) && passwordInput.Text.Length > 0)) &&
                 (!needBoard || stockBoard.Checked);
-            confirm.Enabled = ready;
         }
         passwordInput.TextChanged += inputsChanged;
         usernameInput.TextChanged += inputsChanged;

@@ -355,9 +355,8 @@ internal sealed partial class MainForm : Form
     private async Task AskForCommandAsync(DeviceAction action)
     {
         // If any selected target does not allow the action, nothing runs.
-        if (CommandTargets() is not { Length: > 0 } targetsRaw || runningAction || scanCancellation != null ||
-            targetsRaw.Any(target => !CanExecute(target, action))) return;
-        var targets = targetsRaw;
+        if (CommandTargets() is not { Length: > 0 } targets || runningAction || scanCancellation != null ||
+            targets.Any(target => !CanExecute(target, action))) return;
         // Every action other than Reboot gets the stop-mining text.
         var impact = action == DeviceAction.Reboot
             ? L("ASIC временно пропадут из сети.")

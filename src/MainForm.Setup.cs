@@ -149,8 +149,7 @@ sealed partial class MainForm : Form
     // Демо и smoke-проверки не уходят во внешний браузер: подмена в конструкторе.
     static void OpenDefaultBrowser(string url)
     {
-        var start = Shell(url);
-        System.Diagnostics.Process.Start(start)?.Dispose();
+        System.Diagnostics.Process.Start(Shell(url))?.Dispose();
     }
 
     // Mono's shell execute finds xdg-open but never starts it, so off Windows it is started directly.
