@@ -284,9 +284,9 @@ internal sealed partial class MainForm : Form
             foreach (bool dark in (bool[])[false, true])
             {
                 SetTheme(dark);
-                foreach (Size width in (Size[])[normal, MinimumSize])
+                foreach (Size size in (Size[])[normal, MinimumSize])
                 {
-                    Size = width;
+                    Size = size;
                     // DoEvents lets the resize be processed before layout is measured.
                     Application.DoEvents();
                     PerformLayout();
@@ -343,12 +343,12 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Runs the self-test on fixtures only. Each ln call asserts a condition with a label, and the
+    /// Runs the self-test on fixtures only. Each SmokeCheck call asserts a condition with a label, and the
     /// returned object is the report.
     /// </summary>
     internal async Task<object> RunSmokeTest(IReadOnlyList<string> smokeUrls)
     {
-        ln(control == null && telemetryReader == null && !persist && !actions.Enabled, "isolated initial state");
+        SmokeCheck(control == null && telemetryReader == null && !persist && !actions.Enabled, "isolated initial state");
         var probes = smokeProbes ?? throw new InvalidOperationException("Smoke: no mock probe");
         // The first two ranges overlap at .3 and the third is disabled, so the expanded plan must
         // be the four unique addresses in order.
@@ -356,20 +356,20 @@ internal sealed partial class MainForm : Form
         ranges.Rows.Add(true, "10.44.0.3-10.44.0.4");
         ranges.Rows.Add(false, "8.8.8.8");
         string[] addresses = ["10.44.0.1", "10.44.0.2", "10.44.0.3", "10.44.0.4"];
-        ln(ScanPlan.Expand(ReadRanges()).SequenceEqual(addresses), "ranges / overlap");
+        SmokeCheck(ScanPlan.Expand(ReadRanges()).SequenceEqual(addresses), "ranges / overlap");
         groups.Add(new FleetGroup("Вторая площадка", [new ScanRange(true, "10.45.0.1")]));
         // Saves the first group's grid edits before switching groups, so they are still there on
         // return.
         SaveGroupRanges();
         ShowGroups(0);
         groupPicker.SelectedIndex = 1;
-        ln(ScanPlan.Expand(ReadRanges()).Single() == "10.45.0.1", "second group selection");
+        SmokeCheck(ScanPlan.Expand(ReadRanges()).Single() == "10.45.0.1", "second group selection");
         groupPicker.SelectedIndex = 0;
-        ln(ReadRanges().Count == 3, "first group edits retained");
+        SmokeCheck(ReadRanges().Count == 3, "first group edits retained");
         await ScanAsync();
         // The fixture answers only at 10.44.0.3. Each address is probed once, and nothing is
         // checked, so actions stay disabled.
-        ln(probes.Order().SequenceEqual(addresses) && fleet.Count == 1 && devices.Rows.Count == 1
+        SmokeCheck(probes.Order().SequenceEqual(addresses) && fleet.Count == 1 && devices.Rows.Count == 1
            && fleet.ContainsKey("10.44.0.3") && result.Text.Contains("Проверено 4 из 4 IP") && !actions.Enabled, "deduplicated scan and no implicit target");
         DateTime lastResponse = fleet["10.44.0.3"].LastResponse;
         ToggleCheck("10.44.0.3");
@@ -377,96 +377,96 @@ internal sealed partial class MainForm : Form
         // its last response time, its check and the map unchanged.
         smokeMiss = true;
         await ScanAsync();
-        ln(fleet.Count == 1 && fleet["10.44.0.3"].Offline && fleet["10.44.0.3"].LastResponse == lastResponse
+        SmokeCheck(fleet.Count == 1 && fleet["10.44.0.3"].Offline && fleet["10.44.0.3"].LastResponse == lastResponse
            && checkedIps.Contains("10.44.0.3") && mapRanges.Count == 2, "only previously observed equipment shown offline; checks and map retained");
         smokeMiss = false;
         await ScanAsync();
-        ln(fleet.Count == 1 && !fleet["10.44.0.3"].Offline && checkedIps.Contains("10.44.0.3"), "recovered device and persistent check");
+        SmokeCheck(fleet.Count == 1 && !fleet["10.44.0.3"].Offline && checkedIps.Contains("10.44.0.3"), "recovered device and persistent check");
         probes.Clear();
         ranges.Rows.Clear();
         ranges.Rows.Add(true, "8.8.8.8");
         await ScanAsync();
-        ln(scanCancellation == null && probes.IsEmpty && result.Text.Contains("не запущен"), "invalid range never opens transport");
+        SmokeCheck(scanCancellation == null && probes.IsEmpty && result.Text.Contains("не запущен"), "invalid range never opens transport");
 
         demo.PerformClick();
-        ln(inDemo && devices.Rows.Count == 480 && !scan.Enabled && mapRanges.Count == 6, "dense fleet and demo network isolation");
-        ln(selected?.Ip == "10.64.1.13" && install.Enabled && remove.Enabled
+        SmokeCheck(inDemo && devices.Rows.Count == 480 && !scan.Enabled && mapRanges.Count == 6, "dense fleet and demo network isolation");
+        SmokeCheck(selected?.Ip == "10.64.1.13" && install.Enabled && remove.Enabled
            && devices.Columns.Count == 15, "active pane and full telemetry columns");
         uint[] numericIps = VisibleDevices().Select(device => IpOrder(device.Ip)).ToArray();
-        ln(numericIps.SequenceEqual(numericIps.Order()), "numeric IP sorting");
+        SmokeCheck(numericIps.SequenceEqual(numericIps.Order()), "numeric IP sorting");
         FleetDevice target = selected!;
         DataGridViewRow row = FindRow(target.Ip);
-        ln(row.Cells["Current"].Value is double && !Equals(row.Cells["Current"].Value, row.Cells["Average"].Value)
+        SmokeCheck(row.Cells["Current"].Value is double && !Equals(row.Cells["Current"].Value, row.Cells["Average"].Value)
            && target.Live.Pools.Count == 2
            && target.Live.Pools.All(pool => row.Cells["Pools"].ToolTipText.Contains($"{pool.Index}: {pool.Url} · {pool.Worker}")), "typed readings and paired pool tooltip");
         HandleDeviceCellClick(row.Index, devices.Columns["Model"].Index);
-        ln(smokeUrls.Count == 0 && selected?.Ip == target.Ip, "selection does not navigate");
+        SmokeCheck(smokeUrls.Count == 0 && selected?.Ip == target.Ip, "selection does not navigate");
         // Clicking the IP cell opens the dashboard, and so does the dashboard button, which gives
         // two identical URLs.
         HandleDeviceCellClick(row.Index, devices.Columns["Ip"].Index);
         dashboard.PerformClick();
-        ln(smokeUrls.SequenceEqual(["http://" + target.Ip + "/", "http://" + target.Ip + "/"]), "dashboard and validated IP link");
+        SmokeCheck(smokeUrls.SequenceEqual(["http://" + target.Ip + "/", "http://" + target.Ip + "/"]), "dashboard and validated IP link");
         FleetDevice neighbour = fleet["10.64.1.12"];
         ToggleCheck(target.Ip);
         ToggleCheck(neighbour.Ip);
         SortGrid(devices.Columns["Current"], null);
         double[] rates = VisibleDevices().Select(item => item.Live.CurrentThs).OfType<double>().ToArray();
-        ln(rates.SequenceEqual(rates.Order()), "typed hashrate sorting");
+        SmokeCheck(rates.SequenceEqual(rates.Order()), "typed hashrate sorting");
         // Filtering down to the target hides the checked neighbour, and operations must exclude
         // hidden checked devices.
         search.Text = target.Live.Name;
-        ln(devices.Rows.Count == 1 && OperationTargets(true).Single().Ip == target.Ip
+        SmokeCheck(devices.Rows.Count == 1 && OperationTargets(true).Single().Ip == target.Ip
            && checkedIps.Contains(neighbour.Ip) && selectionCount.Text.Contains("скрыто: 1"), "filter excludes hidden checked IP from operations");
         CheckVisible();
-        ln(!checkedIps.Contains(target.Ip) && checkedIps.Contains(neighbour.Ip), "header checkbox only affects visible rows");
+        SmokeCheck(!checkedIps.Contains(target.Ip) && checkedIps.Contains(neighbour.Ip), "header checkbox only affects visible rows");
         // Filter index 5 is the issue-only view here.
         ResetViewFilters(5);
-        ln(devices.Rows.Count > 0 && VisibleDevices().All(IsIssue), "issue filter");
+        SmokeCheck(devices.Rows.Count > 0 && VisibleDevices().All(IsIssue), "issue filter");
         ResetViewFilters();
         selectedRange = mapRanges[0].Key;
         FiltersChanged();
-        ln(devices.Rows.Count == 80 && VisibleDevices().All(item => mapRanges[0].Contains(item.Ip)), "configured range filter");
+        SmokeCheck(devices.Rows.Count == 80 && VisibleDevices().All(item => mapRanges[0].Contains(item.Ip)), "configured range filter");
         ResetViewFilters();
         ToggleCheck(target.Ip);
         // Target and neighbour are both flashed devices with profiles. In demo mode the batch
         // reports success without any network request.
-        ln(OperationTargets(true).Length == 2 && OperationTargets(true).All(device => device.Profile != null), "explicit batch targets");
+        SmokeCheck(OperationTargets(true).Length == 2 && OperationTargets(true).All(device => device.Profile != null), "explicit batch targets");
         await ExecuteConfirmedAsync(OperationTargets(true), DeviceAction.Reboot, "", false);
-        ln(result.Text.Contains("2 из 2") && result.Text.Contains("Сетевых запросов не было"), "batch command dry run");
+        SmokeCheck(result.Text.Contains("2 из 2") && result.Text.Contains("Сетевых запросов не было"), "batch command dry run");
         await ExecuteFirmwareAsync(target, DeviceAction.UpdateFirmware, null, "", "");
-        ln(result.Text.Contains("Сетевых запросов не было"), "single update demo");
+        SmokeCheck(result.Text.Contains("Сетевых запросов не было"), "single update demo");
         await ExecuteFirmwareAsync(target, DeviceAction.RestoreStock, null, "", "");
-        ln(result.Text.Contains("Возврат") && result.Text.Contains("Сетевых запросов не было"),
+        SmokeCheck(result.Text.Contains("Возврат") && result.Text.Contains("Сетевых запросов не было"),
            "factory restore demo");
         RevealDevice("10.64.1.1");
-        ln(install.Enabled && install.Text == "Установить…" && !remove.Enabled,
+        SmokeCheck(install.Enabled && install.Text == "Установить…" && !remove.Enabled,
            "stock first install only");
         await ExecuteFirmwareAsync(selected!, DeviceAction.InstallFirmware, null, "", "");
-        ln(result.Text.Contains("Установка") && result.Text.Contains("Сетевых запросов не было"),
+        SmokeCheck(result.Text.Contains("Установка") && result.Text.Contains("Сетевых запросов не было"),
            "first install demo");
         RevealDevice("10.64.1.9");
-        ln(!install.Enabled && !remove.Enabled, "offline cannot flash");
+        SmokeCheck(!install.Enabled && !remove.Enabled, "offline cannot flash");
         SetTheme(true);
-        ln(BackColor.ToArgb() == MonitorPalette.Dark.Background.ToArgb()
+        SmokeCheck(BackColor.ToArgb() == MonitorPalette.Dark.Background.ToArgb()
            && devices.Rows[0].Cells["Name"].InheritedStyle.BackColor.ToArgb() == MonitorPalette.Dark.Surface.ToArgb()
            && devices.Rows[1].Cells["Name"].InheritedStyle.ForeColor.ToArgb() == MonitorPalette.Dark.Text.ToArgb(),
            $"dark theme ({BackColor.ToArgb():X8}, {devices.BackgroundColor.ToArgb():X8})");
         SetTheme(false);
-        ln(BackColor.ToArgb() == MonitorPalette.Light.Background.ToArgb(), "light theme");
+        SmokeCheck(BackColor.ToArgb() == MonitorPalette.Light.Background.ToArgb(), "light theme");
         RevealDevice(target.Ip);
         // The window must still be in the demo fleet with the target selected, because
         // VerifyMonitorButtons reveals demo IPs.
         int buttonChecks = VerifyMonitorButtons(target);
-        ln(buttonChecks >= 100, "both themes, normal and minimum width, and custom dialogs");
+        SmokeCheck(buttonChecks >= 100, "both themes, normal and minimum width, and custom dialogs");
         ShowFirmwareProgress(35);
-        ln(firmwareProgress.Visible && firmwareProgress.Value == 35, "progress determined");
+        SmokeCheck(firmwareProgress.Visible && firmwareProgress.Value == 35, "progress determined");
         ShowFirmwareProgress(null);
-        ln(firmwareProgress.Style == ProgressBarStyle.Marquee, "progress undetermined");
+        SmokeCheck(firmwareProgress.Style == ProgressBarStyle.Marquee, "progress undetermined");
         firmwareProgress.Visible = false;
         // Leaving the demo must clear the fleet and the checks, and must not have produced any
         // probes.
         demo.PerformClick();
-        ln(!inDemo && fleet.Count == 0 && checkedIps.Count == 0 && !install.Enabled && probes.IsEmpty, "demo state cleared");
+        SmokeCheck(!inDemo && fleet.Count == 0 && checkedIps.Count == 0 && !install.Enabled && probes.IsEmpty, "demo state cleared");
         return new { status = "PASS", rangeOverlap = true, groupSelection = true, deduplication = true,
             offlineRetention = true, demoDevices = 480, telemetryColumns = 15, numericSorting = true,
             pairedPoolTooltip = true, selection = true, realDashboardLink = true, typedSorting = true,
