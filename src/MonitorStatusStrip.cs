@@ -129,7 +129,7 @@ internal sealed partial class MonitorStatusStrip : Control
     private void PaintCardText(Graphics graphics, Rectangle card, Font font, string title, string value, Color valueColor, MonitorStatus? status = null)
     {
         var margin = Px(8);
-        var marker = Px(14);
+        var markerIndent = Px(14);
         var markerSize = Px(7);
         var width = Math.Max(0, card.Width - margin * 2);
         var titleHeight = font.Height + Px(2);
@@ -144,11 +144,11 @@ internal sealed partial class MonitorStatusStrip : Control
         {
             // The marker sits before the title when both fit on one line. Otherwise it moves in
             // front of the value.
-            var sameLine = TextRenderer.MeasureText(graphics, title, font, Size.Empty, CardText).Width + marker <= width;
+            var sameLine = TextRenderer.MeasureText(graphics, title, font, Size.Empty, CardText).Width + markerIndent <= width;
             var markerY = sameLine ? y + (titleHeight - markerSize) / 2 : y + titleHeight + (valueHeight - markerSize) / 2;
             PaintStatusMarker(graphics, markerStatus, new Rectangle(margin, markerY, markerSize, markerSize), Math.Max(1, Px(1)));
-            if (sameLine) titleX += marker;
-            else valueX += marker;
+            if (sameLine) titleX += markerIndent;
+            else valueX += markerIndent;
         }
         TextRenderer.DrawText(graphics, title, font, new Rectangle(titleX, y, Math.Max(0, width + margin - titleX), titleHeight), palette.Muted, CardText | TextFormatFlags.EndEllipsis);
         TextRenderer.DrawText(graphics, value, largeFont, new Rectangle(valueX, y + titleHeight, Math.Max(0, width + margin - valueX), valueHeight), valueColor, CardText | TextFormatFlags.EndEllipsis);
@@ -203,8 +203,8 @@ internal sealed partial class MonitorStatusStrip : Control
         // At 96 DPI, width 800 and 4 visible filters: gap is 6, content is 776, and 776/5*5/4 =
         // 193. That is above the 158 minimum and below 776/3, so the total card is 193 px wide and
         // the filters share 583.
-        var gridWidth = Math.Min(Math.Max(Px(158), content / (visible + 1) * 5 / 4), content / 3);
-        var filtersWidth = content - gridWidth;
+        var totalWidth = Math.Min(Math.Max(Px(158), content / (visible + 1) * 5 / 4), content / 3);
+        var filtersWidth = content - totalWidth;
         var height = Math.Max(0, ClientSize.Height - Px(5));
         for (var i = 0; i < visible; i++)
         {
@@ -214,6 +214,6 @@ internal sealed partial class MonitorStatusStrip : Control
             var end = (i + 1) * filtersWidth / visible;
             filters[i].SetBounds(start + i * gap, 0, end - start, height);
         }
-        total.SetBounds(ClientSize.Width - gridWidth, 0, gridWidth, height);
+        total.SetBounds(ClientSize.Width - totalWidth, 0, totalWidth, height);
     }
 }
