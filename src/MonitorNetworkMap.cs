@@ -88,21 +88,21 @@ internal sealed partial class MonitorNetworkMap : Control
     private void Arrange()
     {
         var members = new Dictionary<string, List<MonitorDevice>>();
-        var order = ranges.Select(range => (range.Key, range.Caption, range.Start)).ToList();
+        var entries = ranges.Select(range => (range.Key, range.Caption, range.Start)).ToList();
         foreach (MonitorDevice device in devices.Where(device => TryAddress(device.Ip, out _)).OrderBy(device => { TryAddress(device.Ip, out uint value); return value; }))
         {
             string key = ranges.FirstOrDefault(range => range.Contains(device.Ip))?.Key ?? RangeFor(device.Ip)!;
             if (!members.TryGetValue(key, out var list))
             {
                 members[key] = list = [];
-                if (!ranges.Any(range => range.Key == key)) { TryAddress(device.Ip, out uint start); order.Add((key, key, start & 0xffffff00)); }
+                if (!ranges.Any(range => range.Key == key)) { TryAddress(device.Ip, out uint start); entries.Add((key, key, start & 0xffffff00)); }
             }
             list.Add(device);
         }
-        var keys = order.OrderBy(item => ranges.Any(range => range.Key == item.Key) ? 0 : 1).ThenBy(item => item.Start).ToList();
+        var ordered = entries.OrderBy(item => ranges.Any(range => range.Key == item.Key) ? 0 : 1).ThenBy(item => item.Start).ToList();
         int gap = Px(6), width = ClientSize.Width, fit = Math.Max(1, (width + gap) / (Px(150) + gap));
-        hiddenTiles = keys.Count > fit ? keys.Count - (fit - 1) : 0;
-        var shown = hiddenTiles > 0 ? keys.Take(fit - 1).ToList() : keys;
+        hiddenTiles = ordered.Count > fit ? ordered.Count - (fit - 1) : 0;
+        var shown = hiddenTiles > 0 ? ordered.Take(fit - 1).ToList() : ordered;
         int slots = shown.Count + (hiddenTiles > 0 ? 1 : 0);
         tiles = [];
         for (int index = 0; index < shown.Count; index++)
