@@ -30,19 +30,19 @@ public static class DeviceColumns
     /// Only Ip, Model and Status come from Miner properties; every other key reads Metrics and is
     /// null when absent.
     /// </summary>
-    public static object? Value(Miner m, string key) => key switch { "Ip"=>m.Ip, "Model"=>m.Model, "Status"=>m.Status, _=>m.Metrics.GetValueOrDefault(key) };
+    public static object? Value(Miner miner, string key) => key switch { "Ip"=>miner.Ip, "Model"=>miner.Model, "Status"=>miner.Status, _=>miner.Metrics.GetValueOrDefault(key) };
     public static DataTable Table(IEnumerable<Miner> miners, ISet<string> selected)
     {
         // Selected and IpOrder come before the spec columns, so Table adds two more columns than
         // All holds.
-        var table = new DataTable(); table.Columns.Add("Selected",typeof(bool)); table.Columns.Add("IpOrder", typeof(long)); foreach (var c in All) table.Columns.Add(c.Key,c.Type);
-        foreach (var m in miners)
+        var table = new DataTable(); table.Columns.Add("Selected",typeof(bool)); table.Columns.Add("IpOrder", typeof(long)); foreach (var spec in All) table.Columns.Add(spec.Key,spec.Type);
+        foreach (var miner in miners)
         {
-            var row = table.NewRow(); row["Selected"]=selected.Contains(m.Ip);
-            row["IpOrder"]=IPAddress.Parse(m.Ip).GetAddressBytes().Aggregate(0L,(n,b)=>(n<<8)|b);
+            var row = table.NewRow(); row["Selected"]=selected.Contains(miner.Ip);
+            row["IpOrder"]=IPAddress.Parse(miner.Ip).GetAddressBytes().Aggregate(0L,(n,b)=>(n<<8)|b);
             // Missing metrics are stored as DBNull because typed DataTable columns do not take
             // null.
-            foreach (var c in All) row[c.Key] = Value(m,c.Key) ?? DBNull.Value; table.Rows.Add(row);
+            foreach (var spec in All) row[spec.Key] = Value(miner,spec.Key) ?? DBNull.Value; table.Rows.Add(row);
         }
         return table;
     }

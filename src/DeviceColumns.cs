@@ -52,10 +52,10 @@ public static class DeviceColumns
     /// Only Ip, Model and Status come from Miner properties; every other key is looked up in
     /// Metrics. A missing metric gives null, stored as DBNull.
     /// </summary>
-    public static object? Value(Miner m, string key) => key switch
+    public static object? Value(Miner miner, string key) => key switch
     {
-        "Ip" => m.Ip, "Model" => m.Model, "Status" => m.Status,
-        _ => m.Metrics.GetValueOrDefault(key)
+        "Ip" => miner.Ip, "Model" => miner.Model, "Status" => miner.Status,
+        _ => miner.Metrics.GetValueOrDefault(key)
     };
 
     public static DataTable Table(IEnumerable<Miner> miners, ISet<string> selected)
