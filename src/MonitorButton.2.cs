@@ -15,11 +15,11 @@ sealed class MonitorButton : Button
         FlatAppearance.BorderColor = primary ? palette.Primary : palette.ControlBorder;
         // Hover and press shades move the primary colour toward white when the primary text is
         // dark, toward black otherwise.
-        Color brightness = palette.PrimaryText.GetBrightness() < .5 ? Color.White : Color.Black;
+        Color lift = palette.PrimaryText.GetBrightness() < .5 ? Color.White : Color.Black;
         // Primary buttons blend 12% toward that colour on hover and 22% on press; others use
         // palette surfaces.
-        FlatAppearance.MouseOverBackColor = primary ? Blend(palette.Primary, brightness, .12f) : palette.AccentSurface;
-        FlatAppearance.MouseDownBackColor = primary ? Blend(palette.Primary, brightness, .22f) : palette.Selection;
+        FlatAppearance.MouseOverBackColor = primary ? Blend(palette.Primary, lift, .12f) : palette.AccentSurface;
+        FlatAppearance.MouseDownBackColor = primary ? Blend(palette.Primary, lift, .22f) : palette.Selection;
         Invalidate();
     }
 
