@@ -176,13 +176,13 @@ internal sealed class MonitorStatusStrip : Control
         // The gap is capped so the gaps alone never exceed the width. visible is at least 4, so
         // the division cannot be by zero.
         var gap = Math.Min(Px(6), ClientSize.Width / visible);
-        var filterWidth = ClientSize.Width - gap * visible;
+        var content = ClientSize.Width - gap * visible;
         // The hashrate card is at least Px(158) and about 5/4 of an equal share, but never more
         // than a third of the space. For example, at 800 px, 96 DPI and 4 visible filters: gap 6,
-        // filterWidth 776, share 155*5/4 = 193, cap 258, so the card is 193 and the filters get
+        // content 776, share 155*5/4 = 193, cap 258, so the card is 193 and the filters get
         // 583.
-        var totalWidth = Math.Min(Math.Max(Px(158), filterWidth / (visible + 1) * 5 / 4), filterWidth / 3);
-        var statusesWidth = filterWidth - totalWidth;
+        var totalWidth = Math.Min(Math.Max(Px(158), content / (visible + 1) * 5 / 4), content / 3);
+        var statusesWidth = content - totalWidth;
         var height = Math.Max(0, ClientSize.Height - Px(5));
         for (var index = 0; index < visible; index++)
         {
