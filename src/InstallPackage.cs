@@ -87,15 +87,15 @@ public static partial class InstallPackage
             return false;
         }
 
-        var first = match.Groups["mode"].Value.Equals("install", StringComparison.OrdinalIgnoreCase);
+        var firstInstall = match.Groups["mode"].Value.Equals("install", StringComparison.OrdinalIgnoreCase);
         // Install archives are accepted only for the aml-nand board; update archives accept any
         // board the pattern allows.
-        if (first && !match.Groups["board"].Value.Equals("aml-nand", StringComparison.OrdinalIgnoreCase))
+        if (firstInstall && !match.Groups["board"].Value.Equals("aml-nand", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
 
-        package = new(fileName, match.Groups["build"].Value, match.Groups["version"].Value, first);
+        package = new(fileName, match.Groups["build"].Value, match.Groups["version"].Value, firstInstall);
         return true;
     }
 
@@ -142,7 +142,7 @@ public static partial class InstallPackage
         try
         {
             bool firstInstall;
-            (FirmwareTarget Target, RamdiskMetadata Metadata) detectedTarget;
+            (FirmwareTarget Target, RamdiskMetadata Metadata) layout;
             string sha256;
             using (var output = new FileStream(
                 copy,
@@ -170,15 +170,15 @@ public static partial class InstallPackage
                 // Each pass leaves the stream at an arbitrary position, so rewind before the next
                 // one; the hash must cover the whole snapshot.
                 output.Position = 0;
-                detectedTarget = await CheckLayoutAsync(output, firstInstall, ct).ConfigureAwait(false);
+                layout = await CheckLayoutAsync(output, firstInstall, ct).ConfigureAwait(false);
                 output.Position = 0;
                 sha256 = Convert.ToHexString(
                     await SHA256.HashDataAsync(output, ct).ConfigureAwait(false)).ToLowerInvariant();
             }
-            var describedPackage = detectedTarget.Target == FirmwareTarget.S19ProPlusHydroXilinxNand
+            var describedPackage = layout.Target == FirmwareTarget.S19ProPlusHydroXilinxNand
                 ? ResolveHydroPackage(
                     sha256,
-                    detectedTarget.Metadata,
+                    layout.Metadata,
                     out var resolvedReportedVersion,
                     out var resolvedRelease)
                 : ResolvePackage(
@@ -186,8 +186,8 @@ public static partial class InstallPackage
                     canonicalName,
                     sha256,
                     firstInstall,
-                    detectedTarget.Metadata.Info,
-                    detectedTarget.Metadata.Release,
+                    layout.Metadata.Info,
+                    layout.Metadata.Release,
                     out resolvedReportedVersion,
                     out resolvedRelease);
             ct.ThrowIfCancellationRequested();
