@@ -157,8 +157,8 @@ public static class FirmwareReadback
         if (raw == null) return null;
         // Malformed JSON throws JsonException here; the telemetry is expected under a lowercase
         // "version" key.
-        using var d = JsonDocument.Parse(raw);
-        return d.RootElement.TryGetProperty("version", out var version)
+        using var document = JsonDocument.Parse(raw);
+        return document.RootElement.TryGetProperty("version", out var version)
             ? ReadStockTarget(version)
             : null;
     }
@@ -233,24 +233,24 @@ public static class FirmwareReadback
         try
         {
             // The anonymous probe must be answered with a Digest challenge.
-            using var overview = await client.GetAsync(StockMetadataEndpoint(ip),
+            using var response = await client.GetAsync(StockMetadataEndpoint(ip),
                 HttpCompletionOption.ResponseHeadersRead, ct);
-            log?.Write("http", $"GET {ip}/cgi-bin/miner_type.cgi: HTTP {(int)overview.StatusCode}; " +
-                $"Digest offered={overview.Headers.WwwAuthenticate.Any(header =>
+            log?.Write("http", $"GET {ip}/cgi-bin/miner_type.cgi: HTTP {(int)response.StatusCode}; " +
+                $"Digest offered={response.Headers.WwwAuthenticate.Any(header =>
                     header.Scheme.Equals("Digest", StringComparison.OrdinalIgnoreCase))}");
             // Stock firmware must refuse anonymous access with 401 and offer Digest; any other
             // reply is not stock.
-            if (overview.StatusCode != HttpStatusCode.Unauthorized ||
-                !overview.Headers.WwwAuthenticate.Any(header =>
+            if (response.StatusCode != HttpStatusCode.Unauthorized ||
+                !response.Headers.WwwAuthenticate.Any(header =>
                     header.Scheme.Equals("Digest", StringComparison.OrdinalIgnoreCase)))
                 return false;
             // The TCP/4028 version command supplies Type and CompileTime, which identify the stock model.
             using var doc = JsonDocument.Parse(await MinerProtocol.QueryAsync(ip, "version", 1200, ct));
             var tcpTarget = ReadStockTarget(doc.RootElement);
             // A stock device of a different model than the target returns false.
-            var authenticated = tcpTarget == target;
-            log?.Write("readback", $"{ip} TCP/4028 version: Bitmain stock identity={authenticated}");
-            return authenticated;
+            var matchesTarget = tcpTarget == target;
+            log?.Write("readback", $"{ip} TCP/4028 version: Bitmain stock identity={matchesTarget}");
+            return matchesTarget;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) when (ex is HttpRequestException or IOException or System.Net.Sockets.SocketException or JsonException or OperationCanceledException)
