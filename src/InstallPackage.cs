@@ -48,10 +48,10 @@ public static partial class InstallPackage
         IsHydroInstallRelease: true
     } && (release.Version switch
     {
-        "0.3.0-hydro.rc.4" => sha256 == HydroRc4Sha256,
-        "0.3.0-hydro.rc.6" => sha256.Length == 64 && sha256 == HydroPairedPanelSha256,
-        "0.3.0-hydro.rc.7" => sha256 == HydroBrowserTitleSha256,
-        "0.3.0-hydro.rc.8" => sha256 == HydroPublicSha256,
+        FirmwareRelease.HydroRc4Version => sha256 == HydroRc4Sha256,
+        FirmwareRelease.HydroPairedPanelVersion => sha256.Length == 64 && sha256 == HydroPairedPanelSha256,
+        FirmwareRelease.HydroBrowserTitleVersion => sha256 == HydroBrowserTitleSha256,
+        FirmwareRelease.HydroPublicVersion => sha256 == HydroPublicSha256,
         _ => false
     });
 
@@ -227,8 +227,8 @@ public static partial class InstallPackage
         if (metadata.Info is not
             {
             Build: HydroInstallerBuild,
-            Version: "1.2.6-rc3",
-            Model: "s19pro-hydro",
+            Version: FirmwareRelease.HydroBaseVersion,
+            Model: FirmwareRelease.HydroVendorModel,
             Platform: "xil",
             InstallType: "nand"
         })
@@ -236,11 +236,11 @@ public static partial class InstallPackage
             throw new InvalidDataException(ToolkitLanguage.T("Архив не соответствует формату установки S19 Pro+ Hydro / Xilinx / NAND."));
         }
 
-        reportedVersion = "1.2.6-rc3";
+        reportedVersion = FirmwareRelease.HydroBaseVersion;
         release = null!;
         // This exact hash is accepted as the vendor archive in update mode, with no release
         // attached.
-        if (sha256 == "99e92c345ebe0c9cf897e984ed132734b7e9ce74eef8fff4c1b9e5015b1314b8")
+        if (sha256 == FirmwareRelease.HydroBaseSha256)
         {
             return new(HydroVendorArchiveName, HydroInstallerBuild, reportedVersion, false)
             {
@@ -440,8 +440,7 @@ public static partial class InstallPackage
             await ramdisk.ReadAtLeastAsync(header, header.Length, false, ct).ConfigureAwait(false) == header.Length)
         {
             var magic = BinaryPrimitives.ReadUInt32BigEndian(header);
-            const uint fitMagic = 0xd00dfeedu;
-            if (magic == fitMagic)
+            if (magic == FitRamdisk.Magic)
             {
                 // The FIT image is loaded whole. Its length is already capped at 256 MB by the tar
                 // check, so the int cast cannot overflow.
