@@ -184,7 +184,7 @@ public static partial class InstallPackage
         // error.
         if (length < header.Length || await ramdisk.ReadAtLeastAsync(header, header.Length, false, ct).ConfigureAwait(false) != header.Length ||
             BinaryPrimitives.ReadUInt32BigEndian(header) != 0x27051956 ||
-            (long)BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(12)) != length - header.Length) return (null, null);
+            BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(12)) != length - header.Length) return (null, null);
         using var gzip = new GZipStream(ramdisk, CompressionMode.Decompress, true);
         return await ReadCpioInfoAsync(gzip, ct).ConfigureAwait(false);
     }

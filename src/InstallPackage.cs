@@ -549,7 +549,7 @@ public static partial class InstallPackage
             }
             else if (name == "release.json" && isFit &&
                      entrySize is > 0 and <= FirmwareRelease.MaxReleaseJsonBytes &&
-                     (ulong)(releaseJsonSize + entrySize) <= FirmwareRelease.MaxReleaseJsonBytes)
+                     releaseJsonSize + entrySize <= FirmwareRelease.MaxReleaseJsonBytes)
             {
                 // Mixed duplicates have no authority; retain only bounded data for strict parsing.
                 var current = new byte[(int)entrySize];
