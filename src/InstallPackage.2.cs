@@ -76,8 +76,7 @@ public static partial class InstallPackage
             }
             var package = ResolvePackage(path, canonicalName, sha256, firstInstall, metadata.Info, metadata.Marker, out var reportedVersion, out var release);
             ct.ThrowIfCancellationRequested();
-            var finalPath = Path.Combine(folder, package.FileName);
-            File.Move(copy, finalPath);
+            File.Move(copy, Path.Combine(folder, package.FileName));
             return new PreparedInstall(folder, package.FileName, package.Build, package.Version, sha256) { ReportedVersion = reportedVersion, Release = release };
         }
         catch

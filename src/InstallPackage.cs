@@ -532,8 +532,7 @@ public static partial class InstallPackage
                 }
                 catch (EndOfStreamException exception)
                 {
-                    var message = ToolkitLanguage.T("Архив не соответствует формату установки S19 Pro+ Hydro / Xilinx / NAND.");
-                    throw new InvalidDataException(message, exception);
+                    throw new InvalidDataException(ToolkitLanguage.T("Архив не соответствует формату установки S19 Pro+ Hydro / Xilinx / NAND."), exception);
                 }
                 var info = ParseRamdiskInfo(data);
                 if (info is not null)
