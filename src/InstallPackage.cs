@@ -49,7 +49,7 @@ public static partial class InstallPackage
     } && (release.Version switch
     {
         FirmwareRelease.HydroRc4Version => sha256 == HydroRc4Sha256,
-        FirmwareRelease.HydroPairedPanelVersion => sha256.Length == 64 && sha256 == HydroPairedPanelSha256,
+        FirmwareRelease.HydroPairedPanelVersion => sha256 == HydroPairedPanelSha256,
         FirmwareRelease.HydroBrowserTitleVersion => sha256 == HydroBrowserTitleSha256,
         FirmwareRelease.HydroPublicVersion => sha256 == HydroPublicSha256,
         _ => false
