@@ -271,7 +271,7 @@ public sealed class DeviceControl : IDisposable
 
     static Uri? LocalApi(string ip)
     {
-        if (!IPAddress.TryParse(ip, out var a) || ip != a.ToString()) return null;
+        if (!IPAddress.TryParse(ip, out var parsed) || ip != parsed.ToString()) return null;
         // The address must expand to exactly one host, so ranges and masks are rejected.
         try { return Validation.Expand(ip).Count == 1 ? new UriBuilder("http", ip, 80, "/api/v1/").Uri : null; }
         catch (ArgumentException) { return null; }

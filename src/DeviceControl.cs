@@ -362,12 +362,12 @@ public sealed class DeviceControl : IDisposable
             string? family = ReadString(root, "fw_name", 32);
             bool managed = family == "720";
             bool hasProfile = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("api_profile", out _);
-            string? profile = hasProfile ? ReadString(root, "api_profile", 64) : null;
-            bool hydroProfile = profile == HydroApiProfile;
+            string? apiProfile = hasProfile ? ReadString(root, "api_profile", 64) : null;
+            bool hydroProfile = apiProfile == HydroApiProfile;
             // With an api_profile the body must be fw_name "720" with unique keys and one of the
             // two known profiles. Any mismatch fails identification rather than falling back.
             bool malformedProfile = hasProfile && (!managed || !FirmwareRelease.UniqueObject(root) ||
-                                                   profile is not (MineControlApiProfile or HydroApiProfile));
+                                                   apiProfile is not (MineControlApiProfile or HydroApiProfile));
             // A profiled build must also report build_name "720" and must not carry
             // api_compatibility.
             if (hasProfile && (malformedProfile || ReadString(root, "build_name", 32) != "720" || root.TryGetProperty("api_compatibility", out _)))
@@ -427,11 +427,11 @@ public sealed class DeviceControl : IDisposable
             // The release read has its own 650 ms limit inside the remaining identification
             // deadline.
             FirmwareRelease? release = await ReadFirmwareReleaseAsync(endpoint, deadline.Token, diagnostic).ConfigureAwait(false);
-            FirmwareTarget targetIdentity = hydroProfile ? FirmwareTarget.HydroXilNand : FirmwareTarget.S19KproAmlNand;
+            FirmwareTarget target = hydroProfile ? FirmwareTarget.HydroXilNand : FirmwareTarget.S19KproAmlNand;
             // A managed build with no matching release is not identified at all. The release
             // version must equal fw_version, and for profiled builds its upstream version must
             // equal the fixed effective firmware.
-            return release?.Version == firmware && release.Target == targetIdentity
+            return release?.Version == firmware && release.Target == target
                    && (hasProfile ? release.UpstreamVersion == effectiveFirmware : release.MatchesUpstream(effectiveFirmware))
                 ? profileResult with { Release = release } : null;
         }

@@ -2,7 +2,7 @@ namespace Toolkit720;
 
 public sealed record DeviceProfile(string Model, string Firmware, string Platform)
 {
-    internal const string StockRestoreAbi = "1.2.6";
+    internal const string StockRestoreApiVersion = "1.2.6";
 
     internal string ModelCode { get; init; } = "";
     internal string InstallType { get; init; } = "";
@@ -16,12 +16,12 @@ public sealed record DeviceProfile(string Model, string Firmware, string Platfor
     /// Matches exactly "1.2.6" or "1.2.6-" followed by at least one character, so a bare "1.2.6-"
     /// fails the length check. Hydro restore qualifies on its own.
     /// </summary>
-    public bool CanRestoreStock => CanRestoreHydro || (CanUpdateFirmware && (Firmware == StockRestoreAbi || (Firmware.Length > StockRestoreAbi.Length + 1 && Firmware.StartsWith($"{StockRestoreAbi}-", StringComparison.Ordinal))));
+    public bool CanRestoreStock => CanRestoreHydro || (CanUpdateFirmware && (Firmware == StockRestoreApiVersion || (Firmware.Length > StockRestoreApiVersion.Length + 1 && Firmware.StartsWith($"{StockRestoreApiVersion}-", StringComparison.Ordinal))));
     /// <summary>
     /// A suffixed firmware such as "1.2.6-rc3" can restore stock but not directly. The release's
     /// upstream version must also be exactly "1.2.6".
     /// </summary>
-    internal bool CanRestoreDirectly => CanRestoreHydro || (CanUpdateFirmware && Firmware == StockRestoreAbi && Release?.UpstreamVersion == StockRestoreAbi);
+    internal bool CanRestoreDirectly => CanRestoreHydro || (CanUpdateFirmware && Firmware == StockRestoreApiVersion && Release?.UpstreamVersion == StockRestoreApiVersion);
     internal bool CanRestoreHydro => IsHydroCandidate && Release is { IsHydroInstallRelease: true } hydro && FirmwareRelease.IsSupportedHydroInstallVersion(hydro.Version) && Firmware == "1.2.6-rc3" && ModelCode == "s19pro-plus-hydro" && Platform == "xil" && InstallType == "nand";
     internal bool CanPairHydroPanel => CanRestoreHydro && FirmwareRelease.SupportsHydroPairedPanel(Release?.Version);
 }
