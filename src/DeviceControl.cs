@@ -90,7 +90,7 @@ public sealed class DeviceControl : IDisposable
             // An HTML page is not read as release data, even with HTTP 200.
             if (response.StatusCode != HttpStatusCode.OK || response.Content.Headers.ContentType?.MediaType == "text/html")
                 return null;
-            using JsonDocument document = await ReadJsonAsync(response, deadline.Token, 4096).ConfigureAwait(false);
+            using JsonDocument document = await ReadJsonAsync(response, deadline.Token, FirmwareRelease.MaxSize).ConfigureAwait(false);
             return FirmwareRelease.Parse(document.RootElement);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -507,7 +507,7 @@ public sealed class DeviceControl : IDisposable
             stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             // Archives over 256 MiB or without the update header are refused; the header check
             // moves the stream, so it is rewound before upload.
-            if (stream.Length > 256L * 1024 * 1024 || !InstallPackage.HasUpdateHeader(stream))
+            if (stream.Length > InstallPackage.MaxSize || !InstallPackage.HasUpdateHeader(stream))
             {
                 stream.Dispose();
                 return null;
