@@ -70,7 +70,7 @@ public sealed class DeviceControl : IDisposable
         if (profile?.CanUpdateFirmware != true || profile.Release != null)
             return profile;
         FirmwareRelease? release = await ReadFirmwareReleaseAsync(endpoint, ct, diagnostic).ConfigureAwait(false);
-        FirmwareTarget target = profile.IsHydroCandidate ? FirmwareTarget.HydroXilNand : FirmwareTarget.S19KproAmlNand;
+        FirmwareTarget target = profile.IsHydroCandidate ? FirmwareTarget.S19ProPlusHydroXilinxNand : FirmwareTarget.S19kProAmlNand;
         // The release is attached only if its target matches the Hydro or S19k Pro profile and it
         // matches the upstream firmware; otherwise the bare profile is returned.
         return release?.Target == target && release.MatchesUpstream(profile.Firmware)
@@ -212,7 +212,7 @@ public sealed class DeviceControl : IDisposable
             {
                 if (packagePath == null || !InstallPackage.TryDescribe(packagePath, out packageInfo)
                     || packageInfo.FirstInstall
-                    || packageInfo.Target != FirmwareTarget.S19KproAmlNand)
+                    || packageInfo.Target != FirmwareTarget.S19kProAmlNand)
                     return new DeviceCommandResult(false, ToolkitLanguage.T("Выберите пакет обновления S19k Pro / AML / NAND (*-update.tar.gz), а не пакет первой установки."));
                 package = OpenUpdateArchive(packagePath);
                 if (package == null)
@@ -427,7 +427,7 @@ public sealed class DeviceControl : IDisposable
             // The release read has its own 650 ms limit inside the remaining identification
             // deadline.
             FirmwareRelease? release = await ReadFirmwareReleaseAsync(endpoint, deadline.Token, diagnostic).ConfigureAwait(false);
-            FirmwareTarget target = hydroProfile ? FirmwareTarget.HydroXilNand : FirmwareTarget.S19KproAmlNand;
+            FirmwareTarget target = hydroProfile ? FirmwareTarget.S19ProPlusHydroXilinxNand : FirmwareTarget.S19kProAmlNand;
             // A managed build with no matching release is not identified at all. The release
             // version must equal fw_version, and for profiled builds its upstream version must
             // equal the fixed effective firmware.
