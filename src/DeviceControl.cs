@@ -86,7 +86,7 @@ public sealed class DeviceControl : IDisposable
             request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
             using HttpResponseMessage response = await SendAsync(request, deadline.Token).ConfigureAwait(false);
             if (diagnostic)
-                log?.Write("http", $"GET {endpoint.Host}/{"720-release.json"}: HTTP {(int)response.StatusCode}");
+                log?.Write("http", $"GET {endpoint.Host}/720-release.json: HTTP {(int)response.StatusCode}");
             // An HTML page is not read as release data, even with HTTP 200.
             if (response.StatusCode != HttpStatusCode.OK || response.Content.Headers.ContentType?.MediaType == "text/html")
                 return null;
@@ -97,7 +97,7 @@ public sealed class DeviceControl : IDisposable
         catch (Exception e) when (IsTransportFailure(e))
         {
             if (diagnostic)
-                log?.Write("http", $"{endpoint.Host} /{"720-release.json"} failed: {e.GetType().Name}: {e.Message}");
+                log?.Write("http", $"{endpoint.Host} /720-release.json failed: {e.GetType().Name}: {e.Message}");
             return null;
         }
     }
