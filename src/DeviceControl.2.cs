@@ -254,8 +254,7 @@ public sealed class DeviceControl : IDisposable
         if (action == DeviceAction.StopMining)
         {
             using var body = await reply.Content.ReadAsStreamAsync(ct);
-            var bytes = new byte[1];
-            return await body.ReadAsync(bytes, ct) == 0
+            return await body.ReadAsync(new byte[1], ct) == 0
                 ? new(true, "ASIC принял остановку майнинга; питание не отключается.")
                 : new(false, Unknown);
         }
