@@ -290,9 +290,8 @@ public sealed class DeviceControl : IDisposable
             // and 4xx replies are treated as refusals that changed nothing.
             return expected is null ? result : result with
             {
-                Authentication = expected is null ? null : authentication,
-                NeedsReadback = expected is not null
-                    && ((int)reply.StatusCode is < 300 or >= 500)
+                Authentication = authentication,
+                NeedsReadback = (int)reply.StatusCode is < 300 or >= 500
             };
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested && !commandStarted)
