@@ -115,13 +115,13 @@ public sealed class FleetTelemetryReader : IDisposable
     {
         FleetTelemetry tcpLive = tcp?.Live ?? FleetTelemetry.Empty;
         var telemetry = Field(summary, "miner");
-        var model_ = Text(info, "miner") ?? Text(telemetry, "miner_type");
+        var minerModel = Text(info, "miner") ?? Text(telemetry, "miner_type");
         var firmwareName = Text(info, "fw_name");
         var firmwareVersion = Text(info, "fw_version");
         // With no TCP row, a miner is only created when HTTP proved it is a device: a model, a
         // firmware version or a summary object. Otherwise null keeps unreachable hosts out of the
         // list.
-        if (tcp is null && model_ is null && firmwareVersion is null && telemetry.ValueKind is not JsonValueKind.Object) return null;
+        if (tcp is null && minerModel is null && firmwareVersion is null && telemetry.ValueKind is not JsonValueKind.Object) return null;
         var system = Field(info, "system");
         var network = Field(system, "network_status");
         // min 1 rejects a zero chips_per_chain, so expected counts are never 0.
@@ -136,11 +136,11 @@ public sealed class FleetTelemetryReader : IDisposable
         double? pcbTempMax = pcbTemperature ?? Max(boards.SelectMany(b => b.PcbTemperatures)) ?? tcpLive.PcbTempMax;
         double? temperature = TemperatureMax(Field(telemetry, "chip_temp"));
         double? chipTempMax = temperature ?? Max(boards.SelectMany(b => b.ChipTemperatures)) ?? tcpLive.ChipTempMax;
-        var speedUnit = Text(info, "hr_measure") ?? Text(model, "hr_measure");
+        var hashRateUnit = Text(info, "hr_measure") ?? Text(model, "hr_measure");
         // The named unit applies to hr_realtime/hr_average only; instant_hashrate and
         // average_hashrate are read as MH/s. Example: 95000000 MH/s gives 95 TH/s.
-        double? currentThs = Hashrate(Field(telemetry, "hr_realtime"), speedUnit) ?? Hashrate(Field(telemetry, "instant_hashrate"), "MH/s") ?? tcpLive.CurrentThs;
-        double? averageThs = Hashrate(Field(telemetry, "hr_average"), speedUnit) ?? Hashrate(Field(telemetry, "average_hashrate"), "MH/s") ?? tcpLive.AverageThs;
+        double? currentThs = Hashrate(Field(telemetry, "hr_realtime"), hashRateUnit) ?? Hashrate(Field(telemetry, "instant_hashrate"), "MH/s") ?? tcpLive.CurrentThs;
+        double? averageThs = Hashrate(Field(telemetry, "hr_average"), hashRateUnit) ?? Hashrate(Field(telemetry, "average_hashrate"), "MH/s") ?? tcpLive.AverageThs;
         var live = new FleetTelemetry
         {
             Name = Text(network, "hostname") ?? Text(system, "miner_name") ?? tcpLive.Name,
@@ -154,7 +154,7 @@ public sealed class FleetTelemetryReader : IDisposable
             PcbTempMax = pcbTempMax, ChipTempMax = chipTempMax,
             Boards = boards, Fans = fans.Length > 0 ? fans : tcpLive.Fans, Pools = pools.Length > 0 ? pools : tcpLive.Pools
         };
-        Miner result = tcp ?? new Miner(ip, model_ ?? "ASIC", "—", "—", "—", "Доступен", "");
+        Miner result = tcp ?? new Miner(ip, minerModel ?? "ASIC", "—", "—", "—", "Доступен", "");
         var firmware = firmwareVersion is null ? null : firmwareName is null ? firmwareVersion : $"{firmwareName} {firmwareVersion}";
         return Apply(result, live, firmware);
     }
@@ -166,17 +166,17 @@ public sealed class FleetTelemetryReader : IDisposable
         var chipBoards = ById(chips);
         var ids = summaryBoards.Keys.Concat(factoryBoards.Keys).Concat(chipBoards.Keys).Distinct().Order().ToArray();
         if (ids.Length == 0) return tcp.Select(b => b with { ExpectedChips = expected ?? b.ExpectedChips }).ToArray();
-        var tcpIds = tcp.ToDictionary(b => b.Index);
+        var tcpBoards = tcp.ToDictionary(b => b.Index);
         // TCP board values are reused as fallbacks only when HTTP and TCP report exactly the same
         // chain ids, so data is never attached to the wrong board.
-        bool exactMapping = ids.SequenceEqual(tcpIds.Keys.Order());
+        bool exactMapping = ids.SequenceEqual(tcpBoards.Keys.Order());
         return ids.Select(index =>
         {
             var summaryChain = summaryBoards.GetValueOrDefault(index);
             var factoryChain = factoryBoards.GetValueOrDefault(index);
             var chipChain = chipBoards.GetValueOrDefault(index);
             var chipList = Field(chipChain, "chips");
-            FleetBoard? previous = exactMapping ? tcpIds[index] : null;
+            FleetBoard? previous = exactMapping ? tcpBoards[index] : null;
             // Chips are counted by distinct numeric id; entries without an id or with duplicate
             // ids are not counted twice.
             var detected = chipList.ValueKind == JsonValueKind.Array

@@ -96,12 +96,12 @@ public sealed class FleetTelemetryReader : IDisposable
         ct.ThrowIfCancellationRequested();
         if (!HashCoreControl.IsSinglePrivateAddress(ip) || string.IsNullOrWhiteSpace(credential.UserName) || string.IsNullOrEmpty(credential.Password)) return new(StockControllerReadStatus.Unavailable, null);
         Uri endpoint = new UriBuilder(Uri.UriSchemeHttp, ip, 80).Uri;
-        CredentialCache verified = new();
+        CredentialCache digestCredentials = new();
         // The credential is registered for Digest under the cgi-bin/ prefix only, so the handler
         // will not answer a Basic challenge with it.
-        verified.Add(new(endpoint, "cgi-bin/"), "Digest", credential);
+        digestCredentials.Add(new(endpoint, "cgi-bin/"), "Digest", credential);
         using SocketsHttpHandler handler = createHandler();
-        handler.Credentials = verified;
+        handler.Credentials = digestCredentials;
         // The first request goes out without credentials. The handler answers the server's Digest
         // challenge.
         handler.PreAuthenticate = false;
@@ -203,18 +203,18 @@ public sealed class FleetTelemetryReader : IDisposable
     {
         FleetTelemetry previous = tcp?.Live ?? FleetTelemetry.Empty;
         JsonElement miner = Field(summary, "miner");
-        string? model_ = Text(info, "miner") ?? Text(miner, "miner_type");
-        string? firmware = Text(info, "fw_name"), version = Text(info, "fw_version");
+        string? minerModel = Text(info, "miner") ?? Text(miner, "miner_type");
+        string? firmwareName = Text(info, "fw_name"), firmwareVersion = Text(info, "fw_version");
         // With no TCP record and nothing identifying over HTTP, no miner is invented.
-        if (tcp is null && model_ is null && version is null && miner.ValueKind != JsonValueKind.Object)
+        if (tcp is null && minerModel is null && firmwareVersion is null && miner.ValueKind != JsonValueKind.Object)
             return null;
 
         JsonElement system = Field(info, "system");
         JsonElement network = Field(system, "network_status");
 
         // A nominal chip count must be at least 1.
-        int? slot = Count(Field(model, "chain"), "chips_per_chain", 1);
-        IReadOnlyList<FleetBoard> boards = ReadBoards(previous.Boards, Field(miner, "chains"), Field(factory, "chains"), chips, slot);
+        int? nominalChipsPerBoard = Count(Field(model, "chain"), "chips_per_chain", 1);
+        IReadOnlyList<FleetBoard> boards = ReadBoards(previous.Boards, Field(miner, "chains"), Field(factory, "chains"), chips, nominalChipsPerBoard);
 
         // A fan needs an id and either an rpm or a status. Fans are sorted by id.
         FleetFan[] fans = [.. Array(Field(Field(miner, "cooling"), "fans")).Select(f => (Index: Count(f, "id"), Rpm: Nonnegative(Field(f, "rpm")), Status: Text(f, "status"))).Where(f => f.Index is not null && (f.Rpm is not null || f.Status is not null)).Select(f => new FleetFan(f.Index!.Value, f.Rpm, f.Status)).OrderBy(f => f.Index)];
@@ -226,11 +226,11 @@ public sealed class FleetTelemetryReader : IDisposable
         // previous value.
         double? pcbTempMax = TemperatureMax(Field(miner, "pcb_temp")) ?? Max(boards.SelectMany(b => b.PcbTemperatures)) ?? previous.PcbTempMax;
         double? chipTempMax = TemperatureMax(Field(miner, "chip_temp")) ?? Max(boards.SelectMany(b => b.ChipTemperatures)) ?? previous.ChipTempMax;
-        string? redundantHashRate = Text(info, "hr_measure") ?? Text(model, "hr_measure");
+        string? hashRateUnit = Text(info, "hr_measure") ?? Text(model, "hr_measure");
         // The hr_measure unit applies to hr_realtime and hr_average only. The instant and average
         // fields are read as MH/s, so 95000000 becomes 95 TH/s.
-        double? current = Hashrate(Field(miner, "hr_realtime"), redundantHashRate) ?? Hashrate(Field(miner, "instant_hashrate"), "MH/s") ?? previous.CurrentThs;
-        double? average = Hashrate(Field(miner, "hr_average"), redundantHashRate) ?? Hashrate(Field(miner, "average_hashrate"), "MH/s") ?? previous.AverageThs;
+        double? current = Hashrate(Field(miner, "hr_realtime"), hashRateUnit) ?? Hashrate(Field(miner, "instant_hashrate"), "MH/s") ?? previous.CurrentThs;
+        double? average = Hashrate(Field(miner, "hr_average"), hashRateUnit) ?? Hashrate(Field(miner, "average_hashrate"), "MH/s") ?? previous.AverageThs;
         string? controller = FleetTelemetry.ControlBoardName(Text(info, "platform"));
         // BoardCount never shrinks. For example, a previous 3 with 2 boards now stays 3. A board
         // name from platform clears an earlier conflict flag.
@@ -244,19 +244,19 @@ public sealed class FleetTelemetryReader : IDisposable
             // Detected chip totals replace the previous value only when no board has dropped
             // out and every board reports its chips.
             TotalChips = boards.Count > 0 && boards.Count >= (previous.BoardCount ?? 0) && boards.All(b => b.DetectedChips is not null) ? boards.Sum(b => b.DetectedChips) : previous.TotalChips,
-            NominalChipsPerBoard = slot ?? previous.NominalChipsPerBoard,
+            NominalChipsPerBoard = nominalChipsPerBoard ?? previous.NominalChipsPerBoard,
             TempMax = Max(new double?[] { pcbTempMax, chipTempMax, previous.TempMax }.OfType<double>()),
             PcbTempMax = pcbTempMax, ChipTempMax = chipTempMax,
             PowerWatts = Nonnegative(Field(miner, "power_consumption")) ?? previous.PowerWatts,
-            ReportedEfficiencyJoulesPerTh = VnishEfficiency(miner, model_ ?? tcp?.Model) ?? previous.ReportedEfficiencyJoulesPerTh,
+            ReportedEfficiencyJoulesPerTh = VnishEfficiency(miner, minerModel ?? tcp?.Model) ?? previous.ReportedEfficiencyJoulesPerTh,
             Boards = boards, Fans = fans.Length > 0 ? fans : previous.Fans, Pools = pools.Length > 0 ? pools : previous.Pools
         };
 
-        tcp ??= new(ip, model_ ?? "ASIC", "—", "—", "—", "Доступен", "");
+        tcp ??= new(ip, minerModel ?? "ASIC", "—", "—", "—", "Доступен", "");
         // fw_name without fw_version gives null, which leaves the existing Firmware untouched in
         // Apply.
-        string? fw = version is null ? null : firmware is null ? version : $"{firmware} {version}";
-        return Apply(tcp, live, fw);
+        string? firmware = firmwareVersion is null ? null : firmwareName is null ? firmwareVersion : $"{firmwareName} {firmwareVersion}";
+        return Apply(tcp, live, firmware);
     }
 
     private static IReadOnlyList<FleetBoard> ReadBoards(IReadOnlyList<FleetBoard> tcp, JsonElement chains, JsonElement factory, JsonElement chips, int? expected)
@@ -270,24 +270,24 @@ public sealed class FleetTelemetryReader : IDisposable
         // is updated.
         if (indexes.Length == 0) return [.. tcp.Select(b => b with { ExpectedChips = expected ?? b.ExpectedChips })];
 
-        var tcpIds = tcp.ToDictionary(b => b.Index);
+        var tcpBoards = tcp.ToDictionary(b => b.Index);
         // Earlier TCP boards are reused by index only when both id sets are identical. One extra
         // or missing id means no board falls back to TCP values.
-        bool exactMapping = indexes.SequenceEqual(tcpIds.Keys.Order());
+        bool exactMapping = indexes.SequenceEqual(tcpBoards.Keys.Order());
 
         return [.. indexes.Select(index =>
         {
-            JsonElement board = summaryBoards.GetValueOrDefault(index), factoryBoard = factoryBoards.GetValueOrDefault(index), chipBoard = chipBoards.GetValueOrDefault(index);
+            JsonElement summaryBoard = summaryBoards.GetValueOrDefault(index), factoryBoard = factoryBoards.GetValueOrDefault(index), chipBoard = chipBoards.GetValueOrDefault(index);
             JsonElement chipArray = Field(chipBoard, "chips");
-            FleetBoard? mapped = exactMapping ? tcpIds[index] : null;
+            FleetBoard? mapped = exactMapping ? tcpBoards[index] : null;
             // Distinct chip ids are counted, so duplicated or id-less entries add nothing. Without
             // a chips array, the mapped TCP count is used.
             int? detected = chipArray.ValueKind == JsonValueKind.Array ? Array(chipArray).Select(i => Count(i, "id")).OfType<int>().Distinct().Count() : mapped?.DetectedChips;
-            var pcb = TemperatureRange(Field(board, "pcb_temp"));
-            var chip = TemperatureRange(Field(board, "chip_temp"));
+            var pcb = TemperatureRange(Field(summaryBoard, "pcb_temp"));
+            var chip = TemperatureRange(Field(summaryBoard, "chip_temp"));
             // The status comes from the summary first, then from the chips endpoint, then from
             // TCP.
-            return new FleetBoard(index, Text(factoryBoard, "board_model") ?? mapped?.Model, detected, expected ?? mapped?.ExpectedChips, pcb.Count > 0 ? pcb : mapped?.PcbTemperatures ?? [], chip.Count > 0 ? chip : mapped?.ChipTemperatures ?? [], Text(Field(board, "status"), "state") ?? Text(Field(chipBoard, "status"), "state") ?? mapped?.Status);
+            return new FleetBoard(index, Text(factoryBoard, "board_model") ?? mapped?.Model, detected, expected ?? mapped?.ExpectedChips, pcb.Count > 0 ? pcb : mapped?.PcbTemperatures ?? [], chip.Count > 0 ? chip : mapped?.ChipTemperatures ?? [], Text(Field(summaryBoard, "status"), "state") ?? Text(Field(chipBoard, "status"), "state") ?? mapped?.Status);
         })];
     }
 
