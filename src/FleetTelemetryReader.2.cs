@@ -63,10 +63,7 @@ public sealed class FleetTelemetryReader : IDisposable
         var modelTask = ReadAsync(endpoint, "api/v1/model", ct);
         var chipsTask = ReadAsync(endpoint, "api/v1/chains", ct);
         await Task.WhenAll(infoTask, summaryTask, factoryTask, modelTask, chipsTask);
-        string sourceIp = ip;
-        Miner? tcpMiner = tcp;
-        var merged = MergeCompatible(sourceIp, tcpMiner, await infoTask, await summaryTask, await factoryTask, await modelTask, await chipsTask);
-        return merged;
+        return MergeCompatible(ip, tcp, await infoTask, await summaryTask, await factoryTask, await modelTask, await chipsTask);
     }
 
     /// <summary>
@@ -132,10 +129,8 @@ public sealed class FleetTelemetryReader : IDisposable
         var pools = Array(Field(telemetry, "pools")).Select(p => { var url = Text(p, "url"); var status = Text(p, "status"); var index = Count(p, "id");
             return new FleetPool(index, url is null ? null : TelemetryParser.SafeText(url, true), Text(p, "user"), status, status?.Equals("active", StringComparison.OrdinalIgnoreCase)); })
             .Where(p => p.Url is not null || p.Worker is not null).OrderBy(p => p.Index).ToArray();
-        double? pcbTemperature = TemperatureMax(Field(telemetry, "pcb_temp"));
-        double? pcbTempMax = pcbTemperature ?? Max(boards.SelectMany(b => b.PcbTemperatures)) ?? tcpLive.PcbTempMax;
-        double? temperature = TemperatureMax(Field(telemetry, "chip_temp"));
-        double? chipTempMax = temperature ?? Max(boards.SelectMany(b => b.ChipTemperatures)) ?? tcpLive.ChipTempMax;
+        double? pcbTempMax = TemperatureMax(Field(telemetry, "pcb_temp")) ?? Max(boards.SelectMany(b => b.PcbTemperatures)) ?? tcpLive.PcbTempMax;
+        double? chipTempMax = TemperatureMax(Field(telemetry, "chip_temp")) ?? Max(boards.SelectMany(b => b.ChipTemperatures)) ?? tcpLive.ChipTempMax;
         var hashRateUnit = Text(info, "hr_measure") ?? Text(model, "hr_measure");
         // The named unit applies to hr_realtime/hr_average only; instant_hashrate and
         // average_hashrate are read as MH/s. Example: 95000000 MH/s gives 95 TH/s.
