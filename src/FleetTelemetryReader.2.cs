@@ -276,8 +276,8 @@ public sealed class FleetTelemetryReader : IDisposable
         value.ValueKind != JsonValueKind.String ? null :
         Regex.Match(value.GetString()!.Trim(), @"^(?:(?<days>\d{1,6})\s*(?:d|days?)[,\s]+)?(?<hh>\d{1,7}):(?<mm>[0-5]\d):(?<ss>[0-5]\d)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) is { Success: true } clock
             ? Quantity(clock, "days") * 86_400d + Quantity(clock, "hh") * 3_600d + Quantity(clock, "mm") * 60 + Quantity(clock, "ss")
-        : Regex.Match(value.GetString()!.Trim(), @"^(?:(?<days>\d{1,6})\s*(?:days?|d)[,\s]*)?(?:(?<hh>\d{1,7})\s*(?:hours?|hrs?|h)[,\s]*)?(?:(?<mm>\d{1,7})\s*(?:minutes?|mins?|m)[,\s]*)?(?:(?<ss>\d{1,7})\s*(?:seconds?|secs?|s))?$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) is { Success: true } text && value.GetString()!.Trim().Length > 0
-            ? Quantity(text, "days") * 86_400d + Quantity(text, "hh") * 3_600d + Quantity(text, "mm") * 60 + Quantity(text, "ss") : null;
+        : Regex.Match(value.GetString()!.Trim(), @"^(?:(?<days>\d{1,6})\s*(?:days?|d)[,\s]*)?(?:(?<hh>\d{1,7})\s*(?:hours?|hrs?|h)[,\s]*)?(?:(?<mm>\d{1,7})\s*(?:minutes?|mins?|m)[,\s]*)?(?:(?<ss>\d{1,7})\s*(?:seconds?|secs?|s))?$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) is { Success: true } parts && value.GetString()!.Trim().Length > 0
+            ? Quantity(parts, "days") * 86_400d + Quantity(parts, "hh") * 3_600d + Quantity(parts, "mm") * 60 + Quantity(parts, "ss") : null;
 
     /// <summary>
     /// An unmatched group has an empty value, which fails to parse and counts as 0.
