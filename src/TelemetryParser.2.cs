@@ -85,7 +85,7 @@ public static class TelemetryParser {
         // maximum.
         return t.Split(sep,StringSplitOptions.TrimEntries).Select(Number).OfType<double>().Where(n=>n>-50&&n<200&&n!=0).ToArray();
     }
-    static double? MaxTemp(IEnumerable<JsonElement> rows, Func<string,bool> key)=>rows.SelectMany(r=>r.EnumerateObject()).Where(p=>key(p.Name)).SelectMany(p=>Temperatures(p.Value)).Select(n=>(double?)n).Max();
+    static double? MaxTemp(IEnumerable<JsonElement> rows, Func<string,bool> isSensorKey)=>rows.SelectMany(r=>r.EnumerateObject()).Where(p=>isSensorKey(p.Name)).SelectMany(p=>Temperatures(p.Value)).Select(n=>(double?)n).Max();
     static bool ChipSensor(string key) => Regex.IsMatch(key,@"^(?:temp_chip_?|temp2_)\d+$",RegexOptions.IgnoreCase);
     static bool PcbSensor(string key) => Regex.IsMatch(key,@"^temp(?:_pcb_?)?\d+$",RegexOptions.IgnoreCase);
     static bool MeasuredSensor(string key) => ChipSensor(key)||PcbSensor(key)||Regex.IsMatch(key,@"^temp_(?:max|pic\d+)$",RegexOptions.IgnoreCase);
@@ -100,15 +100,15 @@ public static class TelemetryParser {
         // the number, and then made unique and sorted so the boards come out in id order.
         var ids=stats.SelectMany(r=>r.EnumerateObject()).Select(p=>Regex.Match(p.Name,@"^(?:chain_(?:acn|acs|model|status|acn_expected)|pcb_(?:model|version)|temp_chip|temp_pcb|temp2)_?(\d+)$",RegexOptions.IgnoreCase)).Where(m=>m.Success && int.TryParse(m.Groups[1].Value,out _)).Select(m=>int.Parse(m.Groups[1].Value,Inv)).Distinct().Order();
         var boards=new List<FleetBoard>();
-        foreach(var id in ids){var cur=Count(Num(stats,$"chain_acn{id}",$"chain_acn_{id}"));var exp=Count(Num(stats,$"chain_acn_expected{id}",$"chain_acn_expected_{id}"));
+        foreach(var id in ids){var detected=Count(Num(stats,$"chain_acn{id}",$"chain_acn_{id}"));var expected=Count(Num(stats,$"chain_acn_expected{id}",$"chain_acn_expected_{id}"));
             var model=Pick(stats,$"chain_model{id}",$"chain_model_{id}",$"pcb_model{id}",$"pcb_model_{id}",$"pcb_version{id}",$"pcb_version_{id}");
             var status=Pick(stats,$"chain_status{id}",$"chain_status_{id}");
-            var rate=Pick(stats,$"chain_acs{id}",$"chain_acs_{id}");
+            var chipStatus=Pick(stats,$"chain_acs{id}",$"chain_acs_{id}");
             var pcb=BoardSensors(stats,$"temp_pcb{id}",$"temp_pcb_{id}",$"temp{id}");
             var chips=BoardSensors(stats,$"temp_chip{id}",$"temp_chip_{id}",$"temp2_{id}");
             // An id that appears only with empty or zero values produces no board.
-            if((cur is>0)||(exp is>0)||model!=null||status!=null||rate!=null||pcb.Count>0||chips.Count>0)
-                boards.Add(new FleetBoard(id,model,cur,exp,pcb,chips,status));
+            if((detected is>0)||(expected is>0)||model!=null||status!=null||chipStatus!=null||pcb.Count>0||chips.Count>0)
+                boards.Add(new FleetBoard(id,model,detected,expected,pcb,chips,status));
         }
         return boards;
     }
@@ -146,9 +146,9 @@ public static class TelemetryParser {
         var flat=new Dictionary<string,string>();Flatten(safe.RootElement,"",flat);
         var versions=Section(replies,"VERSION");var summaries=Section(replies,"SUMMARY");var stats=Section(replies,"STATS");
         var pools=Section(replies,"POOLS");var devices=Section(replies,"DEVS");
-        var m=new Dictionary<string,object?>();
-        var gh5=Rate(summaries,"5s")??Rate(stats,"5s");var gh=Rate(summaries,"av")??Rate(stats,"av");
-        foreach(var(key,name) in new[]{("1m","Rate1mThs"),("15m","Rate15mThs"),("30m","Rate30mThs")})m[name]=Rate(summaries,key)??Rate(stats,key);
+        var metrics=new Dictionary<string,object?>();
+        var currentThs=Rate(summaries,"5s")??Rate(stats,"5s");var averageThs=Rate(summaries,"av")??Rate(stats,"av");
+        foreach(var(key,name) in new[]{("1m","Rate1mThs"),("15m","Rate15mThs"),("30m","Rate30mThs")})metrics[name]=Rate(summaries,key)??Rate(stats,key);
         var fanMap=new SortedDictionary<int,double>();
         foreach(var stat in stats.SelectMany(s=>s.EnumerateObject())){
             var match=Regex.Match(stat.Name,@"^fan_?([0-9]+)$",RegexOptions.IgnoreCase);
@@ -156,19 +156,19 @@ public static class TelemetryParser {
             // SortedDictionary orders them by number.
             if(match.Success && int.TryParse(match.Groups[1].Value,out var fanIndex) && Number(stat.Value.ToString())is { } fanRpm && fanRpm>=0) fanMap[fanIndex]=fanRpm;
         }
-        m["Fans"]=null;
+        metrics["Fans"]=null;
         // PoolCount is null when no reply has a POOLS key, so a missing section is kept apart from
         // an empty pool list.
-        m["PoolCount"]=replies.Values.Any(v=>v.ValueKind==JsonValueKind.Object&&v.TryGetProperty("POOLS",out _)) ? (double)pools.Count : null;
+        metrics["PoolCount"]=replies.Values.Any(v=>v.ValueKind==JsonValueKind.Object&&v.TryGetProperty("POOLS",out _)) ? (double)pools.Count : null;
         var fleetPools=pools.Select(p=>new FleetPool(Count(Num(new[]{p},"POOL")),Pick(new[]{p},"URL"),Pick(new[]{p},"User"),Pick(new[]{p},"Status"),Boolean(Pick(new[]{p},"Stratum Active")))).OrderBy(p=>p.Index).ToArray();
-        m["FirmwareVersion"]=Pick(stats,"firmware_version","FirmwareVersion","firmware","fw_version")??Pick(versions,"firmware_version","firmware","BMMiner","CGMiner");
-        m["MinerVersion"]=Pick(versions,"BMMiner","CGMiner");m["DriverVersion"]=Pick(stats,"miner_version");
-        m["FirmwareDate"]=Pick(versions,"CompileTime")??Pick(stats,"CompileTime");
-        m["ApiVersion"]=Pick(versions,"API");
-        foreach(var(name,key) in new[]{("Accepted","Accepted"),("Rejected","Rejected"),("Stale","Stale"),("HardwareErrors","Hardware Errors"),("RejectedPercent","Pool Rejected%"),("HardwarePercent","Device Hardware%")})m[name]=Num(summaries,key);
-        m["Frequency"]=Num(stats,"frequency","total_freqavg");
-        m["AsicCount"]=Num(stats,"total_acn");
-        m["PowerWatts"]=Num(stats,"power_watt","Power Consumption","power_consumption","Power");
+        metrics["FirmwareVersion"]=Pick(stats,"firmware_version","FirmwareVersion","firmware","fw_version")??Pick(versions,"firmware_version","firmware","BMMiner","CGMiner");
+        metrics["MinerVersion"]=Pick(versions,"BMMiner","CGMiner");metrics["DriverVersion"]=Pick(stats,"miner_version");
+        metrics["FirmwareDate"]=Pick(versions,"CompileTime")??Pick(stats,"CompileTime");
+        metrics["ApiVersion"]=Pick(versions,"API");
+        foreach(var(name,key) in new[]{("Accepted","Accepted"),("Rejected","Rejected"),("Stale","Stale"),("HardwareErrors","Hardware Errors"),("RejectedPercent","Pool Rejected%"),("HardwarePercent","Device Hardware%")})metrics[name]=Num(summaries,key);
+        metrics["Frequency"]=Num(stats,"frequency","total_freqavg");
+        metrics["AsicCount"]=Num(stats,"total_acn");
+        metrics["PowerWatts"]=Num(stats,"power_watt","Power Consumption","power_consumption","Power");
         var notes=new List<string>();bool ok=false;
         foreach(var(name,value) in replies){
             if(value.ValueKind!=JsonValueKind.Object)continue;
@@ -178,13 +178,13 @@ public static class TelemetryParser {
             if(value.TryGetProperty("STATUS",out var statuses)&&statuses.ValueKind==JsonValueKind.Array)
                 foreach(var status in statuses.EnumerateArray()){var code=Pick(new[]{status},"STATUS");if(code=="S")ok=true;if(code is "E" or "F" or "W")notes.Add(name+": "+(Pick(new[]{status},"Msg")??code));}
         }
-        m["ApiNotes"]=string.Join(" | ",notes);
-        m["ReadTime"]=DateTime.Now;
-        var firmware=string.Join(" / ",new object?[]{m["FirmwareVersion"],m["FirmwareDate"]}.Where(v=>v!=null));
+        metrics["ApiNotes"]=string.Join(" | ",notes);
+        metrics["ReadTime"]=DateTime.Now;
+        var firmware=string.Join(" / ",new object?[]{metrics["FirmwareVersion"],metrics["FirmwareDate"]}.Where(v=>v!=null));
         var boards=Boards(stats);
-        var summary=new FleetTelemetry{
+        var parsed=new FleetTelemetry{
             Name=Pick(stats,"hostname","miner_name")??Pick(versions,"hostname","miner_name"),
-            CurrentThs=gh5,AverageThs=gh,UptimeSeconds=Count(Num(summaries,"Elapsed"))??Count(Num(stats,"Elapsed")),
+            CurrentThs=currentThs,AverageThs=averageThs,UptimeSeconds=Count(Num(summaries,"Elapsed"))??Count(Num(stats,"Elapsed")),
             BoardCount=Count(Num(stats,"miner_count","chain_num"))??(boards.Count>0?boards.Count:null),
             TotalChips=Count(Num(stats,"total_acn")),
             TempMax=MaxTemp(stats,MeasuredSensor),ChipTempMax=MaxTemp(stats,ChipSensor),PcbTempMax=MaxTemp(stats,PcbSensor),
@@ -194,9 +194,9 @@ public static class TelemetryParser {
         var full=new Miner(ip,Pick(versions,"Type","Model")??Pick(stats,"Type","Model")??"ASIC",
             firmware.Length==0 ? "—" : firmware,"—","—",ok ? "Доступен" : "Проверьте API",
             root.ToJsonString(new JsonSerializerOptions{WriteIndented=true}));
-        full.Metrics=m;full.Fields=flat;
+        full.Metrics=metrics;full.Fields=flat;
         full.Pools=pools.Select(Fields).ToArray();
         full.Devices=devices.Concat(Section(replies,"DEVDETAILS")).Select(Fields).ToArray();
-        return FleetTelemetryReader.Apply(full,summary);
+        return FleetTelemetryReader.Apply(full,parsed);
     }
 }

@@ -28,9 +28,9 @@ public static class TelemetryParser
     /// stays visible.
     /// </summary>
     static bool Secret(string key) =>
-        Regex.Replace(key.ToLowerInvariant(), "[^a-z0-9]", "") is { } n &&
-        (n.Contains("password") || n.Contains("passwd") || n.Contains("secret") || n.Contains("token") ||
-         n is "pass" or "pwd" or "authorization" or "cookie" or "apikey" or "accesskey" or "privatekey");
+        Regex.Replace(key.ToLowerInvariant(), "[^a-z0-9]", "") is { } normalized &&
+        (normalized.Contains("password") || normalized.Contains("passwd") || normalized.Contains("secret") || normalized.Contains("token") ||
+         normalized is "pass" or "pwd" or "authorization" or "cookie" or "apikey" or "accesskey" or "privatekey");
 
     /// <summary>
     /// With poolUrl set, a bare "host:port" gets a stratum+tcp scheme only so it can be parsed.
@@ -38,11 +38,11 @@ public static class TelemetryParser
     /// </summary>
     internal static string SafeText(string value, bool poolUrl = false)
     {
-        bool scheme = poolUrl && !value.Contains("://", StringComparison.Ordinal);
+        bool schemeless = poolUrl && !value.Contains("://", StringComparison.Ordinal);
         // Text that does not parse as an absolute URL with a host is returned as is. The exception
         // is a pool URL containing '@' or '?', which could hold credentials, so it becomes a
         // placeholder.
-        if (!Uri.TryCreate(scheme ? "stratum+tcp://" + value : value, UriKind.Absolute, out Uri? url) ||
+        if (!Uri.TryCreate(schemeless ? "stratum+tcp://" + value : value, UriKind.Absolute, out Uri? url) ||
             string.IsNullOrEmpty(url.Host)) return poolUrl && (value.Contains('@') || value.Contains('?')) ?
                 "[неверный URL]" : value;
         // Without user info or a query there is nothing to hide, so the original text is kept
@@ -61,7 +61,7 @@ public static class TelemetryParser
                     // intact.
                     return Secret(Uri.UnescapeDataString(kv[0])) ? kv[0] + "=[redacted]" : p;
                 }));
-            string result = scheme ? safe.Uri.ToString()["stratum+tcp://".Length..] : safe.Uri.ToString();
+            string result = schemeless ? safe.Uri.ToString()["stratum+tcp://".Length..] : safe.Uri.ToString();
             return result;
         }
         catch (UriFormatException) { return "[неверный URL]"; }
@@ -258,8 +258,8 @@ public static class TelemetryParser
     /// Max over an empty nullable sequence is null, so a device without matching sensors reports no
     /// temperature.
     /// </summary>
-    static double? MaxTemp(IEnumerable<JsonElement> rows, Func<string, bool> key) =>
-        rows.SelectMany(r => r.EnumerateObject()).Where(p => key(p.Name)).SelectMany(p => Temperatures(p.Value)).Select(n => (double?)n).Max();
+    static double? MaxTemp(IEnumerable<JsonElement> rows, Func<string, bool> isSensorKey) =>
+        rows.SelectMany(r => r.EnumerateObject()).Where(p => isSensorKey(p.Name)).SelectMany(p => Temperatures(p.Value)).Select(n => (double?)n).Max();
     /// <summary>
     /// temp2_N counts as a chip sensor, while plain tempN counts as PCB.
     /// </summary>
@@ -286,18 +286,18 @@ public static class TelemetryParser
         List<FleetBoard> boards = [];
         foreach (int i in ids)
         {
-            int? accepted = Count(Num(stats, $"chain_acn{i}", $"chain_acn_{i}"));
+            int? detected = Count(Num(stats, $"chain_acn{i}", $"chain_acn_{i}"));
             int? expected = Count(Num(stats, $"chain_acn_expected{i}", $"chain_acn_expected_{i}"));
             string? model = Pick(stats, $"chain_model{i}", $"chain_model_{i}", $"pcb_model{i}", $"pcb_model_{i}", $"pcb_version{i}", $"pcb_version_{i}");
             string? status = Pick(stats, $"chain_status{i}", $"chain_status_{i}");
-            string? clock = Pick(stats, $"chain_acs{i}", $"chain_acs_{i}");
+            string? chipStatus = Pick(stats, $"chain_acs{i}", $"chain_acs_{i}");
             IReadOnlyList<double> pcb = BoardSensors(stats, $"temp_pcb{i}", $"temp_pcb_{i}", $"temp{i}");
             IReadOnlyList<double> chip = BoardSensors(stats, $"temp_chip{i}", $"temp_chip_{i}", $"temp2_{i}");
             // Zero counts alone do not list a board. chain_acs only decides whether a board is
             // listed.
-            if (accepted is > 0 || expected is > 0 || model is not null || status is not null ||
-                clock is not null || pcb.Count > 0 || chip.Count > 0)
-                boards.Add(new FleetBoard(i, model, accepted, expected, pcb, chip, status));
+            if (detected is > 0 || expected is > 0 || model is not null || status is not null ||
+                chipStatus is not null || pcb.Count > 0 || chip.Count > 0)
+                boards.Add(new FleetBoard(i, model, detected, expected, pcb, chip, status));
         }
         return boards;
     }
@@ -323,12 +323,12 @@ public static class TelemetryParser
         Dictionary<string, JsonElement> commands = [];
         try
         {
-            using JsonDocument one = JsonDocument.Parse(raw);
-            if (one.RootElement.ValueKind != JsonValueKind.Object) return null;
-            if (one.RootElement.EnumerateObject().Any(p => MinerProtocol.Commands.Contains(p.Name)))
-                foreach (JsonProperty p in one.RootElement.EnumerateObject())
+            using JsonDocument document = JsonDocument.Parse(raw);
+            if (document.RootElement.ValueKind != JsonValueKind.Object) return null;
+            if (document.RootElement.EnumerateObject().Any(p => MinerProtocol.Commands.Contains(p.Name)))
+                foreach (JsonProperty p in document.RootElement.EnumerateObject())
                     commands[p.Name] = p.Value.Clone();
-            else commands["response"] = one.RootElement.Clone();
+            else commands["response"] = document.RootElement.Clone();
         }
         catch (JsonException)
         {
@@ -357,13 +357,13 @@ public static class TelemetryParser
         List<JsonElement> stats = Section(commands.Values, "STATS");
         List<JsonElement> pools = Section(commands.Values, "POOLS");
         List<JsonElement> devs = Section(commands.Values, "DEVS");
-        Dictionary<string, object?> m = new();
+        Dictionary<string, object?> metrics = new();
         // The 5s rate is the current value and "av" the average. For each window, SUMMARY is
         // preferred over STATS.
-        double? ths = Rate(summary, "5s") ?? Rate(stats, "5s");
-        double? th5m = Rate(summary, "av") ?? Rate(stats, "av");
+        double? currentThs = Rate(summary, "5s") ?? Rate(stats, "5s");
+        double? averageThs = Rate(summary, "av") ?? Rate(stats, "av");
         foreach ((string window, string key) in new[] { ("1m", "Rate1mThs"), ("15m", "Rate15mThs"), ("30m", "Rate30mThs") })
-            m[key] = Rate(summary, window) ?? Rate(stats, window);
+            metrics[key] = Rate(summary, window) ?? Rate(stats, window);
         // Fans are sorted by number, and a repeated number keeps the last reading.
         SortedDictionary<int, double> fans = [];
         foreach (JsonProperty p in stats.SelectMany(s => s.EnumerateObject()))
@@ -373,28 +373,28 @@ public static class TelemetryParser
                 Number(p.Value.ToString()) is double speed && speed >= 0)
                 fans[fanIndex] = speed;
         }
-        m["Fans"] = null;
+        metrics["Fans"] = null;
         // null means no reply carried POOLS at all, while 0 means the section was present but
         // empty.
-        m["PoolCount"] = commands.Values.Any(v => v.ValueKind == JsonValueKind.Object && v.TryGetProperty("POOLS", out _)) ? (double)pools.Count : null;
+        metrics["PoolCount"] = commands.Values.Any(v => v.ValueKind == JsonValueKind.Object && v.TryGetProperty("POOLS", out _)) ? (double)pools.Count : null;
         // Pools without a readable number sort first.
         FleetPool[] poolRows = pools.Select(p => new FleetPool(
             Count(Num([p], "POOL")), Pick([p], "URL"), Pick([p], "User"),
             Pick([p], "Status"), Boolean(Pick([p], "Stratum Active")))).OrderBy(p => p.Index).ToArray();
-        m["FirmwareVersion"] = Pick(stats, "firmware_version", "FirmwareVersion", "firmware", "fw_version") ??
+        metrics["FirmwareVersion"] = Pick(stats, "firmware_version", "FirmwareVersion", "firmware", "fw_version") ??
             Pick(version, "firmware_version", "firmware", "BMMiner", "CGMiner");
-        m["MinerVersion"] = Pick(version, "BMMiner", "CGMiner");
-        m["DriverVersion"] = Pick(stats, "miner_version");
-        m["FirmwareDate"] = Pick(version, "CompileTime") ?? Pick(stats, "CompileTime");
-        m["ApiVersion"] = Pick(version, "API");
+        metrics["MinerVersion"] = Pick(version, "BMMiner", "CGMiner");
+        metrics["DriverVersion"] = Pick(stats, "miner_version");
+        metrics["FirmwareDate"] = Pick(version, "CompileTime") ?? Pick(stats, "CompileTime");
+        metrics["ApiVersion"] = Pick(version, "API");
         foreach ((string field, string apiName) in new[]
         {
             ("Accepted", "Accepted"), ("Rejected", "Rejected"), ("Stale", "Stale"),
             ("HardwareErrors", "Hardware Errors"), ("RejectedPercent", "Pool Rejected%"),
             ("HardwarePercent", "Device Hardware%")
-        }) m[field] = Num(summary, apiName);
-        m["Frequency"] = Num(stats, "frequency", "total_freqavg");
-        m["AsicCount"] = Num(stats, "total_acn");
+        }) metrics[field] = Num(summary, apiName);
+        metrics["Frequency"] = Num(stats, "frequency", "total_freqavg");
+        metrics["AsicCount"] = Num(stats, "total_acn");
         List<string> notes = [];
         bool ok = false;
         // A single "S" status in any reply marks the device reachable. Error fields and E, F or W
@@ -411,10 +411,10 @@ public static class TelemetryParser
                         if (code is "E" or "F" or "W") notes.Add(cmd + ": " + (Pick([st], "Msg") ?? code));
                     }
             }
-        m["ApiNotes"] = string.Join(" | ", notes);
-        m["ReadTime"] = DateTime.Now;
-        // Joins firmware and build date. When both are missing, the id shows a dash.
-        string id = string.Join(" / ", new object?[] { m["FirmwareVersion"], m["FirmwareDate"] }.Where(v => v is not null));
+        metrics["ApiNotes"] = string.Join(" | ", notes);
+        metrics["ReadTime"] = DateTime.Now;
+        // Joins firmware and build date. When both are missing, Firmware shows a dash.
+        string firmware = string.Join(" / ", new object?[] { metrics["FirmwareVersion"], metrics["FirmwareDate"] }.Where(v => v is not null));
         IReadOnlyList<FleetBoard> boards = Boards(stats);
         string? controlBoard = ReadControlBoard(commands.Values, out bool controlBoardConflict);
         FleetTelemetry parsed = new()
@@ -422,7 +422,7 @@ public static class TelemetryParser
             Name = Pick(stats, "hostname", "miner_name") ?? Pick(version, "hostname", "miner_name"),
             ControlBoard = controlBoard,
             ConflictingControlBoard = controlBoardConflict,
-            CurrentThs = ths, AverageThs = th5m, UptimeSeconds = Count(Num(summary, "Elapsed")) ?? Count(Num(stats, "Elapsed")),
+            CurrentThs = currentThs, AverageThs = averageThs, UptimeSeconds = Count(Num(summary, "Elapsed")) ?? Count(Num(stats, "Elapsed")),
             BoardCount = Count(Num(stats, "miner_count", "chain_num")) ?? (boards.Count > 0 ? boards.Count : null),
             TotalChips = Count(Num(stats, "total_acn")), TempMax = MaxTemp(stats, MeasuredSensor),
             ChipTempMax = MaxTemp(stats, ChipSensor), PcbTempMax = MaxTemp(stats, PcbSensor),
@@ -431,9 +431,9 @@ public static class TelemetryParser
             Fans = fans.Select(f => new FleetFan(f.Key, f.Value)).ToArray()
         };
         return FleetTelemetryReader.Apply(new Miner(ip, Pick(version, "Type", "Model") ?? Pick(stats, "Type", "Model") ?? "ASIC",
-            id.Length == 0 ? "—" : id, "—", "—", ok ? "Доступен" : "Проверьте API", sanitized.ToJsonString(new JsonSerializerOptions { WriteIndented = true }))
+            firmware.Length == 0 ? "—" : firmware, "—", "—", ok ? "Доступен" : "Проверьте API", sanitized.ToJsonString(new JsonSerializerOptions { WriteIndented = true }))
         {
-            Metrics = m,
+            Metrics = metrics,
             Fields = fields,
             Pools = pools.Select(Fields).ToArray(),
             Devices = devs.Concat(Section(commands.Values, "DEVDETAILS")).Select(Fields).ToArray()
