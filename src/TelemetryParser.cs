@@ -61,8 +61,7 @@ public static class TelemetryParser
                     // intact.
                     return Secret(Uri.UnescapeDataString(kv[0])) ? kv[0] + "=[redacted]" : p;
                 }));
-            string result = schemeless ? safe.Uri.ToString()["stratum+tcp://".Length..] : safe.Uri.ToString();
-            return result;
+            return schemeless ? safe.Uri.ToString()["stratum+tcp://".Length..] : safe.Uri.ToString();
         }
         catch (UriFormatException) { return "[неверный URL]"; }
     }
@@ -140,7 +139,7 @@ public static class TelemetryParser
     /// Parsing is culture-invariant, and NaN or infinity count as missing.
     /// </summary>
     static double? Number(string? value) => double.TryParse(value, NumberStyles.Float, Inv, out double n) && double.IsFinite(n) ? n : null;
-    static double? Num(IEnumerable<JsonElement> rows, params string[] keys) { string? v = Pick(rows, keys); return Number(v); }
+    static double? Num(IEnumerable<JsonElement> rows, params string[] keys) => Number(Pick(rows, keys));
 
     /// <summary>
     /// Two distinct names already prove a conflict, so the search stops there. Both a conflict and
