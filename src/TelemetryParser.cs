@@ -231,7 +231,7 @@ public static class TelemetryParser
     static double? Rate(IEnumerable<JsonElement> rows, string window)
     {
         foreach ((string prefix, double factor) in new[]
-            { ("THS ", 1d), ("GHS ", 1000d), ("MHS ", 1000_000d), ("KHS ", 1000_000_000d) })
+            { ("THS ", 1d), ("GHS ", 1000d), ("MHS ", 1_000_000d), ("KHS ", 1_000_000_000d) })
         {
             double? value = Num(rows, prefix + window);
             if (value >= 0) return value!.Value / factor;
