@@ -29,10 +29,10 @@ public sealed record FleetTelemetry
         {
             // Boards without a model are dropped and repeated models collapse, so two boards of
             // one model give a single name.
-            var boards = Boards.Select(b => b.Model).OfType<string>().Distinct().ToArray();
-            if (boards.Length > 0)
+            var models = Boards.Select(b => b.Model).OfType<string>().Distinct().ToArray();
+            if (models.Length > 0)
             {
-                return string.Join(" · ", boards);
+                return string.Join(" · ", models);
             }
             // Falls back to the bare count only when no board reports a model.
             return BoardCount is { } count ? $"{count} шт." : null;
