@@ -55,7 +55,7 @@ internal sealed partial class MainForm : Form
                 // Matches hosts 1, 8, 15 and so on in every block, so host 1 is always a Bitmain
                 // entry.
                 var bitmain = host % 7 == 1;
-                var type = bitmain ? "Bitmain" : "drasato 0.1.0-dev.1";
+                var firmware = bitmain ? "Bitmain" : "drasato 0.1.0-dev.1";
 
                 // (index % 27) steps by 0.56 TH/s. For example, index 30 on a non-stock host gives
                 // 109 + 3 × 0.56 = 110.68, rounded to 110.7.
@@ -89,7 +89,7 @@ internal sealed partial class MainForm : Form
                     new FleetDevice(
                         ip,
                         "Antminer S19k Pro",
-                        type,
+                        firmware,
                         live,
                         profile,
                         DateTime.Today.AddHours(14).AddMinutes(32).AddSeconds(16),
@@ -194,9 +194,9 @@ internal sealed partial class MainForm : Form
         var checkedButtons = 0;
         var checks = new OperationChecks { Owner = this, Dialogs = dialogs, DialogErrors = dialogErrors };
         void inspect(Form dialog) => new dt { apk = checks, dialog = dialog }.apl();
-        void select(params string[] ips) => checks.VerifyOperationConfirmations(ips);
-        void assertEnabled(Button button, string title, params string[] ips) => checks.VerifyOperationConfirmation(button, title, ips);
-        void unavailable(string reason) => checks.VerifyBusy(reason);
+        void verifyConfirmations(params string[] ips) => checks.VerifyOperationConfirmations(ips);
+        void verifyConfirmation(Button button, string title, params string[] ips) => checks.VerifyOperationConfirmation(button, title, ips);
+        void verifyBlocked(string reason) => checks.VerifyBusy(reason);
         inspectSmokeDialog = inspect;
         try
         {
@@ -221,22 +221,22 @@ internal sealed partial class MainForm : Form
                     checkedButtons += CheckButtonLayout(this);
                     RevealDevice(selectedFixture.Ip);
                 }
-                select(selectedFixture.Ip);
+                verifyConfirmations(selectedFixture.Ip);
 
                 ToggleCheck("10.64.1.12");
-                select(("10.64.1.12"));
-                assertEnabled(remove, ActionTitle(DeviceAction.RestoreStock), selectedFixture.Ip);
+                verifyConfirmations(("10.64.1.12"));
+                verifyConfirmation(remove, ActionTitle(DeviceAction.RestoreStock), selectedFixture.Ip);
                 ToggleCheck(selectedFixture.Ip);
-                select(selectedFixture.Ip, "10.64.1.12");
+                verifyConfirmations(selectedFixture.Ip, "10.64.1.12");
 
                 search.Text = selectedFixture.Live.Name;
-                select(selectedFixture.Ip);
+                verifyConfirmations(selectedFixture.Ip);
                 ToggleCheck(selectedFixture.Ip);
-                unavailable("all checked rows are hidden");
+                verifyBlocked("all checked rows are hidden");
 
                 ResetViewFilters();
                 ToggleCheck("10.64.1.1");
-                unavailable("one of the checked ASICs does not support commands");
+                verifyBlocked("one of the checked ASICs does not support commands");
 
                 // The archive identity dialog has to come back cancelled here.
                 if (AskForArchiveIdentity() is not null) throw new InvalidOperationException("Archive dialog was not cancelled.");

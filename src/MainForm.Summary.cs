@@ -126,11 +126,11 @@ internal sealed partial class MainForm : Form
     // Offline devices and devices without a current rate are excluded from the fleet total. Totals
     // of 1000 TH/s or more are shown in PH/s, so 1500 becomes "1.5 PH/s". With no rates at all it
     // shows "—".
-    double[] lineRates = fleet.Values.Where(target => !target.Offline)
+    double[] rates = fleet.Values.Where(target => !target.Offline)
       .Select(target => target.Live.CurrentThs).OfType<double>().ToArray();
-    double lineTotal = lineRates.Sum();
-    string aggregateRate = lineRates.Length == 0 ? "—" :
-      lineTotal >= 1000 ? F("{0:N1} PH/s", lineTotal / 1000) : FormatRate(lineTotal);
+    double total = rates.Sum();
+    string aggregateRate = rates.Length == 0 ? "—" :
+      total >= 1000 ? F("{0:N1} PH/s", total / 1000) : FormatRate(total);
     MonitorStatus? selectedStatus = statusFilter.SelectedIndex >= 0 ? FilterStatuses[statusFilter.SelectedIndex] : null;
     // Devices in any other status are counted as the remainder of the fleet.
     statusStrip.SetData(running, warning, offline, fleet.Count - running - warning - offline, aggregateRate, selectedStatus);

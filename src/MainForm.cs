@@ -86,21 +86,21 @@ internal sealed partial class MainForm : Form
         };
         foreach ((string name, string title, int width) in specs)
         {
-            DataGridViewColumn spec = name == "Ip"
+            DataGridViewColumn column = name == "Ip"
                 ? new DataGridViewLinkColumn
                 {
                     Frozen = true
                 }
                 : new DataGridViewTextBoxColumn();
-            spec.Name = name;
-            spec.HeaderText = title;
-            spec.Width = width;
-            spec.ReadOnly = true;
+            column.Name = name;
+            column.HeaderText = title;
+            column.Width = width;
+            column.ReadOnly = true;
             // Programmatic mode routes header clicks through SortGrid and the SortCompare handler.
-            spec.SortMode = DataGridViewColumnSortMode.Programmatic;
-            devices.Columns.Add(spec);
+            column.SortMode = DataGridViewColumnSortMode.Programmatic;
+            devices.Columns.Add(column);
             // Mono's link column reaches for its grid when these are set, so they are set once added.
-            if (spec is DataGridViewLinkColumn link) (link.TrackVisitedState, link.LinkBehavior) = (false, LinkBehavior.HoverUnderline);
+            if (column is DataGridViewLinkColumn link) (link.TrackVisitedState, link.LinkBehavior) = (false, LinkBehavior.HoverUnderline);
         }
         // Titles are repeated here so a language switch relabels existing columns, and they must
         // stay in step with the list above.

@@ -41,16 +41,16 @@ internal sealed partial class MainForm
                 {
                     // If the fresh probe reports no control board but model and firmware match the
                     // stored entry, the earlier board read is carried over instead of being lost.
-                    if (Automatic && Owner.fleet.TryGetValue(device.Ip, out var refreshed) &&
-                        !refreshed.Offline && CanSetStockWebLogin(device) &&
-                        refreshed.Model == device.Model && refreshed.Firmware == device.Firmware &&
+                    if (Automatic && Owner.fleet.TryGetValue(device.Ip, out var stored) &&
+                        !stored.Offline && CanSetStockWebLogin(device) &&
+                        stored.Model == device.Model && stored.Firmware == device.Firmware &&
                         device.Live.ControlBoard is null && !device.Live.ConflictingControlBoard &&
-                        refreshed.BoardRead is { } refreshedBoardRead)
+                        stored.BoardRead is { } storedBoardRead)
                     {
-                        device = device with { BoardRead = refreshedBoardRead };
-                        if (refreshedBoardRead == StockControllerReadStatus.Read)
+                        device = device with { BoardRead = storedBoardRead };
+                        if (storedBoardRead == StockControllerReadStatus.Read)
                         {
-                            device = device with { Live = device.Live with { ControlBoard = refreshed.Live.ControlBoard } };
+                            device = device with { Live = device.Live with { ControlBoard = stored.Live.ControlBoard } };
                         }
                     }
                     Owner.fleet[device.Ip] = device;

@@ -11,13 +11,13 @@ internal sealed partial class MainForm
         {
             // Reboot must fit in 45% of the pane and stop in 55%. A 90 px reboot button needs a
             // pane of at least 200 px.
-            var preferredRestoreWidth = (int)Math.Ceiling(ButtonWidth(reboot) * 100D / 45);
+            var preferredRebootWidth = (int)Math.Ceiling(ButtonWidth(reboot) * 100D / 45);
             var preferredStopWidth = (int)Math.Ceiling(ButtonWidth(stopMining) * 100D / 55);
-            var requiredActionWidth = Math.Max(preferredRestoreWidth, preferredStopWidth);
-            var requiredLabelWidth = Math.Max(ButtonWidth(install), ButtonWidth(remove));
+            var requiredActionWidth = Math.Max(preferredRebootWidth, preferredStopWidth);
+            var requiredFirmwareWidth = Math.Max(ButtonWidth(install), ButtonWidth(remove));
             // One extra pixel absorbs rounding between the two percentage columns. The pane never
             // drops below MinimumActionPaneWidth.
-            paneWidth.Width = Math.Max(MinimumActionPaneWidth, Math.Max(requiredActionWidth + 1, requiredLabelWidth) + devicePane.Padding.Horizontal);
+            paneWidth.Width = Math.Max(MinimumActionPaneWidth, Math.Max(requiredActionWidth + 1, requiredFirmwareWidth) + devicePane.Padding.Horizontal);
         }
         void ApplyScanTimeWidth()
         {
