@@ -190,7 +190,6 @@ internal sealed partial class MainForm : Form
         var originalSize = Size;
         var dialogErrors = new List<string>();
         var dialogs = new List<string>();
-        (string Expected, string[] Visible)? expectedConfirmation = null;
         var checkedButtons = 0;
         var checks = new OperationChecks { Owner = this, Dialogs = dialogs, DialogErrors = dialogErrors };
         void inspect(Form dialog) => new dt { apk = checks, dialog = dialog }.apl();
@@ -224,7 +223,7 @@ internal sealed partial class MainForm : Form
                 verifyConfirmations(selectedFixture.Ip);
 
                 ToggleCheck("10.64.1.12");
-                verifyConfirmations(("10.64.1.12"));
+                verifyConfirmations("10.64.1.12");
                 verifyConfirmation(remove, ActionTitle(DeviceAction.RestoreStock), selectedFixture.Ip);
                 ToggleCheck(selectedFixture.Ip);
                 verifyConfirmations(selectedFixture.Ip, "10.64.1.12");

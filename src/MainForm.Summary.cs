@@ -191,7 +191,7 @@ internal sealed partial class MainForm : Form
   static string FormatRange(string first, string last)
   {
     if (first == last) return first;
-    string left = first[..first.LastIndexOf('.')], right = last[..last.LastIndexOf('.')]!;
+    string left = first[..first.LastIndexOf('.')], right = last[..last.LastIndexOf('.')];
     return left == right ? left + "–" + last[(last.LastIndexOf('.') + 1)..] : first + " – " + last;
   }
   string RangeCaption(string ip)
