@@ -14,8 +14,8 @@ internal sealed partial class MainForm
         networkMap.Enabled = exceptions.Enabled = !runningAction;
         // The group count is capped at 64 and range rows at 128. Deleting a group needs at least
         // two, so one group always remains.
-        createGroup.Enabled = available && groups.Count < 64;
-        addRange.Enabled = available && ranges.Rows.Count < 128;
+        createGroup.Enabled = available && groups.Count < FleetPreferences.MaxGroups;
+        addRange.Enabled = available && ranges.Rows.Count < FleetPreferences.MaxRangesPerGroup;
         deleteRange.Enabled = available && ranges.CurrentCell is not null;
         deleteGroup.Enabled = available && groups.Count > 1;
         scan.Enabled = available && !inDemo && discover is not null;

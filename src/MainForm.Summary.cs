@@ -68,8 +68,8 @@ internal sealed partial class MainForm : Form
     devices.Enabled = !runningAction;
     exceptions.Enabled = networkMap.Enabled = !runningAction;
     // Caps the number of groups at 64 and the number of ranges at 128.
-    createGroup.Enabled = enabled && groups.Count < 64;
-    addRange.Enabled = enabled && ranges.Rows.Count < 128;
+    createGroup.Enabled = enabled && groups.Count < FleetPreferences.MaxGroups;
+    addRange.Enabled = enabled && ranges.Rows.Count < FleetPreferences.MaxRangesPerGroup;
     deleteRange.Enabled = enabled && ranges.CurrentCell is not null;
     // At least one group always remains, because the dialogs index groups[activeGroup].
     deleteGroup.Enabled = enabled && groups.Count > 1;
