@@ -12,7 +12,7 @@ internal sealed partial class MainForm : Form
     {
       FleetDevice device = (FleetDevice)row.Tag!;
       if (check) checkedIps.Add(device.Ip); else checkedIps.Remove(device.Ip);
-      row.Cells[0].Value = check;
+      row.Cells[SelectColumn].Value = check;
     }
     UpdateControls();
   }
@@ -35,7 +35,7 @@ internal sealed partial class MainForm : Form
     int hidden = checkedIps.Count - visibleSelected;
     selectionCount.Text = hidden == 0 ? F("Отмечено: {0}", visibleSelected) : F("Отмечено: {0} · скрыто: {1}", visibleSelected, hidden);
     // The header glyph shows none, all or some of the visible rows checked.
-    devices.Columns[0].HeaderText = visibleSelected == 0 ? "□" : visibleSelected == devices.Rows.Count ? "☑" : "◩";
+    devices.Columns[SelectColumn].HeaderText = visibleSelected == 0 ? "□" : visibleSelected == devices.Rows.Count ? "☑" : "◩";
     // A command is enabled only if every target supports it. One incompatible or unreachable
     // device disables it for the whole set.
     bool rebootAvailable = targets.Length > 0 && targets.All(target => CanExecute(target, DeviceAction.Reboot));

@@ -209,7 +209,7 @@ internal sealed partial class MainForm : Form
                 HandleDeviceCellClick(e.RowIndex, e.ColumnIndex);
                 return;
             }
-            if (e.ColumnIndex == 0)
+            if (e.ColumnIndex == SelectColumn)
             {
                 CheckVisible();
                 return;
@@ -221,7 +221,7 @@ internal sealed partial class MainForm : Form
         {
             // The check column and IP are skipped because a single click there already toggles or
             // opens the dashboard.
-            if (e.RowIndex >= 0 && e.ColumnIndex > 0 &&
+            if (e.RowIndex >= 0 && e.ColumnIndex > SelectColumn &&
                 devices.Columns[e.ColumnIndex].Name != "Ip")
             {
                 OpenDashboard(devices.Rows[e.RowIndex].Tag as FleetDevice);
@@ -236,7 +236,7 @@ internal sealed partial class MainForm : Form
             {
                 return;
             }
-            if (devices.CurrentCell.ColumnIndex == 0) ToggleCheck(device.Ip);
+            if (devices.CurrentCell.ColumnIndex == SelectColumn) ToggleCheck(device.Ip);
             else if (e.KeyCode == Keys.Enter &&
                 devices.CurrentCell.OwningColumn.Name == "Ip")
             {
@@ -275,7 +275,7 @@ internal sealed partial class MainForm : Form
         devices.CellPainting += PaintDeviceCheckbox;
         devices.CellFormatting += (_, e) =>
         {
-            if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.ColumnIndex == 0) return;
+            if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.ColumnIndex == SelectColumn) return;
             if (devices.Columns[e.ColumnIndex].Name == "Status" &&
                 devices.Rows[e.RowIndex].Tag is FleetDevice device)
             {
@@ -312,7 +312,7 @@ internal sealed partial class MainForm : Form
     private void PaintDeviceCheckbox(object? sender, DataGridViewCellPaintingEventArgs e)
     {
         // In high-contrast mode and for header cells, the stock checkbox is drawn.
-        if (e.RowIndex < 0 || e.ColumnIndex != 0 ||
+        if (e.RowIndex < 0 || e.ColumnIndex != SelectColumn ||
             SystemInformation.HighContrast || e.Graphics is not { } graphics)
         {
             return;
@@ -356,7 +356,7 @@ internal sealed partial class MainForm : Form
         if (row < 0 || devices.Rows[row].Tag is not FleetDevice device) return;
         SelectDevice(device, column);
         // The device is selected first so OpenDashboard receives the updated selected.
-        if (column == 0) ToggleCheck(device.Ip);
+        if (column == SelectColumn) ToggleCheck(device.Ip);
         else if (column >= 0 && devices.Columns[column].Name == "Ip")
             OpenDashboard(selected);
     }
@@ -548,7 +548,7 @@ internal sealed partial class MainForm : Form
         // A failed Add means the IP was already marked, so it is removed instead.
         if (!checkedIps.Add(ip)) checkedIps.Remove(ip);
         // A filtered-out device has no row, but its mark in checkedIps still changes.
-        if (FindRow(ip) is { } row) row.Cells[0].Value = checkedIps.Contains(ip);
+        if (FindRow(ip) is { } row) row.Cells[SelectColumn].Value = checkedIps.Contains(ip);
         UpdateControls();
     }
 }
