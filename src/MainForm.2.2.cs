@@ -216,13 +216,13 @@ internal sealed partial class MainForm : Form
         if (statusFilter.SelectedIndex < 0) return;
         var needle = search.Text.Trim();
         var filter = FilterStatuses[statusFilter.SelectedIndex];
-        // Index 5 must stay the last item added at line 24, because this check depends on its
-        // position.
+        // Index 5 must stay the last item added to statusFilter in ConnectMonitoringEvents, because
+        // this check depends on its position.
         var issues = statusFilter.SelectedIndex == 5;
         var sortColumn = devices.SortedColumn ?? devices.Columns["Ip"];
         var sortDirection = devices.SortOrder == SortOrder.Descending ? ListSortDirection.Descending : ListSortDirection.Ascending;
         // The top visible row is remembered by IP, not index, because row indexes change after
-        // Rows.Clear and the re-sort; line 219 scrolls back to the same device.
+        // Rows.Clear and the re-sort; the end of the method scrolls back to the same device.
         var topIp = devices.FirstDisplayedScrollingRowIndex is >= 0 and var top ? (devices.Rows[top].Tag as FleetDevice)?.Ip : null;
         var horizontalOffset = devices.HorizontalScrollingOffset;
         var visible = fleet.Values.Where(item => IsInRange(item.Ip)
