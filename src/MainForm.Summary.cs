@@ -196,9 +196,8 @@ internal sealed partial class MainForm : Form
   }
   string RangeCaption(string ip)
   {
-    bool inDefined(MonitorRange range) => range.Contains(ip);
     // Falls back to the map's own range lookup, then to "—".
-    return mapRanges.FirstOrDefault(inDefined)?.Caption ?? MonitorNetworkMap.RangeFor(ip) ?? "—";
+    return mapRanges.FirstOrDefault(range => range.Contains(ip))?.Caption ?? MonitorNetworkMap.RangeFor(ip) ?? "—";
   }
   void EditScope()
   {
