@@ -192,7 +192,7 @@ internal sealed partial class MainForm : Form
         var dialogs = new List<string>();
         var checkedButtons = 0;
         var checks = new OperationChecks { Owner = this, Dialogs = dialogs, DialogErrors = dialogErrors };
-        void inspect(Form dialog) => new dt { apk = checks, dialog = dialog }.apl();
+        void inspect(Form dialog) => new SmokeDialogCheck { checks = checks, dialog = dialog }.Inspect();
         void verifyConfirmations(params string[] ips) => checks.VerifyOperationConfirmations(ips);
         void verifyConfirmation(Button button, string title, params string[] ips) => checks.VerifyOperationConfirmation(button, title, ips);
         void verifyBlocked(string reason) => checks.VerifyBusy(reason);

@@ -13,18 +13,18 @@ namespace Toolkit720 {
     sealed record MonitorDevice(string Ip, MonitorStatus Status);
 
     sealed partial class MainForm : Form {
-        private sealed partial class dt {
-            internal OperationChecks apk = null!;
+        private sealed partial class SmokeDialogCheck {
+            internal OperationChecks checks = null!;
             internal Form dialog = null!;
             /// <summary>
             /// Records the dialog first, then closes it with Cancel in finally even when a check
             /// fails, so a mismatch lands in dialogErrors instead of escaping.
             /// </summary>
-            internal void apl() {
-        apk.dialogs.Add(dialog.Name);
+            internal void Inspect() {
+        checks.dialogs.Add(dialog.Name);
         try {
-            apk.checkedButtons += apk.apf.CheckButtonLayout(dialog);
-            if (apk.expectedConfirmation is { } expected) {
+            checks.checkedButtons += checks.apf.CheckButtonLayout(dialog);
+            if (checks.expectedConfirmation is { } expected) {
                 var boxes = dialog.Controls[0].Controls;
                 // One expected line must begin the first box's text, followed by the "  ·  "
                 // separator; several lines must match some read-only box's lines in any order.
@@ -35,7 +35,7 @@ namespace Toolkit720 {
                     throw new InvalidOperationException($"Incorrect confirmation for {expected.Action}: {dialog.Text}.");
             }
         }
-        catch (Exception ex) { apk.dialogErrors.Add(ex.Message); }
+        catch (Exception ex) { checks.dialogErrors.Add(ex.Message); }
         finally { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); }
             }
         }
