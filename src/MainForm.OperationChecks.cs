@@ -16,12 +16,6 @@ internal sealed partial class MainForm
         public MainForm Owner = null!;
         public (string Title, string[] Ips)? ExpectedConfirmation;
         public List<string> DialogErrors = new();
-        // The names under which the dialog check (SmokeDialogCheck) reads this state.
-        public List<string> dialogs => Dialogs;
-        public List<string> dialogErrors => DialogErrors;
-        public ref int checkedButtons => ref CheckedButtons;
-        public MainForm apf => Owner;
-        public (string Action, string[] Lines)? expectedConfirmation => ExpectedConfirmation;
 
         public void VerifyOperationConfirmations(string[] ips)
         {

@@ -18,24 +18,24 @@ namespace Toolkit720 {
             internal Form dialog = null!;
             /// <summary>
             /// Records the dialog first, then closes it with Cancel in finally even when a check
-            /// fails, so a mismatch lands in dialogErrors instead of escaping.
+            /// fails, so a mismatch lands in DialogErrors instead of escaping.
             /// </summary>
             internal void Inspect() {
-        checks.dialogs.Add(dialog.Name);
+        checks.Dialogs.Add(dialog.Name);
         try {
-            checks.checkedButtons += checks.apf.CheckButtonLayout(dialog);
-            if (checks.expectedConfirmation is { } expected) {
+            checks.CheckedButtons += checks.Owner.CheckButtonLayout(dialog);
+            if (checks.ExpectedConfirmation is { } expected) {
                 var boxes = dialog.Controls[0].Controls;
                 // One expected line must begin the first box's text, followed by the "  ·  "
                 // separator; several lines must match some read-only box's lines in any order.
-                bool present = expected.Lines.Length == 1
-                    ? boxes[0].Text.StartsWith($"{expected.Lines[0]}  ·  ", StringComparison.Ordinal)
-                    : boxes.OfType<TextBox>().Any(box => box.ReadOnly && box.Lines.Order().SequenceEqual(expected.Lines.Order()));
-                if (dialog.Name != "confirmActionDialog" || dialog.Text != $"720 — {expected.Action}" || !present)
-                    throw new InvalidOperationException($"Incorrect confirmation for {expected.Action}: {dialog.Text}.");
+                bool present = expected.Ips.Length == 1
+                    ? boxes[0].Text.StartsWith($"{expected.Ips[0]}  ·  ", StringComparison.Ordinal)
+                    : boxes.OfType<TextBox>().Any(box => box.ReadOnly && box.Lines.Order().SequenceEqual(expected.Ips.Order()));
+                if (dialog.Name != "confirmActionDialog" || dialog.Text != $"720 — {expected.Title}" || !present)
+                    throw new InvalidOperationException($"Incorrect confirmation for {expected.Title}: {dialog.Text}.");
             }
         }
-        catch (Exception ex) { checks.dialogErrors.Add(ex.Message); }
+        catch (Exception ex) { checks.DialogErrors.Add(ex.Message); }
         finally { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); }
             }
         }
