@@ -547,8 +547,8 @@ public static partial class InstallPackage
                 await cpio.ReadExactlyAsync(header.AsMemory(0, Padding(entrySize)), ct).ConfigureAwait(false);
             }
             else if (name == "release.json" && isFit &&
-                     entrySize is > 0 and <= FirmwareRelease.MaxReleaseJsonBytes &&
-                     releaseJsonSize + entrySize <= FirmwareRelease.MaxReleaseJsonBytes)
+                     entrySize is > 0 and <= FirmwareRelease.MaxSize &&
+                     releaseJsonSize + entrySize <= FirmwareRelease.MaxSize)
             {
                 // Mixed duplicates have no authority; retain only bounded data for strict parsing.
                 var current = new byte[(int)entrySize];

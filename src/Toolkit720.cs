@@ -13,7 +13,6 @@ internal sealed record FirmwareRelease(string Version, string Channel, string Up
     public const string FileName = "drasato-release.json";
     public const string ImagePath = "usr/share/dashd/ui/drasato-release.json";
     public const int MaxSize = 4096;
-    internal const int MaxReleaseJsonBytes = MaxSize;
     internal const string AmlTarget = "s19kpro-aml-nand";
     internal const string HydroTarget = "s19pro-plus-hydro-xil-nand";
     internal const string HydroBaseVersion = "1.2.6-rc3";
