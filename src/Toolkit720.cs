@@ -49,7 +49,7 @@ internal sealed record FirmwareRelease(string Version, string Channel, string Up
             // other characters, so each check also requires the field.
             if (!UniqueObject(root) ||
                 !root.TryGetProperty("schema", out var schema) || schema.ValueKind != JsonValueKind.Number ||
-                !schema.TryGetInt32(out var number) || number != 1 ||
+                !schema.TryGetInt32(out var schemaVersion) || schemaVersion != 1 ||
                 Text(root, "product", 64) != "drasato" ||
                 Text(root, "target", 64) is not (AmlTarget or HydroTarget) ||
                 !root.TryGetProperty("upstream", out var upstream) || !UniqueObject(upstream) ||
