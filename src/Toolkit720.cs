@@ -170,39 +170,39 @@ internal static class FitRamdisk
 
         int structureOffset = ReadInt(image.AsSpan(8));
         int stringOffset = ReadInt(image.AsSpan(12));
-        int sourceLength = ReadInt(image.AsSpan(32));
+        int stringsLength = ReadInt(image.AsSpan(32));
         int structureLength = ReadInt(image.AsSpan(36));
         // The structure block must be 4-byte aligned, non-empty and end before the strings block,
         // which must itself fit inside the file.
         if (structureOffset < 40 || structureOffset % 4 != 0 ||
-            structureLength < 4 || sourceLength < 1 ||
+            structureLength < 4 || stringsLength < 1 ||
             stringOffset < structureOffset || structureLength > stringOffset - structureOffset ||
-            stringOffset > image.Length || sourceLength > image.Length - stringOffset)
+            stringOffset > image.Length || stringsLength > image.Length - stringOffset)
             throw InvalidFit();
 
         var structure = image.AsSpan(structureOffset, structureLength);
-        var strings = image.AsSpan(stringOffset, sourceLength);
+        var strings = image.AsSpan(stringOffset, stringsLength);
         var path = new List<string>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        int dataOffset = 0, dataLength = 0, roots = 0, token = 0;
-        while (token <= structure.Length - 4)
+        int dataOffset = 0, dataLength = 0, roots = 0, offset = 0;
+        while (offset <= structure.Length - 4)
         {
-            int item = ReadInt(structure[token..]);
-            token += 4;
+            int token = ReadInt(structure[offset..]);
+            offset += 4;
             // Tokens: 1 begins a node, 2 ends one, 3 is a property, 4 is a no-op and 9 ends the
             // tree; any other value rejects the image.
-            switch (item)
+            switch (token)
             {
                 case 1:
-                    int nameLength = structure[token..].IndexOf((byte)0);
+                    int nameLength = structure[offset..].IndexOf((byte)0);
                     // Only one root node is allowed and its name must be empty, so path[0] is
                     // always "" and path[1] is a first-level node.
                     if (nameLength < 0 || (path.Count == 0 && (nameLength != 0 || ++roots != 1)))
                         throw InvalidFit();
-                    path.Add(System.Text.Encoding.ASCII.GetString(structure.Slice(token, nameLength)));
-                    // Names are zero-terminated and padded to 4 bytes: a 6-byte name at token 8
+                    path.Add(System.Text.Encoding.ASCII.GetString(structure.Slice(offset, nameLength)));
+                    // Names are zero-terminated and padded to 4 bytes: a 6-byte name at offset 8
                     // ends at 15, and the next token starts at 16.
-                    token = Align(token + nameLength + 1);
+                    offset = Align(offset + nameLength + 1);
                     break;
                 case 2:
                     if (path.Count == 0) throw InvalidFit();
@@ -211,11 +211,11 @@ internal static class FitRamdisk
                 case 3:
                     // A property header holds the value length and the offset of its name in the
                     // strings block, 8 bytes in all.
-                    if (path.Count == 0 || token > structure.Length - 8) throw InvalidFit();
-                    int length = ReadInt(structure[token..]);
-                    int nameOffset = ReadInt(structure[(token + 4)..]);
-                    token += 8;
-                    if (length < 0 || length > structure.Length - token ||
+                    if (path.Count == 0 || offset > structure.Length - 8) throw InvalidFit();
+                    int length = ReadInt(structure[offset..]);
+                    int nameOffset = ReadInt(structure[(offset + 4)..]);
+                    offset += 8;
+                    if (length < 0 || length > structure.Length - offset ||
                         nameOffset < 0 || nameOffset >= strings.Length)
                         throw InvalidFit();
                     int propertyNameLength = strings[nameOffset..].IndexOf((byte)0);
@@ -225,7 +225,7 @@ internal static class FitRamdisk
                     if (path.Count == 3 && path[1] == "images" && path[2] == "ramdisk")
                     {
                         var name = System.Text.Encoding.ASCII.GetString(strings.Slice(nameOffset, propertyNameLength));
-                        var data = structure.Slice(token, length);
+                        var data = structure.Slice(offset, length);
                         // A repeated property name rejects the image. String values must match
                         // byte for byte, including the terminating zero, and data must start with
                         // the gzip header for deflate.
@@ -241,9 +241,9 @@ internal static class FitRamdisk
                             throw InvalidFit();
                         // Stored relative to the whole image because the returned stream wraps the
                         // image array.
-                        if (name == "data") { dataOffset = structureOffset + token; dataLength = length; }
+                        if (name == "data") { dataOffset = structureOffset + offset; dataLength = length; }
                     }
-                    token = Align(token + length);
+                    offset = Align(offset + length);
                     break;
                 case 4:
                     break;
