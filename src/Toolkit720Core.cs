@@ -124,7 +124,7 @@ public static class FirmwareReadback
         // caller.
         if (raw is null) return false;
         using JsonDocument doc = JsonDocument.Parse(raw);
-        return doc.RootElement.TryGetProperty("version", out JsonElement edition) && HasStockVersion(edition);
+        return doc.RootElement.TryGetProperty("version", out JsonElement version) && HasStockVersion(version);
     }
 
     internal static async Task<bool> AuthenticateStockAsync(string ip, string username, string password, CancellationToken ct)
@@ -177,8 +177,8 @@ public static class FirmwareReadback
     {
         // Exactly one VERSION entry is required; zero or several entries do not fit the stock
         // reply shape.
-        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("VERSION", out JsonElement edition) || edition.ValueKind != JsonValueKind.Array || edition.GetArrayLength() != 1) return false;
-        JsonElement item = edition[0];
+        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("VERSION", out JsonElement versions) || versions.ValueKind != JsonValueKind.Array || versions.GetArrayLength() != 1) return false;
+        JsonElement item = versions[0];
         if (item.ValueKind != JsonValueKind.Object) return false;
         string? model = Text(item, "Type");
         if (model is null) return false;
@@ -222,12 +222,12 @@ internal sealed record FirmwareRelease(string Version, string Channel, string Up
                 Text(root, "product") != "drasato" || Text(root, "target") != "s19kpro-aml-nand" || !root.TryGetProperty("upstream", out JsonElement upstream) ||
                 !UniqueObject(upstream) || Text(upstream, "name") != "VNISH" || Text(root, "version") is not { } version ||
                 Text(root, "channel") is not { } channel ||
-                Text(upstream, "version") is not { } @base || Text(root, "scope") is not { } scope || Text(root, "base_sha256") is not { Length: 64 } sha || !sha.All(char.IsAsciiHexDigit)) return null;
-            Match formatted = VersionPattern.Match(version);
+                Text(upstream, "version") is not { } upstreamVersion || Text(root, "scope") is not { } scope || Text(root, "base_sha256") is not { Length: 64 } baseDigest || !baseDigest.All(char.IsAsciiHexDigit)) return null;
+            Match versionMatch = VersionPattern.Match(version);
             // The channel must agree with the version suffix, for example "1.2.3-rc.1" requires
             // "rc" and "1.2.3" requires "stable".
-            if (!formatted.Success || !UpstreamVersionPattern.IsMatch(@base) || channel != (formatted.Groups["channel"].Success ? formatted.Groups["channel"].Value : "stable")) return null;
-            return new FirmwareRelease(version, channel, @base, sha.ToLowerInvariant(), scope);
+            if (!versionMatch.Success || !UpstreamVersionPattern.IsMatch(upstreamVersion) || channel != (versionMatch.Groups["channel"].Success ? versionMatch.Groups["channel"].Value : "stable")) return null;
+            return new FirmwareRelease(version, channel, upstreamVersion, baseDigest.ToLowerInvariant(), scope);
         }
         catch (InvalidOperationException) { return null; }
     }
