@@ -23,15 +23,15 @@ public static class FleetPreferences
         {
             // A file holding JSON null deserializes to null, which Validate rejects with a
             // JsonException.
-            var r = JsonSerializer.Deserialize<List<FleetGroup>>(File.ReadAllText(settingsPath))!;
-            Validate(r);
-            return r;
+            var groups = JsonSerializer.Deserialize<List<FleetGroup>>(File.ReadAllText(settingsPath))!;
+            Validate(groups);
+            return groups;
         }
         // Legacy ranges are taken over only when the older file has a non-empty "ranges" array;
         // otherwise the fresh default group is used.
-        if (File.Exists(legacyPath) && JsonNode.Parse(File.ReadAllText(legacyPath))?["ranges"] is { } n && JsonSerializer.Deserialize<List<ScanRange>>(n) is { Count: > 0 } b)
+        if (File.Exists(legacyPath) && JsonNode.Parse(File.ReadAllText(legacyPath))?["ranges"] is { } rangesNode && JsonSerializer.Deserialize<List<ScanRange>>(rangesNode) is { Count: > 0 } ranges)
         {
-            List<FleetGroup> legacy = [new("Основная", b)];
+            List<FleetGroup> legacy = [new("Основная", ranges)];
             Validate(legacy);
             return legacy;
         }
