@@ -255,7 +255,7 @@ internal sealed partial class MainForm : Form
         username.BackColor = palette.Background; username.ForeColor = palette.Text;
         var password = new TextBox
         {
-            AccessibleName = L("Пароль веб-интерфейса ASIC"), Width = 300, MaxLength = 1024,
+            AccessibleName = L("Пароль веб-интерфейса ASIC"), Width = 300, MaxLength = StockWebCredentials.MaxPasswordLength,
             UseSystemPasswordChar = true
         };
         password.BackColor = palette.Background; password.ForeColor = palette.Text;
@@ -272,9 +272,9 @@ internal sealed partial class MainForm : Form
         // Save stays disabled until there is a trimmed login of 1–128 characters and a password of
         // 1–1024 characters, matching the MaxLength limits. The password is not trimmed.
         username.TextChanged += (_, _) => saveButton.Enabled = username.Text.Trim().Length is >= 1 and <= 128 &&
-            password.Text.Length is >= 1 and <= 1024;
+            password.Text.Length is >= 1 and <= StockWebCredentials.MaxPasswordLength;
         password.TextChanged += (_, _) => saveButton.Enabled = username.Text.Trim().Length is >= 1 and <= 128 &&
-            password.Text.Length is >= 1 and <= 1024;
+            password.Text.Length is >= 1 and <= StockWebCredentials.MaxPasswordLength;
         panel.Controls.AddRange(new Control[]
         {
             DialogLine($"{device.Ip}  ·  {device.Model}", true),
