@@ -30,14 +30,11 @@ namespace Toolkit720
         public bool NeedsReadback { get; init; }
     }
 
-    /// <summary>The two firmware builds that the program tells apart; the other names are older spellings of them.</summary>
+    /// <summary>The two firmware builds that the program tells apart.</summary>
     public enum FirmwareTarget
     {
         S19kProAmlNand = 0,
-        S19ProPlusHydroXilinxNand,
-        S19KproAmlNand = S19kProAmlNand,
-        Aml = S19kProAmlNand,
-        HydroXilNand = S19ProPlusHydroXilinxNand
+        S19ProPlusHydroXilinxNand
     }
 
     public enum FirmwareReadbackKind { ExpectedVersionObserved, ManagedFirmwareObserved, UnchangedVersionObserved, FactoryFirmwareObserved }

@@ -119,7 +119,7 @@ sealed partial class MainForm : Form
         var hydro = target with { Model = "Antminer S19 Hydro",
             Live = target.Live with { TempMax = 70, CurrentThs = 145, Fans = [new(1, 0, null)] } };
         var airFanStopped = hydro with { Model = "Antminer S19k Pro" };
-        SmokeCheck(hydro.Status == MonitorStatus.Ok && hydro.StateText == "В работе"
+        SmokeCheck(hydro.Status == MonitorStatus.Running && hydro.StateText == "В работе"
             && airFanStopped.Status == MonitorStatus.Warning && airFanStopped.StateText == "Стоит вент."
             && hydro with { Live = hydro.Live with { TempMax = 80 } } is { StateText: "Перегрев" }
             && hydro with { Live = hydro.Live with { CurrentThs = 0 } } is { StateText: "Нет хешрейта" },

@@ -19,8 +19,7 @@ public enum MonitorStatus
     Running,
     Warning,
     Offline,
-    Unknown,
-    Ok = Running
+    Unknown
 }
 
 /// <summary>What reading the control board through a stock web login gave.</summary>

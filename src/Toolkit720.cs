@@ -28,7 +28,7 @@ internal sealed record FirmwareRelease(string Version, string Channel, string Up
     /// </summary>
     internal static bool SupportsHydroPairedPanel(string version) => version is HydroPairedPanelVersion or HydroBrowserTitleVersion or HydroPublicVersion;
     internal static bool IsSupportedHydroInstallVersion(string version) => version == HydroRc4Version || SupportsHydroPairedPanel(version);
-    internal FirmwareTarget Target { get; init; } = FirmwareTarget.Aml;
+    internal FirmwareTarget Target { get; init; } = FirmwareTarget.S19kProAmlNand;
     internal bool IsHydroInstallRelease { get; init; }
     internal bool IsOfflineCandidate => Target == FirmwareTarget.S19ProPlusHydroXilinxNand && !IsHydroInstallRelease;
     public string Label => "drasato " + Version;
@@ -95,7 +95,7 @@ internal sealed record FirmwareRelease(string Version, string Channel, string Up
                 return null;
             return new FirmwareRelease(version, channel,
                     upstreamVersion, baseDigestValue, scope)
-                { Target = hydro ? FirmwareTarget.S19ProPlusHydroXilinxNand : FirmwareTarget.Aml, IsHydroInstallRelease = hydroInstall };
+                { Target = hydro ? FirmwareTarget.S19ProPlusHydroXilinxNand : FirmwareTarget.S19kProAmlNand, IsHydroInstallRelease = hydroInstall };
         }
         catch (InvalidOperationException) { return null; }
     }
