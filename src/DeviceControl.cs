@@ -388,7 +388,7 @@ public sealed class DeviceControl : IDisposable
                 if (miner != (hydroProfile ? "Antminer S19 Pro+ Hydro" : "Antminer S19k Pro")) return null;
                 // For profiled builds the effective firmware is fixed to the upstream version the
                 // profile targets, not the reported fw_version.
-                effectiveFirmware = hydroProfile ? "1.2.6-rc3" : "1.2.6";
+                effectiveFirmware = hydroProfile ? FirmwareRelease.HydroBaseVersion : "1.2.6";
             }
             else if (managed)
             {

@@ -22,6 +22,6 @@ public sealed record DeviceProfile(string Model, string Firmware, string Platfor
     /// upstream version must also be exactly "1.2.6".
     /// </summary>
     internal bool CanRestoreDirectly => CanRestoreHydro || (CanUpdateFirmware && Firmware == StockRestoreApiVersion && Release?.UpstreamVersion == StockRestoreApiVersion);
-    internal bool CanRestoreHydro => IsHydroCandidate && Release is { IsHydroInstallRelease: true } hydro && FirmwareRelease.IsSupportedHydroInstallVersion(hydro.Version) && Firmware == "1.2.6-rc3" && ModelCode == "s19pro-plus-hydro" && Platform == "xil" && InstallType == "nand";
+    internal bool CanRestoreHydro => IsHydroCandidate && Release is { IsHydroInstallRelease: true } hydro && FirmwareRelease.IsSupportedHydroInstallVersion(hydro.Version) && Firmware == FirmwareRelease.HydroBaseVersion && ModelCode == "s19pro-plus-hydro" && Platform == "xil" && InstallType == "nand";
     internal bool CanPairHydroPanel => CanRestoreHydro && FirmwareRelease.SupportsHydroPairedPanel(Release?.Version);
 }
