@@ -51,17 +51,17 @@ internal sealed partial class MainForm : Form
                 // screenshots instead of reading as a missing scan.
                 var missing = index % 59 == 0 || index == 9 || index == 42;
 
-                var knownStock = host == 13 || host == 5 || host == 20 || host == 27 || index % 31 == 0;
+                var overheating = host == 13 || host == 5 || host == 20 || host == 27 || index % 31 == 0;
                 // Matches hosts 1, 8, 15 and so on in every block, so host 1 is always a Bitmain
                 // entry.
                 var bitmain = host % 7 == 1;
                 var firmware = bitmain ? "Bitmain" : "drasato 0.1.0-dev.1";
 
-                // (index % 27) steps by 0.56 TH/s. For example, index 30 on a non-stock host gives
+                // (index % 27) steps by 0.56 TH/s. For example, index 30 on a cool host gives
                 // 109 + 3 × 0.56 = 110.68, rounded to 110.7.
-                var rate = Math.Round((knownStock ? 97.0 : 109.0) + index % 27 * .56, 1);
-                // Known-stock hosts fall in 81–87 °C and the others in 61–77 °C.
-                double temp = knownStock ? 81 + index % 7 : 61 + index % 17;
+                var rate = Math.Round((overheating ? 97.0 : 109.0) + index % 27 * .56, 1);
+                // Overheating hosts fall in 81–87 °C and the others in 61–77 °C.
+                double temp = overheating ? 81 + index % 7 : 61 + index % 17;
 
                 // Missing hosts get empty telemetry rather than simulated values.
                 var live = missing ? new FleetTelemetry() : DemoTelemetry(index, rate, temp);
@@ -195,7 +195,7 @@ internal sealed partial class MainForm : Form
         void inspect(Form dialog) => new SmokeDialogCheck { checks = checks, dialog = dialog }.Inspect();
         void verifyConfirmations(params string[] ips) => checks.VerifyOperationConfirmations(ips);
         void verifyConfirmation(Button button, string title, params string[] ips) => checks.VerifyOperationConfirmation(button, title, ips);
-        void verifyBlocked(string reason) => checks.VerifyBusy(reason);
+        void verifyBlocked(string reason) => checks.VerifyBlocked(reason);
         inspectSmokeDialog = inspect;
         try
         {

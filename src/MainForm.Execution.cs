@@ -242,11 +242,11 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
             }
             else
             {
-                var install = await HashCoreControl.RunAsync(target.Ip,
+                var run = await HashCoreControl.RunAsync(target.Ip,
                     action == DeviceAction.RestoreStock ? HashCoreFirmwareAction.Remove : HashCoreFirmwareAction.Install, prepared,
                     credentials?.Username ?? "", credentials?.Password ?? "", CancellationToken.None,
                     new Progress<FirmwareProgress>(step => ShowFirmwareProgress(step.Percent)), log);
-                (accepted, message) = (install.NeedsVerification, install.Message);
+                (accepted, message) = (run.NeedsVerification, run.Message);
             }
             log?.Write(accepted ? "complete" : "diagnostic", $"{action}: {message}");
             SetResult(message, accepted);

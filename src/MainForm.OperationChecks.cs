@@ -24,9 +24,9 @@ internal sealed partial class MainForm
         }
 
         /// <summary>
-        /// While busy, clicking must leave both buttons disabled and add no dialog.
+        /// While commands are blocked, clicking must leave both buttons disabled and add no dialog.
         /// </summary>
-        public void VerifyBusy(string reason)
+        public void VerifyBlocked(string reason)
         {
             int before = Dialogs.Count;
             Owner.reboot.PerformClick();
