@@ -83,7 +83,7 @@ internal sealed partial class MainForm : Form
         };
         using var timer = new System.Windows.Forms.Timer { Interval = 170 };
         // The Windows Forms timer ticks on the UI thread, so fleet is only written there.
-        timer.Tick += pass.UpdateTimer_Tick;
+        timer.Tick += (_, _) => pass.DrainPending();
         string outcome;
         string? failure;
         pass.DrainPending();

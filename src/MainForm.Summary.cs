@@ -141,7 +141,7 @@ internal sealed partial class MainForm : Form
       .OrderBy(target => target.Status != MonitorStatus.Offline)
       .ThenByDescending(target => target.Live.TempMax)
       .ThenBy(target => IpOrder(target.Ip))
-      .Select(target => (object)new Issue(target)).ToArray();
+      .Select(target => new Issue(target)).ToArray();
     // Batches the refill into a single repaint.
     exceptions.BeginUpdate();
     exceptions.Items.Clear();

@@ -75,8 +75,6 @@ internal sealed partial class MainForm
             Owner.ShowMonitorProgress(Automatic ? "Автообновление: {0} / {1} ASIC" : "Сканирование: {0} / {1} IP · найдено: {2}", checkedDevices, Addresses.Count, FoundCount);
         }
 
-        public void UpdateTimer_Tick(object? sender, EventArgs e) => DrainPending();
-
         public async ValueTask<FleetDevice?> ProbeAndQueueAsync(string ip, CancellationToken ct)
         {
             var device = await ProbeDevice(ip, ct);

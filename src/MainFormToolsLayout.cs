@@ -42,6 +42,6 @@ internal sealed partial class MainForm
         tools.ClientSizeChanged += (_, _) => SizeFilterControls();
         // The row is resized first because control bounds use tools.Height.
         resetFilters.TextChanged += (_, _) => { SizeFilterRow(); SizeFilterControls(); };
-        DpiChanged += (_, _) => BeginInvoke(new Action(() => { SizeFilterRow(); SizeFilterControls(); }));
+        DpiChanged += (_, _) => BeginInvoke(() => { SizeFilterRow(); SizeFilterControls(); });
     }
 }
